@@ -1,0 +1,104 @@
+using System;
+using System.Collections.Generic;
+
+namespace RenneVel
+{
+    public class TestManager : MessageHelper
+    {
+        private MessageHelperEventHandler testManagerEvent;
+
+        public event MessageHelperEventHandler TestMessanger
+        {
+            add
+            {
+                MessageHelperEventHandler handler = testManagerEvent;
+                MessageHelperEventHandler assumed;
+
+                do
+                {
+                    assumed = handler;
+                    MessageHelperEventHandler value2 = (MessageHelperEventHandler)Delegate.Combine(assumed, value);
+                    handler = System.Threading.Interlocked.CompareExchange(ref testManagerEvent, value2, assumed);
+                } while (handler != assumed);
+            }
+            remove
+            {
+                MessageHelperEventHandler handler = testManagerEvent;
+                MessageHelperEventHandler assumed;
+
+                do
+                {
+                    assumed = handler;
+                    MessageHelperEventHandler value2 = (MessageHelperEventHandler)Delegate.Remove(assumed, value);
+                    handler = System.Threading.Interlocked.CompareExchange(ref testManagerEvent, value2, assumed);
+                } while (handler != assumed);
+            }
+        }
+
+        /// <summary>
+        /// Creates the shared device manager, or reuses the existing one, and relays its messages
+        /// on TestMessanger.
+        /// </summary>
+        public TestManager(IEnumerable<TestDevice> _setupDeviceList)
+        {
+            TestDeviceManager.InitDefaultManager(_setupDeviceList);
+            TestDeviceManager deviceManager = TestDeviceManager.DefaultManager;
+            deviceManager.TestDeviceManagerEventMessage += TestEventHandler;
+        }
+
+        public enum AudioCommand : int
+        {
+            AudioTestAncOn = 0,
+            AudioTestAncOff = 1,
+            DisableAllDspTestAudioPaths = 2,
+            EnableLeftAnalogInputToLeftSpeaker = 3,
+            DisableLeftAnalogInputToLeftSpeaker = 4,
+            EnableRightAnalogInputToRightSpeaker = 5,
+            DisableRightAnalogInputToRightSpeaker = 6,
+            EnableLeftANCMicToLeftSpeaker = 7,
+            DisableLeftANCMicToLeftSpeaker = 8,
+            EnableRightANCMicToRightSpeaker = 9,
+            DisableRightANCMicToRightSpeaker = 10,
+            EnableLeftANCMicToAnalogOutput = 11,
+            DisableLeftANCMicToAnalogOutput = 12,
+            EnableRightANCMicToAnalogOutput = 13,
+            DisableRightANCMicToAnalogOutput = 14,
+        }
+
+        public enum ResetOperation : int
+        {
+            Normal = 0,
+            SwitchToUsbAudioMode = 1,
+        }
+
+        public void SetAudioTestMode(TestDevice device)
+        {
+        }
+
+        /// <summary>
+        /// Each call creates a new VersionProcess whose results are relayed on TestMessanger; a
+        /// null device is ignored.
+        /// </summary>
+        public void StartVersionProcess(TestDevice device)
+        {
+            if (device == null)
+            {
+                return;
+            }
+
+            VersionProcess versionProcess = new VersionProcess(device);
+            versionProcess.ResponseMessage += TestEventHandler;
+            versionProcess.Start();
+        }
+
+        /// <summary>
+        /// Relays messages without a null check, so it throws if nothing has subscribed to
+        /// TestMessanger.
+        /// </summary>
+        private void TestEventHandler(object sender, TestDevice device, Type messageType, object messageObject, string messageLog)
+        {
+            testManagerEvent(sender, device, messageType, messageObject, messageLog);
+        }
+
+     }
+}
