@@ -284,7 +284,7 @@ namespace RenneVel
             // Writes the enum's name, or its number when the value has no name.
             strLogMsg += Error_Code + Environment.NewLine;
 
-            if (Error_Code == ERRCODE.Success)
+            if (Error_Code == ERRCODE.NOERR)
             {
                 // PASS ends with a literal "\r\n" while FAIL uses Environment.NewLine; the two are
                 // the same on Windows.

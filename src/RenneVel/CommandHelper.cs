@@ -887,7 +887,7 @@ namespace RenneVel
             // The enums became redundant with the TestDevice class, but use was widespread so I didn't want to change
             // the handling.
             DiagExDst returnDst;
-            if (TestDevice.ConfigurationType.Headset == device.Configuration)
+            if (TestDevice.ProductType.Headset == device.Configuration)
             {
                 returnDst = DiagExDst.Headset;
             }
@@ -909,7 +909,7 @@ namespace RenneVel
             // the test system sends 0x06 (USB connection to base) and for the ctive headset 0x01
 
             DiagExSrc returnSrc;
-            if (TestDevice.ConfigurationType.Headset == device.Configuration)
+            if (TestDevice.ProductType.Headset == device.Configuration)
             {
                 returnSrc = DiagExSrc.Headset;
             }

@@ -1,4 +1,6 @@
 namespace RenneVel {
+    public delegate void DebugLoggerEventHandler(object sender, string message);
+
     public class DebugLogger {
         static DebugLogger singleton = null;
         private static readonly object oSyncLock = new object();

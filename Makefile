@@ -1,0 +1,22 @@
+# Builds the native stand-ins, then the library and its tests (see README.md).
+NATIVE = stubs/native
+RUN = MONO_IOMAP=all PATH="$(CURDIR)/stubs/cmd:$(CURDIR)/$(NATIVE):$$PATH" LD_LIBRARY_PATH="$(CURDIR)/$(NATIVE)" xvfb-run -a
+
+test: native
+	$(RUN) dotnet test tests
+
+example: native
+	$(RUN) dotnet run --project examples
+
+native: $(NATIVE)/libhostapi_vmi.so $(NATIVE)/libwinhid.so $(NATIVE)/LAM2Serve.exe
+
+$(NATIVE)/libhostapi_vmi.so: stubs/hostapi_vmi/hostapi_vmi.c
+	mkdir -p $(NATIVE) && gcc -shared -fPIC -O2 -o $@ $<
+
+$(NATIVE)/libwinhid.so: stubs/winhid/winhid.c
+	mkdir -p $(NATIVE) && gcc -shared -fPIC -O2 -o $@ $<
+
+$(NATIVE)/LAM2Serve.exe: stubs/LAM2Serve/lam2serve.c
+	mkdir -p $(NATIVE) && gcc -O2 -o $@ $<
+
+.PHONY: test example native
