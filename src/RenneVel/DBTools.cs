@@ -15,7 +15,7 @@ namespace RenneVel {
         NpgsqlConnection dbconn;
 
         public DBTools() {
-            ServerIp = "203.0.113.10";
+            ServerIp = Environment.GetEnvironmentVariable("RENNEVEL_DB_SERVER") ?? "203.0.113.10";
 
             UserName = "factoryuser";
 
@@ -84,7 +84,7 @@ namespace RenneVel {
                     return false;
                 }
             } else {
-                errorMessage = "Savestring fail";
+                errorMessage = "Savestring fail: " + errorMessage;
                 return false;
             }
         }
