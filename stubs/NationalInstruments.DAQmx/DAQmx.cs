@@ -73,6 +73,7 @@ namespace NationalInstruments.DAQmx
     public class ChannelCollection
     {
         internal readonly List<Channel> Items = new List<Channel>();
+        internal PhysicalChannelTypes Kind;
 
         private void Add(string physicalName, double min, double max)
         {
@@ -82,8 +83,6 @@ namespace NationalInstruments.DAQmx
             }
             Items.Add(new Channel { PhysicalName = physicalName, Min = min, Max = max });
         }
-
-        internal PhysicalChannelTypes Kind;
 
         public void CreateVoltageChannel(string physicalChannelName, string nameToAssignChannel,
             AITerminalConfiguration terminalConfiguration, double minimumValue, double maximumValue, AIVoltageUnits units)
