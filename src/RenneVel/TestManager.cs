@@ -73,6 +73,15 @@ namespace RenneVel
 
         public void SetAudioTestMode(TestDevice device)
         {
+            byte[] response = null;
+            if (device.WriteReadVerify(device.picResetToUSBAudioTestMode(), ref response, TestDevice.TestDeviceAccess.Write))
+            {
+                TestEventHandler(this, device, Type.AudioTestModeComplete, null, "Audio test mode set");
+            }
+            else
+            {
+                TestEventHandler(this, device, Type.Error, null, "Audio test mode fail");
+            }
         }
 
         /// <summary>

@@ -1,0 +1,41 @@
+using System;
+
+namespace PellaVik.Notify
+{
+    /// <summary>
+    /// Base of the arguments a device notifier hands out for one device change.
+    /// </summary>
+    public abstract class DeviceNotifyEventArgs : EventArgs
+    {
+        protected EventType mEventType;
+        protected DeviceType mDeviceType;
+        protected UsbDeviceNotifyInfo mDevice;
+        protected object mObject;
+    }
+
+    /// <summary>
+    /// The WM_DEVICECHANGE event codes (DBT_...) that come with a broadcast header.
+    /// </summary>
+    public enum EventType
+    {
+        DeviceArrival = 0x8000,
+        DeviceQueryRemove = 0x8001,
+        DeviceQueryRemoveFailed = 0x8002,
+        DeviceRemovePending = 0x8003,
+        DeviceRemoveComplete = 0x8004,
+        DeviceTypeSpecific = 0x8005,
+        CustomEvent = 0x8006,
+    }
+
+    /// <summary>
+    /// The broadcast header's device types (DBT_DEVTYP_...).
+    /// </summary>
+    public enum DeviceType
+    {
+        Oem = 0,
+        Volume = 2,
+        Port = 3,
+        DeviceInterface = 5,
+        Handle = 6,
+    }
+}
