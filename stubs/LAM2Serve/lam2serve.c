@@ -4,10 +4,15 @@
  * Replies: a parameter as "0x" and 8 hex digits plus NUL (11 bytes); memory as "0xNN" per byte,
  * space-separated, the last one followed by NUL (5 bytes a byte); "OK" plus NUL for accepted
  * writes; "Error" plus NUL otherwise. Everything written is kept and reads back.
+ * The board starts in application mode (image type 1 at 0x20000000). The jump to the bootloader
+ * needs auth status 0x22; flash erase, write and commit need flash access 0x72 in the bootloader.
+ * Each opens when the challenge, XORed with the low byte of the serial field's byte sum, is
+ * written back; a reset (boot control 0x7e picks the mode) closes both.
  * What the board measures comes from the environment:
- *   STUB_LAM2_TSA  six TSA base levels in volts, comma-separated (each result = level * its trim)
- *   STUB_LAM2_DVM  four DVM readings for the button channels 1 to 4
- *   STUB_LAM2_OED  six OED results
+ *   STUB_LAM2_TSA  six TSA base levels in volts, comma-separated; each result is its level times
+ *                  its trim (channel i uses trim i + 2), default 0.7688,0.7688,0.763,0.7629,0.5,0.5
+ *   STUB_LAM2_DVM  four DVM readings for the button channels 1 to 4, default 2000,2000,2000,2000
+ *   STUB_LAM2_OED  six OED results, default 1,1,1,1,1,1
  */
 #include <stdio.h>
 #include <stdlib.h>
@@ -125,14 +130,14 @@ static int command(char *c)
                 put_float(0xE6000000u + 4 * i, oed[i]);
         return ok(1);
     }
-    if (strcmp(t[0], "sys.flash.read") == 0) {
+    if (strcmp(t[0], "sys.flash.read") == 0) { /* bootloader only; bare, the byte at 0 */
         a = n > 1 ? strtoul(t[1], NULL, 0) : 0;
         k = n > 2 ? strtoul(t[2], NULL, 0) : 1;
         if (mode != 0 || a >= FLASH_SIZE || k > FLASH_SIZE - a)
             return ok(0);
         return bytes(a, k, 1);
     }
-    if (strcmp(t[0], "sys.flash.write") == 0 && n >= 2) {
+    if (strcmp(t[0], "sys.flash.write") == 0 && n >= 2) { /* bits only clear, as on flash */
         a = strtoul(t[1], NULL, 0);
         if (mode != 0 || param[0x72] != 1 || a >= FLASH_SIZE || (unsigned)(n - 2) > FLASH_SIZE - a)
             return ok(0);
