@@ -48,6 +48,7 @@ namespace RenneVel
             dmd.serial = devUSBID;//设置U序列号
             dmd.devtype = GARRILIX.DeviceType.DeviceType_Internal;//设置USB类型
             //启动设备
+            GARRILIX.HOSTAPI.AvDllInitialize();
             av_status = GARRILIX.HOSTAPI.AvDllFindDevice(devicematchbits, ref dmd, ref INDEX);
             if (av_status == GARRILIX.Status.Status_SUCCESS)
             {
@@ -69,6 +70,7 @@ namespace RenneVel
                 }
 
             }
+            GARRILIX.HOSTAPI.AvDllShutdown();
             if (av_status == GARRILIX.Status.Status_SUCCESS)
                 res = ERRCODE.NOERR;
             else
