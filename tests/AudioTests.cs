@@ -138,7 +138,7 @@ public class AudioTests : IDisposable
         AudioConnon audio = new AudioConnon();
 
         audio.PlayAudio(MakeWav("in.wav", format, src), 0);
-        Thread.Sleep(500);
+        Thread.Sleep(700);
         audio.StopAudio();
 
         WaveFormat f;
@@ -162,7 +162,7 @@ public class AudioTests : IDisposable
         WaveFormat f;
 
         audio.PlayMp3(mp3, 0);
-        Thread.Sleep(400);
+        Thread.Sleep(800);
         audio.StopAudio();
         float[] s = ReadAll(played, out f);
         Assert.Equal(22050, f.SampleRate);
@@ -171,7 +171,7 @@ public class AudioTests : IDisposable
 
         audio.Frequency = 1000;
         audio.PlayAudio(null, 1, (AUDIOTYPE)2);
-        Thread.Sleep(300);
+        Thread.Sleep(500);
         audio.StopAudio();
         s = ReadAll(played, out f);
         Assert.True(s.Length > 4000, "played " + s.Length);

@@ -74,8 +74,9 @@ namespace NAudio.Wave
                     input = new SampleToWaveProvider16(samples);
                 }
             }
+            DateTime start = DateTime.Now;
             stopping.Reset();
-            thread = new Thread(() => Run(input)) { IsBackground = true };
+            thread = new Thread(() => Run(input, start)) { IsBackground = true };
             thread.Start();
         }
 
@@ -103,9 +104,8 @@ namespace NAudio.Wave
             }
         }
 
-        private void Run(IWaveProvider input)
+        private void Run(IWaveProvider input, DateTime start)
         {
-            DateTime start = DateTime.Now;
             long delivered = 0;
             while (!stopping.WaitOne(100))
             {

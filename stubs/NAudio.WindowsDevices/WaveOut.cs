@@ -54,7 +54,7 @@ namespace NAudio.Wave
         /// </summary>
         public void Play()
         {
-            if (thread != null)
+            if (thread != null && thread.IsAlive)
                 return;
             lock (stopping)
             {
