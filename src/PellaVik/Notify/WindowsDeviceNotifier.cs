@@ -23,9 +23,17 @@ namespace PellaVik.Notify
         [DllImport("user32.dll", SetLastError = true)]
         private static extern bool UnregisterDeviceNotification(IntPtr handle);
 
+        // DestroyHandle does the same on Windows, but Mono's X11 driver can only destroy the
+        // windows of controls; this is the Windows call, which the stand-in leaves undone.
+        [DllImport("user32.dll", SetLastError = true)]
+        private static extern bool DestroyWindow(IntPtr hWnd);
+
         public WindowsDeviceNotifier()
         {
-            CreateHandle(new CreateParams());
+            CreateParams cp = new CreateParams();
+            // Mono's X11 windows need a caption, even an empty one.
+            cp.Caption = "";
+            CreateHandle(cp);
             // DEV_BROADCAST_DEVICEINTERFACE: size, device type, reserved, class Guid and name,
             // all zero but the first two.
             byte[] filter = new byte[32];
@@ -51,7 +59,7 @@ namespace PellaVik.Notify
         public void Dispose()
         {
             UnregisterDeviceNotification(notifyHandle);
-            DestroyHandle();
+            DestroyWindow(Handle);
         }
     }
 }
