@@ -1,6 +1,6 @@
 # Builds the native stand-ins, then the library and its tests (see README.md).
 NATIVE = stubs/native
-RUN = MONO_IOMAP=all PATH="$(CURDIR)/stubs/cmd:$(CURDIR)/$(NATIVE):$$PATH" LD_LIBRARY_PATH="$(CURDIR)/$(NATIVE)" xvfb-run -a
+RUN = MONO_IOMAP=all PATH="$(CURDIR)/stubs/cmd:$(CURDIR)/$(NATIVE):$$PATH" LD_LIBRARY_PATH="$(CURDIR)/$(NATIVE)" LD_PRELOAD="$(CURDIR)/$(NATIVE)/libptymodem.so" xvfb-run -a
 
 test: native
 	$(RUN) dotnet test tests
@@ -8,7 +8,7 @@ test: native
 example: native
 	$(RUN) dotnet run --project examples
 
-native: $(NATIVE)/libhostapi_vmi.so $(NATIVE)/libwinhid.so $(NATIVE)/LAM2Serve.exe
+native: $(NATIVE)/libhostapi_vmi.so $(NATIVE)/libwinhid.so $(NATIVE)/LAM2Serve.exe $(NATIVE)/libptymodem.so
 
 $(NATIVE)/libhostapi_vmi.so: stubs/hostapi_vmi/hostapi_vmi.c
 	mkdir -p $(NATIVE) && gcc -shared -fPIC -O2 -o $@ $<
@@ -18,5 +18,8 @@ $(NATIVE)/libwinhid.so: stubs/winhid/winhid.c
 
 $(NATIVE)/LAM2Serve.exe: stubs/LAM2Serve/lam2serve.c
 	mkdir -p $(NATIVE) && gcc -O2 -o $@ $<
+
+$(NATIVE)/libptymodem.so: stubs/ptymodem/ptymodem.c
+	mkdir -p $(NATIVE) && gcc -shared -fPIC -O2 -o $@ $< -ldl
 
 .PHONY: test example native

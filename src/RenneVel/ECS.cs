@@ -90,9 +90,9 @@ namespace RenneVel
                 }
                 else
                 {
-                    fws.WriteLine("Up Path=\\\\172.16.0.1\\SFISDATA$\\F1TEST\\");
-                    fws.WriteLine("Return Path=\\\\172.16.0.1\\SFISDATA$\\F1TEST\\mtechk\\");
-                    fws.Write("Backup Path=\\\\172.16.0.1\\sfisdata$\\F1TEST\\Backups\\");                    
+                    fws.WriteLine("ReadPath=\\\\172.16.0.1\\SFISDATA$\\F1TEST\\");
+                    fws.WriteLine("ReturnPath=\\\\172.16.0.1\\SFISDATA$\\F1TEST\\mtechk\\");
+                    fws.Write("LogPath=\\\\172.16.0.1\\sfisdata$\\F1TEST\\Backups\\");                    
                 }
                 fws.Flush();
                 fws.Close();
@@ -567,13 +567,11 @@ namespace RenneVel
             catch
             {
                 writestream = new StreamWriter(FilePath, false);
-                // In this fallback the dictionary lines come before the header, the reverse of the
-                // normal path.
+                writestream.WriteLine(fileheader);
                 foreach (KeyValuePair<string, string> de in dic)
                 {
                     writestream.Write(de.Key + ":" + de.Value + Environment.NewLine);
                 }
-                writestream.WriteLine(fileheader);
 
 
                 
