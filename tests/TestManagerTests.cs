@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows.Forms;
 using PellaVik;
@@ -24,6 +26,20 @@ public class TestManagerTests
     static TestDevice Avr(int pid)
     {
         return new TestDevice(Vid, pid, TestDevice.McuType.AvrRx, TestDevice.ProductType.Headset, 0);
+    }
+
+    // What Windows sends the notifier's window when a USB device comes or goes (Mono sends none).
+    static void DeviceChange(int dbtEvent)
+    {
+        var window = (NativeWindow)typeof(DeviceManager).GetField("notifier", BindingFlags.NonPublic | BindingFlags.Instance)
+            .GetValue(DeviceManager.DefaultManager);
+        IntPtr hdr = Marshal.AllocHGlobal(32);
+        Marshal.Copy(new byte[32], 0, hdr, 32);
+        Marshal.WriteInt32(hdr, 0, 32);
+        Marshal.WriteInt32(hdr, 4, 5);  // DBT_DEVTYP_DEVICEINTERFACE
+        typeof(NativeWindow).GetMethod("WndProc", BindingFlags.NonPublic | BindingFlags.Instance)
+            .Invoke(window, new object[] { Message.Create(window.Handle, 0x219, (IntPtr)dbtEvent, hdr) });
+        Marshal.FreeHGlobal(hdr);
     }
 
     // A station program: builds the manager, subscribes, and lets its message loop run.
@@ -50,7 +66,7 @@ public class TestManagerTests
     }
 
     [Fact]
-    public void ConnectVersionAudioMode()
+    public void ConnectVersionAudioModeDisconnect()
     {
         TestDevice present = Avr(Pid), absent = Avr(Pid + 1);
         Unit(true, "2.5.7.11");
@@ -70,6 +86,15 @@ public class TestManagerTests
             tm.SetAudioTestMode(present);
             Assert.Equal(Kind.AudioTestModeComplete, got.Last().Item2);
             Assert.Equal(0xA1, present.connectedDevice.ReadBytes()[0]);
+
+            Unit(false);
+            DeviceChange(0x8004);   // DBT_DEVICEREMOVECOMPLETE
+            Assert.Equal(Tuple.Create(present, Kind.DeviceDisconnect, (object)null), got.Last());
+            Assert.Null(present.connectedDevice);
+            Unit(true);
+            DeviceChange(0x8000);   // DBT_DEVICEARRIVAL
+            Assert.Equal(Tuple.Create(present, Kind.DeviceConnect, (object)null), got.Last());
+            Assert.Equal(5, got.Count);
         });
     }
 
