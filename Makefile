@@ -6,7 +6,7 @@ test: native
 	$(RUN) dotnet test tests
 
 example: native
-	$(RUN) dotnet run --project examples
+	dotnet build examples && $(RUN) mono examples/bin/Debug/net48/Example.exe
 
 native: $(NATIVE)/libhostapi_vmi.so $(NATIVE)/libwinhid.so $(NATIVE)/LAM2Serve.exe $(NATIVE)/libptymodem.so
 
