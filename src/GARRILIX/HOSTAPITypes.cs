@@ -9,7 +9,6 @@ namespace GARRILIX
     public enum Status : int
     {
         Status_SUCCESS = 0,
-        Status_FAILURE = 1,
         /// <summary>
         /// The unit did not answer in time.
         /// </summary>
@@ -59,13 +58,12 @@ namespace GARRILIX
     }
 
     /// <summary>
-    /// Antenna selection: the main antenna, the second one, or automatic diversity.
+    /// Antenna selection: the main antenna or the second one.
     /// </summary>
     public enum RfAntennaDiversity : int
     {
         RfAntennaDiversity_Main = 0,
         RfAntennaDiversity_Second = 1,
-        RfAntennaDiversity_Auto = 2,
     }
 
     /// <summary>
@@ -73,7 +71,6 @@ namespace GARRILIX
     /// </summary>
     public enum PowerLevel : byte
     {
-        PowerLevel_Min = 0,
         PowerLevel_Max = 31,
     }
 
@@ -120,10 +117,6 @@ namespace GARRILIX
     public enum MacCtxtState : byte
     {
         MacCtxtState_Reserved = 0,
-        /// <summary>
-        /// Neither pairing nor linked.
-        /// </summary>
-        MacCtxtState_Idle = 1,
         MacCtxtState_Pair = 2,
         MacCtxtState_PairViaSynchro = 3,
         MacCtxtState_Active = 4,

@@ -19,12 +19,7 @@ namespace PellaVik.Notify
     public enum EventType
     {
         DeviceArrival = 0x8000,
-        DeviceQueryRemove = 0x8001,
-        DeviceQueryRemoveFailed = 0x8002,
-        DeviceRemovePending = 0x8003,
         DeviceRemoveComplete = 0x8004,
-        DeviceTypeSpecific = 0x8005,
-        CustomEvent = 0x8006,
     }
 
     /// <summary>
@@ -32,10 +27,6 @@ namespace PellaVik.Notify
     /// </summary>
     public enum DeviceType
     {
-        Oem = 0,
-        Volume = 2,
-        Port = 3,
         DeviceInterface = 5,
-        Handle = 6,
     }
 }
