@@ -3,6 +3,8 @@ using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using LAM2Common;
@@ -58,6 +60,17 @@ namespace RenneVel.Tests
             Assert.False(lam2.Connected);
             Assert.Equal("ERROR", lam2.accSerialNumber);
             Assert.Equal("ERROR", lam2.accHWVersion);
+            // A service that takes the connection but never answers: false once the read times out.
+            TcpListener silent = new TcpListener(IPAddress.Any, 8377);
+            silent.Start();
+            try
+            {
+                Assert.False(lam2.Cmd_Set("direct.param.get 0x41 0x1F"));
+            }
+            finally
+            {
+                silent.Stop();
+            }
 
             using (new Serve())
             {
@@ -105,16 +118,20 @@ namespace RenneVel.Tests
                     // A wrong response leaves flash access closed; programming answers a new challenge.
                     Assert.Equal("OK\0", Reply(lam2, "sys.direct.write 0x41 0x74000000 0x00"));
                     Assert.Equal("0x00000000\0", Reply(lam2, "direct.param.get 0x41 0x72"));
-                    lam2.Macro_Program_Image(LAM2.Flash_Sector.App0Firmware, 4096, 0x12000, 0x2000, file, ref counter);
+                    Assert.True(lam2.Macro_Program_Image(LAM2.Flash_Sector.App0Firmware, 4096, 0x12000, 0x2000, file, ref counter));
                     Assert.Equal(0x12000 + 300, counter);
                     Assert.Equal("0x00000001\0", Reply(lam2, "direct.param.get 0x41 0x72"));
                     Assert.Equal(Hex(image, 0, 16), Reply(lam2, "sys.flash.read 0x12000 16"));
                     Assert.Equal(Hex(image, 284, 16), Reply(lam2, "sys.flash.read 0x1211C 16"));
+                    // Past the image's end the erased flash is untouched.
+                    Assert.Equal(Hex(Enumerable.Repeat((byte)0xFF, 16).ToArray(), 0, 16), Reply(lam2, "sys.flash.read 0x1212C 16"));
                     // Committed as image type 2 (firmware), one sector.
                     Assert.Equal("0x02 0x01\0", Reply(lam2, "sys.direct.read 0x41 0x79012000 2"));
 
                     Assert.True(lam2.bootJumpToApplication());
                     Assert.Equal(1, lam2.Mode);
+                    // The application refuses the commit, and the caller is told.
+                    Assert.False(lam2.Macro_Program_Image(LAM2.Flash_Sector.App0Data, 4096, 0x12000, 0x2000, file, ref counter));
                 }
             }
             finally
@@ -142,7 +159,7 @@ namespace RenneVel.Tests
                 Assert.Equal("0x00000002\0", Reply(lam2, "direct.param.get 0x41 0x41"));
                 Assert.Equal("0x00000003\0", Reply(lam2, "direct.param.get 0x41 0x4d"));
                 Assert.Equal("0x00002000\0", Reply(lam2, "direct.param.get 0x41 0x45"));
-                Assert.Equal("0x3E4CCCCD\0", Reply(lam2, "direct.param.get 0x41 0x46"));
+                Assert.Equal("0x3F99999A\0", Reply(lam2, "direct.param.get 0x41 0x46"));
 
                 Assert.True(lam2.TrimSetting());
                 Assert.True(lam2.TSAMeasure());
@@ -216,6 +233,23 @@ namespace RenneVel.Tests
             }
             Assert.Empty(Process.GetProcessesByName("LAM2Serve"));
             Assert.False(new LAM2().Connected);
+
+            // A LAM2Serve that never listens: false after the wait instead of waiting for ever.
+            string dir = Path.Combine(Path.GetTempPath(), "serve-" + Guid.NewGuid().ToString("N"));
+            string path = Environment.GetEnvironmentVariable("PATH");
+            Directory.CreateDirectory(dir);
+            File.WriteAllText(Path.Combine(dir, "LAM2Serve.exe"), "#!/bin/sh\nexit 0\n");
+            Process.Start("chmod", "+x " + Path.Combine(dir, "LAM2Serve.exe")).WaitForExit();
+            Environment.SetEnvironmentVariable("PATH", dir + ":" + path);
+            try
+            {
+                Assert.False(equ.Launch_avserver());
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("PATH", path);
+                Directory.Delete(dir, true);
+            }
         }
     }
 }

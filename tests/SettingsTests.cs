@@ -43,6 +43,11 @@ namespace RenneVel.Tests
             object missing = Activator.CreateInstance(type);
             Assert.False((bool)read.Invoke(missing, null));
             AssertSame(fields, Activator.CreateInstance(type), missing);
+            // The default flash layout puts App1 after App0's data.
+            if (missing is LAM2Common.LAM2TestValue lam2)
+            {
+                Assert.Equal(lam2.App0Data_BaseAddr + lam2.App0Data_Size, lam2.App1Params_BaseAddr);
+            }
 
             // Every field gets its own value, so a field written or read in the wrong place shows.
             object saved = Activator.CreateInstance(type);

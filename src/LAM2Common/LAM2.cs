@@ -148,7 +148,8 @@ namespace LAM2Common
 
             // The key comes from the 128-byte field at 0x16000000, the same address
             // accSerialNumber reads. Each reply byte is rendered as "0xNN " text.
-            Cmd_Set("sys.direct.read 0x40 0x16000000 128", ref receiveBuf, ref len);
+            if (!Cmd_Set("sys.direct.read 0x40 0x16000000 128", ref receiveBuf, ref len))
+                return false;
             // len - 1 leaves out the trailing terminator byte so it does not end up in the last
             // token.
             string str = Encoding.UTF8.GetString(receiveBuf, 0, len - 1);
@@ -168,7 +169,8 @@ namespace LAM2Common
 
             // The 16 challenge bytes come back as 16 "0xNN " groups of 5 characters each, so a
             // valid reply is exactly 80 bytes.
-            Cmd_Set("sys.direct.read 0x40 0x23000000 16", ref receiveBuf, ref len);
+            if (!Cmd_Set("sys.direct.read 0x40 0x23000000 16", ref receiveBuf, ref len))
+                return false;
             str = Encoding.UTF8.GetString(receiveBuf, 0, len - 1);
 
             if (len != 80)
@@ -224,7 +226,8 @@ namespace LAM2Common
             if (len != 11)
                 return false;
 
-            Cmd_Set("sys.direct.read 0x41 0x03000000 128", ref receiveBuf, ref len);
+            if (!Cmd_Set("sys.direct.read 0x41 0x03000000 128", ref receiveBuf, ref len))
+                return false;
             string str = Encoding.UTF8.GetString(receiveBuf, 0, len - 1);
             str = str.Replace("0x", "");
             string[] arr = str.Split(' ');
@@ -237,7 +240,8 @@ namespace LAM2Common
 
             byte resp = (byte)(len & 0xff);
 
-            Cmd_Set("sys.direct.read 0x41 0x73000000 16", ref receiveBuf, ref len);
+            if (!Cmd_Set("sys.direct.read 0x41 0x73000000 16", ref receiveBuf, ref len))
+                return false;
             str = Encoding.UTF8.GetString(receiveBuf, 0, len - 1);
 
             if (len != 80)
@@ -561,9 +565,7 @@ namespace LAM2Common
                 HWVersion[1] = 0;
                 HWVersion[2] = 0;
                 HWVersion[3] = 0;
-                // The same error code is recorded whichever version was requested. The errcode
-                // parameter is not used here.
-                errorMessage = ERRCODE.ERR_Get_lam2HWVersion.ToString();
+                errorMessage = errcode.ToString();
                 return "ERROR";
             }
             else
@@ -694,9 +696,10 @@ namespace LAM2Common
 
         /// <summary>
         /// Writes the image only after flash access is granted. Only the App0 sectors are then
-        /// committed, with image types 2 (firmware), 1 (parameter) and 3 (data).
+        /// committed, with image types 2 (firmware), 1 (parameter) and 3 (data). Returns false
+        /// when flash access is refused or the commit is not confirmed.
         /// </summary>
-        public void Macro_Program_Image(Flash_Sector FS, uint flashSectorSize, uint baseIndex, uint partSize, string fileName, ref int counter)
+        public bool Macro_Program_Image(Flash_Sector FS, uint flashSectorSize, uint baseIndex, uint partSize, string fileName, ref int counter)
         {
             byte[] data;
             data = File.ReadAllBytes(fileName);
@@ -722,18 +725,16 @@ namespace LAM2Common
                     case Flash_Sector.Persistent:
                         break;
                     case Flash_Sector.App0Firmware:
-                        flashCommit(baseIndex, 2, blockPages, 0);
-                        break;
+                        return flashCommit(baseIndex, 2, blockPages, 0);
                     case Flash_Sector.App0Parameter:
-                        flashCommit(baseIndex, 1, blockPages, 0);
-                       
-                        break;
+                        return flashCommit(baseIndex, 1, blockPages, 0);
                     case Flash_Sector.App0Data:
-                        flashCommit(baseIndex, 3, blockPages, 0);
-                        break;
+                        return flashCommit(baseIndex, 3, blockPages, 0);
                      
                 }
+                return true;
             }
+            return false;
         }
         /// <summary>
         /// Sends the file in chunks of up to 256 bytes, each prefixed with its 8-digit absolute
@@ -762,7 +763,7 @@ namespace LAM2Common
                     buf[i - address] = data[i - baseIndex];
                 }
                 str = "sys.flash.write 0x" + address.ToString("X8") + " ";
-                str += DataToString(buf);
+                str += DataToString(buf.Take((int)blockSectors).ToArray());
                 Cmd_Set(str, ref receiveBuffer, ref receiveLen);
                 address += blockSectors;
                 counter = (int)address;
@@ -951,10 +952,11 @@ namespace LAM2Common
 
             byte[] sendData = Encoding.ASCII.GetBytes(s);
             sendData[sendData.Length - 1] = 0x0;
+            TcpClient AVclient = null;
             try
             {
                 //宣告TcpClient物件
-                TcpClient AVclient = new TcpClient(serverIP, serverPort);
+                AVclient = new TcpClient(serverIP, serverPort);
                 if (!AVclient.Connected)
                 {
                     return false;
@@ -969,7 +971,7 @@ namespace LAM2Common
 
                 // Only one Read is made, so receiveLen is the size of the first chunk that
                 // arrives. It is capped at receiveBuffer.Length. A read timeout surfaces as an
-                // IOException, not through the SocketException handler.
+                // IOException.
                 receiveLen = stream.Read(receiveBuffer, 0, receiveBuffer.Length);
 
                 AVclient.Close();
@@ -979,6 +981,15 @@ namespace LAM2Common
             {
                 errorMessage = socketEx.ToString(); //記錄錯誤訊息
                 return false;
+            }
+            catch (IOException ioEx)
+            {
+                errorMessage = ioEx.ToString();
+                return false;
+            }
+            finally
+            {
+                AVclient?.Close();
             }
 
         }
@@ -1177,10 +1188,9 @@ namespace LAM2Common
             byte[] receiveBuf = new byte[128];
             int len = 0;
 
-            // 3e4ccccd
             if (gain == 1.2f)
             {
-                if (!Cmd_Set("direct.param.set 0x41 0x46 0x3E4CCCCD", ref receiveBuf, ref len))
+                if (!Cmd_Set("direct.param.set 0x41 0x46 0x" + ByteToString(BitConverter.GetBytes(gain)), ref receiveBuf, ref len))
                     return false;
                 return true;
             }
@@ -1303,7 +1313,7 @@ namespace LAM2Common
                             ReadTSA(1125, ref receiveBuf, ref j, "sys.direct.read 0x41 0x54" + m.ToString("00") + "0000 24", ref measureVrms[m]);
                             measureVrms[m] = (measureVrms[m] / spkVrms[m]) * (float)353.553;
                             
-                            if (measureVrms[i] < (float)1)
+                            if (measureVrms[m] < (float)1)
                                 return 2;
                         }
 
@@ -1664,9 +1674,10 @@ namespace LAM2Common
 
             byte[] sendData = Encoding.ASCII.GetBytes(cmd);
             sendData[sendData.Length - 1] = 0x0;
+            TcpClient AVclient = null;
             try
             {
-                TcpClient AVclient = new TcpClient(serverIP, serverPort);
+                AVclient = new TcpClient(serverIP, serverPort);
                 if (!AVclient.Connected)
                 {
                     return false;
@@ -1684,6 +1695,15 @@ namespace LAM2Common
             {
                 errorMessage = socketEx.ToString(); //記錄錯誤訊息
                 return false;
+            }
+            catch (IOException ioEx)
+            {
+                errorMessage = ioEx.ToString();
+                return false;
+            }
+            finally
+            {
+                AVclient?.Close();
             }
         }
 
@@ -1702,9 +1722,10 @@ namespace LAM2Common
             byte[] sendData = Encoding.ASCII.GetBytes(cmd);
             sendData[sendData.Length - 1] = 0x0;
             errorMessage = ""; //清除錯誤訊息
+            TcpClient AVclient = null;
             try
             {
-                TcpClient AVclient = new TcpClient(serverIP, serverPort);
+                AVclient = new TcpClient(serverIP, serverPort);
                 if (!AVclient.Connected)
                 {
                     return false;
@@ -1722,6 +1743,15 @@ namespace LAM2Common
             {
                 errorMessage = socketEx.ToString(); //記錄錯誤訊息
                 return false;
+            }
+            catch (IOException ioEx)
+            {
+                errorMessage = ioEx.ToString();
+                return false;
+            }
+            finally
+            {
+                AVclient?.Close();
             }
         }
 
@@ -1774,7 +1804,7 @@ namespace LAM2Common
                 HWVersion[1] = 0;
                 HWVersion[2] = 0;
                 HWVersion[3] = 0;
-                errorMessage = ERRCODE.ERR_Get_lam2HWVersion.ToString();
+                errorMessage = errcode.ToString();
                 return "ERROR";
             }
 

@@ -430,7 +430,7 @@ namespace LAM2Common
             App0Data_BaseAddr = (App0FW_BaseAddr + App0FW_Size);
             App0Data_Size = 0x00010000;
 
-            App1Params_BaseAddr = (App0Params_BaseAddr + App0Params_Size);
+            App1Params_BaseAddr = (App0Data_BaseAddr + App0Data_Size);
             App1Params_Size = 0x00010000;
 
             App1FW_BaseAddr = (App1Params_BaseAddr + App1Params_Size);
@@ -588,236 +588,235 @@ namespace LAM2Common
             if (File.Exists(System.Environment.CurrentDirectory + "\\" + FileName))
             {
                 FileStream SaveFile = File.OpenRead(System.Environment.CurrentDirectory + "\\" + FileName);
-                BinaryReader SaveFream = new BinaryReader(SaveFile);
-                // The fields must be read in exactly the order SaveSetting writes them. Any field
-                // added, removed or reordered in one method has to be changed the same way in the
-                // other.
-                SN_Length = SaveFream.ReadByte();
-                AI0_Max = SaveFream.ReadSingle();
-                AI0_Min = SaveFream.ReadSingle();
+                using (BinaryReader SaveFream = new BinaryReader(SaveFile))
+                {
+                    // The fields must be read in exactly the order SaveSetting writes them. Any field
+                    // added, removed or reordered in one method has to be changed the same way in the
+                    // other.
+                    SN_Length = SaveFream.ReadByte();
+                    AI0_Max = SaveFream.ReadSingle();
+                    AI0_Min = SaveFream.ReadSingle();
 
-                AI1_Max = SaveFream.ReadSingle();
-                AI1_Min = SaveFream.ReadSingle();
+                    AI1_Max = SaveFream.ReadSingle();
+                    AI1_Min = SaveFream.ReadSingle();
 
-                AI2_Max = SaveFream.ReadSingle();
-                AI2_Min = SaveFream.ReadSingle();
+                    AI2_Max = SaveFream.ReadSingle();
+                    AI2_Min = SaveFream.ReadSingle();
 
-                AI3_Max = SaveFream.ReadSingle();
-                AI3_Min = SaveFream.ReadSingle();
+                    AI3_Max = SaveFream.ReadSingle();
+                    AI3_Min = SaveFream.ReadSingle();
 
-                AI4_Max = SaveFream.ReadSingle();
-                AI4_Min = SaveFream.ReadSingle();
+                    AI4_Max = SaveFream.ReadSingle();
+                    AI4_Min = SaveFream.ReadSingle();
 
-                AI5_Max = SaveFream.ReadSingle();
-                AI5_Min = SaveFream.ReadSingle();
+                    AI5_Max = SaveFream.ReadSingle();
+                    AI5_Min = SaveFream.ReadSingle();
 
-                AI6_Max = SaveFream.ReadSingle();
-                AI6_Min = SaveFream.ReadSingle();
+                    AI6_Max = SaveFream.ReadSingle();
+                    AI6_Min = SaveFream.ReadSingle();
 
-                AI7_Max = SaveFream.ReadSingle();
-                AI7_Min = SaveFream.ReadSingle();
+                    AI7_Max = SaveFream.ReadSingle();
+                    AI7_Min = SaveFream.ReadSingle();
 
-                Current_Max = SaveFream.ReadSingle();
-                Current_Min = SaveFream.ReadSingle();
+                    Current_Max = SaveFream.ReadSingle();
+                    Current_Min = SaveFream.ReadSingle();
 
-                // Strings are stored with a length prefix. The field setFirmwareVersion occupies
-                // two string slots here, and both slots must stay so that later offsets still line
-                // up.
-                setManufacturerNmae = SaveFream.ReadString();
-                setProductName = SaveFream.ReadString();
-                setModelName = SaveFream.ReadString();
-                setHardwareVersion = SaveFream.ReadString();
-                setFirmwareVersion = SaveFream.ReadString();
-                setFirmwareVersion = SaveFream.ReadString();
-                setAppBundleID = SaveFream.ReadString();
-                setEAProtocolID = SaveFream.ReadString();
-
-
-                // The file stores the flash layout as read, so a loaded file can carry addresses
-                // that differ from the chained defaults.
-                Bootloader_BaseAddr = SaveFream.ReadUInt32();
-                Bootloader_Size = SaveFream.ReadUInt32();          
-
-                BrandParams_BaseAddr = SaveFream.ReadUInt32();
-                BrandParams_Size = SaveFream.ReadUInt32();
-
-                WorkingParams_BaseAddr = SaveFream.ReadUInt32();
-                WorkingParams_Size = SaveFream.ReadUInt32();
-
-                PersistentSettings_BaseAddr = SaveFream.ReadUInt32();
-                PersistentSettings_Size = SaveFream.ReadUInt32();
-
-                App0Params_BaseAddr = SaveFream.ReadUInt32();
-                App0Params_Size = SaveFream.ReadUInt32();
-
-                App0FW_BaseAddr = SaveFream.ReadUInt32();
-                App0FW_Size = SaveFream.ReadUInt32();
-
-                App0Data_BaseAddr = SaveFream.ReadUInt32(); 
-                App0Data_Size = SaveFream.ReadUInt32(); 
-
-                App1Params_BaseAddr = SaveFream.ReadUInt32(); 
-                App1Params_Size  = SaveFream.ReadUInt32(); 
-
-                App1FW_BaseAddr= SaveFream.ReadUInt32(); 
-                App1FW_Size = SaveFream.ReadUInt32();
-
-                App1Data_BaseAddr = SaveFream.ReadUInt32(); 
-                App1Data_Size = SaveFream.ReadUInt32();
+                    // Strings are stored with a length prefix. The field setFirmwareVersion occupies
+                    // two string slots here, and both slots must stay so that later offsets still line
+                    // up.
+                    setManufacturerNmae = SaveFream.ReadString();
+                    setProductName = SaveFream.ReadString();
+                    setModelName = SaveFream.ReadString();
+                    setHardwareVersion = SaveFream.ReadString();
+                    setFirmwareVersion = SaveFream.ReadString();
+                    setFirmwareVersion = SaveFream.ReadString();
+                    setAppBundleID = SaveFream.ReadString();
+                    setEAProtocolID = SaveFream.ReadString();
 
 
-                PC_Speaker_Volume = SaveFream.ReadSingle();
-                FB_MIC_AMPLITUDE_L_MIN = SaveFream.ReadSingle();
-                FB_MIC_AMPLITUDE_L_MAX = SaveFream.ReadSingle();
-                FB_MIC_AMPLITUDE_R_MIN = SaveFream.ReadSingle();
-                FB_MIC_AMPLITUDE_R_MAX = SaveFream.ReadSingle();
+                    // The file stores the flash layout as read, so a loaded file can carry addresses
+                    // that differ from the chained defaults.
+                    Bootloader_BaseAddr = SaveFream.ReadUInt32();
+                    Bootloader_Size = SaveFream.ReadUInt32();          
 
-                FF_MIC_AMPLITUDE_L_MIN = SaveFream.ReadSingle();
-                FF_MIC_AMPLITUDE_L_MAX = SaveFream.ReadSingle();
-                FF_MIC_AMPLITUDE_R_MIN = SaveFream.ReadSingle();
-                FF_MIC_AMPLITUDE_R_MAX = SaveFream.ReadSingle();
+                    BrandParams_BaseAddr = SaveFream.ReadUInt32();
+                    BrandParams_Size = SaveFream.ReadUInt32();
 
+                    WorkingParams_BaseAddr = SaveFream.ReadUInt32();
+                    WorkingParams_Size = SaveFream.ReadUInt32();
 
-                MIC1_MIN = SaveFream.ReadSingle();
-                MIC1_MAX = SaveFream.ReadSingle();
-                MIC2_MIN = SaveFream.ReadSingle();
-                MIC2_MAX = SaveFream.ReadSingle();
+                    PersistentSettings_BaseAddr = SaveFream.ReadUInt32();
+                    PersistentSettings_Size = SaveFream.ReadUInt32();
 
-                TSAFrequency = SaveFream.ReadInt32();
-                dBGain = SaveFream.ReadInt32();
+                    App0Params_BaseAddr = SaveFream.ReadUInt32();
+                    App0Params_Size = SaveFream.ReadUInt32();
 
-                // Each key and IV takes two bytes. In the file they are interleaved, key then IV,
-                // not grouped.
-                key1 = SaveFream.ReadBytes(2);
-                iv1 = SaveFream.ReadBytes(2);
-                key2 = SaveFream.ReadBytes(2);
-                iv2 = SaveFream.ReadBytes(2);
+                    App0FW_BaseAddr = SaveFream.ReadUInt32();
+                    App0FW_Size = SaveFream.ReadUInt32();
 
-                BootloaderVer = SaveFream.ReadString();
-                serialNumber = SaveFream.ReadString();
-                CustomerPO = SaveFream.ReadString();
-                Destination = SaveFream.ReadString();
-                ShippingNO = SaveFream.ReadString(); 
-                Bootloader_Tick = SaveFream.ReadByte();
-                Persistent_Tick = SaveFream.ReadByte();
-                Application_Tick = SaveFream.ReadByte();
-                Parameters_Tick = SaveFream.ReadByte();
-                Data_Tick = SaveFream.ReadByte();
+                    App0Data_BaseAddr = SaveFream.ReadUInt32(); 
+                    App0Data_Size = SaveFream.ReadUInt32(); 
 
-                key3 = SaveFream.ReadBytes(2);
-                iv3 = SaveFream.ReadBytes(2);
-                Bootloder_Path = SaveFream.ReadString(); 
-                Persistent_Path = SaveFream.ReadString();
-                Application_Path = SaveFream.ReadString();
-                Parameters_Path = SaveFream.ReadString();
-                Data_Path = SaveFream.ReadString();
+                    App1Params_BaseAddr = SaveFream.ReadUInt32(); 
+                    App1Params_Size  = SaveFream.ReadUInt32(); 
 
-                Soundcheck_Path = SaveFream.ReadString();
-                Application_Version = SaveFream.ReadString();
-                Parameters_Version = SaveFream.ReadString();
-                Data_Version = SaveFream.ReadString();
+                    App1FW_BaseAddr= SaveFream.ReadUInt32(); 
+                    App1FW_Size = SaveFream.ReadUInt32();
 
-                key4 = SaveFream.ReadBytes(2);
-                iv4 = SaveFream.ReadBytes(2);
-                Seriver_IP = SaveFream.ReadString();
-                UserName = SaveFream.ReadString();
-                Password = SaveFream.ReadString();
-
-                // Each array is read as 8 floats, with all minimums written before the matching
-                // maximums.
-                for (i = 0; i < 8; i++)
-                    L_FF_Amplitude_Min[i] = SaveFream.ReadSingle();
-                for (i = 0; i < 8; i++)
-                    L_FF_Amplitude_Max[i] = SaveFream.ReadSingle();
-
-                for (i = 0; i < 8; i++)
-                    L_FB_Amplitude_Min[i] = SaveFream.ReadSingle();
-
-                for (i = 0; i < 8; i++)
-                    L_FB_Amplitude_Max[i] = SaveFream.ReadSingle();
-
-                for (i = 0; i < 8; i++)
-                    R_FF_Amplitude_Min[i] = SaveFream.ReadSingle();
-
-                for (i = 0; i < 8; i++)
-                    R_FF_Amplitude_Max[i] = SaveFream.ReadSingle();
-
-                for (i = 0; i < 8; i++)
-                    R_FB_Amplitude_Min[i] = SaveFream.ReadSingle();
-
-                for (i = 0; i < 8; i++)
-                    R_FB_Amplitude_Max[i] = SaveFream.ReadSingle();
-
-                for (i = 0; i < 8; i++)
-                    MIC_1_Amplitude_Min[i] = SaveFream.ReadSingle();
-                for (i = 0; i < 8; i++)
-                    MIC_1_Amplitude_Max[i] = SaveFream.ReadSingle();
+                    App1Data_BaseAddr = SaveFream.ReadUInt32(); 
+                    App1Data_Size = SaveFream.ReadUInt32();
 
 
-                for (i = 0; i < 8; i++)
-                    MIC_2_Amplitude_Min[i] = SaveFream.ReadSingle();
-                for (i = 0; i < 8; i++)
-                    MIC_2_Amplitude_Max[i] = SaveFream.ReadSingle();
+                    PC_Speaker_Volume = SaveFream.ReadSingle();
+                    FB_MIC_AMPLITUDE_L_MIN = SaveFream.ReadSingle();
+                    FB_MIC_AMPLITUDE_L_MAX = SaveFream.ReadSingle();
+                    FB_MIC_AMPLITUDE_R_MIN = SaveFream.ReadSingle();
+                    FB_MIC_AMPLITUDE_R_MAX = SaveFream.ReadSingle();
 
-                for (i = 0; i < 8; i++)
-                    L_FF_THD_Min[i] = SaveFream.ReadSingle();
-                for (i = 0; i < 8; i++)
-                     L_FF_THD_Max[i] =SaveFream.ReadSingle();
-
-                for (i = 0; i < 8; i++)
-                    L_FB_THD_Min[i] = SaveFream.ReadSingle();
-                for (i = 0; i < 8; i++)
-                    L_FB_THD_Max[i] = SaveFream.ReadSingle();
-
-                for(i=0;i<8;i++)
-                    R_FF_THD_Min[i]= SaveFream.ReadSingle();
-                for (i = 0; i < 8; i++)
-                    R_FF_THD_Max[i]= SaveFream.ReadSingle();
-
-                for (i = 0; i < 8; i++)
-                    R_FB_THD_Min[i]= SaveFream.ReadSingle();
-                for (i = 0; i < 8; i++)
-                    R_FB_THD_Max[i] = SaveFream.ReadSingle();
+                    FF_MIC_AMPLITUDE_L_MIN = SaveFream.ReadSingle();
+                    FF_MIC_AMPLITUDE_L_MAX = SaveFream.ReadSingle();
+                    FF_MIC_AMPLITUDE_R_MIN = SaveFream.ReadSingle();
+                    FF_MIC_AMPLITUDE_R_MAX = SaveFream.ReadSingle();
 
 
-                for (i = 0; i < 8; i++)
-                    MIC_1_THD_Min[i] = SaveFream.ReadSingle();
-                for (i = 0; i < 8; i++)
-                    MIC_1_THD_Max[i] = SaveFream.ReadSingle();
+                    MIC1_MIN = SaveFream.ReadSingle();
+                    MIC1_MAX = SaveFream.ReadSingle();
+                    MIC2_MIN = SaveFream.ReadSingle();
+                    MIC2_MAX = SaveFream.ReadSingle();
+
+                    TSAFrequency = SaveFream.ReadInt32();
+                    dBGain = SaveFream.ReadInt32();
+
+                    // Each key and IV takes two bytes. In the file they are interleaved, key then IV,
+                    // not grouped.
+                    key1 = SaveFream.ReadBytes(2);
+                    iv1 = SaveFream.ReadBytes(2);
+                    key2 = SaveFream.ReadBytes(2);
+                    iv2 = SaveFream.ReadBytes(2);
+
+                    BootloaderVer = SaveFream.ReadString();
+                    serialNumber = SaveFream.ReadString();
+                    CustomerPO = SaveFream.ReadString();
+                    Destination = SaveFream.ReadString();
+                    ShippingNO = SaveFream.ReadString(); 
+                    Bootloader_Tick = SaveFream.ReadByte();
+                    Persistent_Tick = SaveFream.ReadByte();
+                    Application_Tick = SaveFream.ReadByte();
+                    Parameters_Tick = SaveFream.ReadByte();
+                    Data_Tick = SaveFream.ReadByte();
+
+                    key3 = SaveFream.ReadBytes(2);
+                    iv3 = SaveFream.ReadBytes(2);
+                    Bootloder_Path = SaveFream.ReadString(); 
+                    Persistent_Path = SaveFream.ReadString();
+                    Application_Path = SaveFream.ReadString();
+                    Parameters_Path = SaveFream.ReadString();
+                    Data_Path = SaveFream.ReadString();
+
+                    Soundcheck_Path = SaveFream.ReadString();
+                    Application_Version = SaveFream.ReadString();
+                    Parameters_Version = SaveFream.ReadString();
+                    Data_Version = SaveFream.ReadString();
+
+                    key4 = SaveFream.ReadBytes(2);
+                    iv4 = SaveFream.ReadBytes(2);
+                    Seriver_IP = SaveFream.ReadString();
+                    UserName = SaveFream.ReadString();
+                    Password = SaveFream.ReadString();
+
+                    // Each array is read as 8 floats, with all minimums written before the matching
+                    // maximums.
+                    for (i = 0; i < 8; i++)
+                        L_FF_Amplitude_Min[i] = SaveFream.ReadSingle();
+                    for (i = 0; i < 8; i++)
+                        L_FF_Amplitude_Max[i] = SaveFream.ReadSingle();
+
+                    for (i = 0; i < 8; i++)
+                        L_FB_Amplitude_Min[i] = SaveFream.ReadSingle();
+
+                    for (i = 0; i < 8; i++)
+                        L_FB_Amplitude_Max[i] = SaveFream.ReadSingle();
+
+                    for (i = 0; i < 8; i++)
+                        R_FF_Amplitude_Min[i] = SaveFream.ReadSingle();
+
+                    for (i = 0; i < 8; i++)
+                        R_FF_Amplitude_Max[i] = SaveFream.ReadSingle();
+
+                    for (i = 0; i < 8; i++)
+                        R_FB_Amplitude_Min[i] = SaveFream.ReadSingle();
+
+                    for (i = 0; i < 8; i++)
+                        R_FB_Amplitude_Max[i] = SaveFream.ReadSingle();
+
+                    for (i = 0; i < 8; i++)
+                        MIC_1_Amplitude_Min[i] = SaveFream.ReadSingle();
+                    for (i = 0; i < 8; i++)
+                        MIC_1_Amplitude_Max[i] = SaveFream.ReadSingle();
 
 
-                for(i=0;i<8;i++)
-                    MIC_2_THD_Min[i]=SaveFream.ReadSingle();
-                for (i = 0; i < 8; i++)
-                    MIC_2_THD_Max[i] = SaveFream.ReadSingle();
+                    for (i = 0; i < 8; i++)
+                        MIC_2_Amplitude_Min[i] = SaveFream.ReadSingle();
+                    for (i = 0; i < 8; i++)
+                        MIC_2_Amplitude_Max[i] = SaveFream.ReadSingle();
+
+                    for (i = 0; i < 8; i++)
+                        L_FF_THD_Min[i] = SaveFream.ReadSingle();
+                    for (i = 0; i < 8; i++)
+                         L_FF_THD_Max[i] =SaveFream.ReadSingle();
+
+                    for (i = 0; i < 8; i++)
+                        L_FB_THD_Min[i] = SaveFream.ReadSingle();
+                    for (i = 0; i < 8; i++)
+                        L_FB_THD_Max[i] = SaveFream.ReadSingle();
+
+                    for(i=0;i<8;i++)
+                        R_FF_THD_Min[i]= SaveFream.ReadSingle();
+                    for (i = 0; i < 8; i++)
+                        R_FF_THD_Max[i]= SaveFream.ReadSingle();
+
+                    for (i = 0; i < 8; i++)
+                        R_FB_THD_Min[i]= SaveFream.ReadSingle();
+                    for (i = 0; i < 8; i++)
+                        R_FB_THD_Max[i] = SaveFream.ReadSingle();
 
 
-                Speaker_L_Max = SaveFream.ReadSingle();
-                Speaker_L_Min = SaveFream.ReadSingle();
-                Speaker_R_Max = SaveFream.ReadSingle();
-                Speaker_R_Min = SaveFream.ReadSingle();
-                Kita_Speaker_Volume = SaveFream.ReadSingle();
+                    for (i = 0; i < 8; i++)
+                        MIC_1_THD_Min[i] = SaveFream.ReadSingle();
+                    for (i = 0; i < 8; i++)
+                        MIC_1_THD_Max[i] = SaveFream.ReadSingle();
+
+
+                    for(i=0;i<8;i++)
+                        MIC_2_THD_Min[i]=SaveFream.ReadSingle();
+                    for (i = 0; i < 8; i++)
+                        MIC_2_THD_Max[i] = SaveFream.ReadSingle();
+
+
+                    Speaker_L_Max = SaveFream.ReadSingle();
+                    Speaker_L_Min = SaveFream.ReadSingle();
+                    Speaker_R_Max = SaveFream.ReadSingle();
+                    Speaker_R_Min = SaveFream.ReadSingle();
+                    Kita_Speaker_Volume = SaveFream.ReadSingle();
 
                
 
-                PC_Gain = SaveFream.ReadSingle();
-                Gfb = SaveFream.ReadSingle();
-                Gff = SaveFream.ReadSingle();
-                Lref = SaveFream.ReadSingle();
-                FFref = SaveFream.ReadSingle();
-                MIC_Device_ID = SaveFream.ReadString();
+                    PC_Gain = SaveFream.ReadSingle();
+                    Gfb = SaveFream.ReadSingle();
+                    Gff = SaveFream.ReadSingle();
+                    Lref = SaveFream.ReadSingle();
+                    FFref = SaveFream.ReadSingle();
+                    MIC_Device_ID = SaveFream.ReadString();
 
-                // GoldenTrim comes before GoldenVrms, the reverse of the order they are declared
-                // in.
-                for (i = 0; i < 4; i++)
-                    GoldenTrim[i] = SaveFream.ReadSingle();
+                    // GoldenTrim comes before GoldenVrms, the reverse of the order they are declared
+                    // in.
+                    for (i = 0; i < 4; i++)
+                        GoldenTrim[i] = SaveFream.ReadSingle();
 
-                for (i = 0; i < 4; i++)
-                    GoldenVrms[i] = SaveFream.ReadSingle();
-
-                // The reader is closed only on this success path.
-                SaveFream.Close();
-                return true;
+                    for (i = 0; i < 4; i++)
+                        GoldenVrms[i] = SaveFream.ReadSingle();
+                    return true;
+                }
             }
             else
                 return false;
@@ -828,10 +827,11 @@ namespace LAM2Common
         /// </summary>
         public void SaveSetting()
         {           
-                // File.Create replaces any existing settings file. If an exception happens partway
-                // through, the file is left truncated and ReadValue will then fail on it.
-                FileStream SaveFile = File.Create(System.Environment.CurrentDirectory +"\\" + FileName);
-                BinaryWriter SaveFream = new BinaryWriter(SaveFile);
+            // File.Create replaces any existing settings file. If an exception happens partway
+            // through, the file is left truncated and ReadValue will then fail on it.
+            FileStream SaveFile = File.Create(System.Environment.CurrentDirectory +"\\" + FileName);
+            using (BinaryWriter SaveFream = new BinaryWriter(SaveFile))
+            {
 
 
                 // The write order here defines the file format that ReadValue expects, field for
@@ -1033,10 +1033,7 @@ namespace LAM2Common
 
                 for (i = 0; i < 4; i++)
                     SaveFream.Write(GoldenVrms[i]);
-
-
-
-                SaveFream.Close();
+            }
            
         }
 
