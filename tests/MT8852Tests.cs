@@ -32,6 +32,18 @@ namespace RenneVel.Tests
                 Assert.Equal("4.20.007", mt.FirmwareVersion());
                 Assert.Equal(-2.75, mt.BT_power(2402));
                 Assert.Equal(-0.025, mt.RF_offset(2480), 9);
+                // The instrument's decimal point holds under a comma-decimal culture too.
+                System.Globalization.CultureInfo culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+                System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+                try
+                {
+                    Assert.Equal(-2.75, mt.BT_power(2402.5));
+                    Assert.Equal(-0.025, mt.RF_offset(2480), 9);
+                }
+                finally
+                {
+                    System.Threading.Thread.CurrentThread.CurrentCulture = culture;
+                }
 
                 string[] results = new string[6];
                 Assert.True(mt.BLE_test(ref results));

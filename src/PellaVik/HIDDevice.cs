@@ -246,13 +246,14 @@ namespace PellaVik
                 return null;
             }
 
-            // Asks for input report ID 1.
-            readBuf[0] = 0x1;
-            readBuf[1] = 0x0;
-            bool success = HIDNative.HidD_GetInputReport(readHandle, readBuf, readBuf.Length);
+            // Asks for input report ID 1. The 65-byte buffer holds the report ID and the 64-byte
+            // report.
+            hidReadData[0] = 0x1;
+            hidReadData[1] = 0x0;
+            bool success = HIDNative.HidD_GetInputReport(readHandle, hidReadData, hidReadData.Length);
             if (success)
             {
-                return readBuf;
+                return hidReadData;
             }
             else
             {
@@ -342,6 +343,7 @@ namespace PellaVik
                 }
             }
 
+            DetectNative.SetupDiDestroyDeviceInfoList(deviceInfoSet);
             return pathFound;
         }
 
@@ -385,9 +387,13 @@ namespace PellaVik
                 writeHandle.Dispose();
             }
 
+            // Zeroed once freed, so a second Dispose frees and closes nothing.
             Marshal.FreeHGlobal(nonManagedBuffer);
+            nonManagedBuffer = IntPtr.Zero;
             Marshal.FreeHGlobal(nonManagedOverlapped);
-            Marshal.FreeHGlobal(eventObject);
+            nonManagedOverlapped = IntPtr.Zero;
+            HIDNative.CloseHandle(eventObject);
+            eventObject = IntPtr.Zero;
 		}
 
 

@@ -89,6 +89,8 @@ void *SetupDiGetClassDevsA(const GUID *guid, void *enumerator, void *parent, int
     return &device_info_set;
 }
 
+int SetupDiDestroyDeviceInfoList(void *set) { return 1; }
+
 int SetupDiEnumDeviceInterfaces(void *set, void *info, const GUID *guid, int index, SP_DEVICE_INTERFACE_DATA *data)
 {
     char path[128];
@@ -137,10 +139,15 @@ void *CreateFileA(const char *name, unsigned access, unsigned share, void *secur
     return (void *)-1;
 }
 
-/* HIDDevice frees the event with Marshal.FreeHGlobal, which is free() under Mono. */
 void *CreateEventA(void *security, int manual_reset, int initial_state, const char *name)
 {
     return calloc(1, 16);
+}
+
+int CloseHandle(void *h)
+{
+    free(h);
+    return 1;
 }
 
 int WriteFile(void *h, const unsigned char *buf, int len, int *written, void *overlapped)

@@ -56,13 +56,12 @@ namespace PellaVik.RenneVel
             {
                 // freq is in MHz and scaled by e6 in the command; for example, 2402 sends "CWMEAS
                 // FREQ,2402e6,3e-3".
-                mbSession.Write("CWMEAS FREQ," + freq.ToString() + "e6,3e-3");
+                mbSession.Write("CWMEAS FREQ," + freq.ToString(System.Globalization.CultureInfo.InvariantCulture) + "e6,3e-3");
                 System.Threading.Thread.Sleep(3);
                 val = mbSession.Query("CWRESULT POWER");
             }
-            // The reply is parsed with the current culture, so a comma decimal separator changes
-            // the result.
-            freq = Convert.ToDouble(val);
+            // The instrument answers with a decimal point whatever the current culture.
+            freq = Convert.ToDouble(val, System.Globalization.CultureInfo.InvariantCulture);
             return freq;
         }
 
@@ -71,11 +70,11 @@ namespace PellaVik.RenneVel
             string val = string.Empty;
             using (MessageBasedSession mbSession = (MessageBasedSession)ResourceManager.GetLocalManager().Open(GPIB_Mt8852_String))
             {
-                mbSession.Write("CWMEAS FREQ," + freq.ToString() + "e6,3e-3");
+                mbSession.Write("CWMEAS FREQ," + freq.ToString(System.Globalization.CultureInfo.InvariantCulture) + "e6,3e-3");
                 System.Threading.Thread.Sleep(3);
                 val = mbSession.Query("CWRESULT FREQOFF"); 
             }
-            freq = Convert.ToDouble(val);
+            freq = Convert.ToDouble(val, System.Globalization.CultureInfo.InvariantCulture);
             // Converts the Hz reply to MHz; for example, 15000 becomes 0.015.
             freq = freq / 1000000;
             return freq;
