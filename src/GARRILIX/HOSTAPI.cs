@@ -196,16 +196,15 @@ namespace GARRILIX
         public static extern Status commandSendAndGetResponse(int handle, ref Command pCommand, ref Command pResponse);
 
         /// <summary>
-        /// Unlike the others, this overload names the library without the DLL folder, so the two
-        /// may load different files; EntryPoint lets a raw byte buffer replace the Command struct.
+        /// EntryPoint lets a raw byte buffer replace the Command struct.
         /// </summary>
-        [System.Runtime.InteropServices.DllImport("hostapi_vmi", EntryPoint = "commandSend")]
+        [System.Runtime.InteropServices.DllImport("DLL\\hostapi_vmi", EntryPoint = "commandSend")]
         public static extern Status commandSend(int handle, byte[] pCommand);
 
         /// <summary>
         /// Raw byte buffer variant; pResponse must be large enough for the reply the device sends.
         /// </summary>
-        [System.Runtime.InteropServices.DllImport("hostapi_vmi", EntryPoint = "commandSendAndGetResponse")]
+        [System.Runtime.InteropServices.DllImport("DLL\\hostapi_vmi", EntryPoint = "commandSendAndGetResponse")]
         public static extern Status commandSendAndGetResponse(
             int handle,
             byte[] pCommand,

@@ -1,6 +1,6 @@
 /*
- * Stand-in for the vendor's hostapi_vmi DLL that GARRILIX.HOSTAPI calls (DLL\hostapi_vmi and
- * hostapi_vmi). It plays the wireless units plugged in by USB serial: STUB_HOSTAPI_UNITS lists
+ * Stand-in for the vendor's hostapi_vmi DLL that GARRILIX.HOSTAPI calls (DLL\hostapi_vmi).
+ * It plays the wireless units plugged in by USB serial: STUB_HOSTAPI_UNITS lists
  * their serials (the first a transmitter, the next a receiver, and so on), read at the first
  * AvDllInitialize. Each unit keeps its IDs, MAC state, channel, charger and memory for the life
  * of the process, across AvDllInitialize/AvDllShutdown, as real units do.
