@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Threading.Tasks;
 using GARRILIX;
 using RenneVel;
 using Xunit;
@@ -34,7 +35,7 @@ public class AVRToolsTests
         float v = 0;
         Assert.Equal(ERRCODE.ERR_Battery_Workaround, av.GetBatteryVoltage(RX2, ref v));
         Assert.Equal(3.9f, v);
-        Assert.Equal(ERRCODE.NOERR, av.Get_RX_Battery(RX2, 0, ref v));
+        Assert.Equal(ERRCODE.ERR_Battery_Workaround, av.Get_RX_Battery(RX2, 0, ref v));
         Assert.Equal(3900f, v);
         Assert.Equal(ERRCODE.NOERR, av.RXPowerONOFF(RX2, true));
         Assert.Equal(ERRCODE.NOERR, av.GetBatteryVoltage(RX2, ref v));
@@ -50,6 +51,10 @@ public class AVRToolsTests
         Assert.Equal(ERRCODE.NOERR, av.Get_Device_Version(TX, TestDevice.ProductType.Transmitter, 0, out version));
         Environment.SetEnvironmentVariable("STUB_HOSTAPI_VERSION", null);
         Assert.Equal("4.5.6", version);
+        Environment.SetEnvironmentVariable("STUB_HOSTAPI_VERSION", "4.5.7");
+        Assert.Equal(ERRCODE.NOERR, av.Get_Device_Version(TX, TestDevice.ProductType.Transmitter, 0, out version));
+        Environment.SetEnvironmentVariable("STUB_HOSTAPI_VERSION", null);
+        Assert.Equal("4.5.7", version);
         Assert.Equal(ERRCODE.ERR_NoTXorRXDevice, av.Get_Device_Version(Missing, TestDevice.ProductType.Transmitter, 0, out version));
         Assert.Equal("0", version);
     }
@@ -129,6 +134,7 @@ public class AVRToolsTests
         Assert.Equal(0, b.chargeState);
 
         Assert.Equal(ERRCODE.ERR_NoTXorRXDevice, av.GetBatteryVoltage(Missing, ref v));
+        Assert.Equal(ERRCODE.ERR_NoTXorRXDevice, av.Get_RX_Battery(Missing, 0, ref v));
         Assert.Equal(ERRCODE.ERR_NoTXorRXDevice, av.Battery_Charge_Control(Missing, true));
     }
 
@@ -198,7 +204,7 @@ public class AVRToolsTests
     }
 
     [Fact]
-    public void DosCommand()
+    public async Task DosCommand()
     {
         string dir = Path.Combine(Path.GetTempPath(), "dos-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(dir);
@@ -207,6 +213,10 @@ public class AVRToolsTests
             string output = av.DOScommand(dir, "echo hello && pwd");
             Assert.Contains("hello", output);
             Assert.Contains(dir, output);
+            // Much more on standard error than a pipe holds must not stall the command.
+            Task<string> task = Task.Run(() => av.DOScommand(dir, "head -c 200000 /dev/zero >&2; echo done"));
+            Assert.Same(task, await Task.WhenAny(task, Task.Delay(20000)));
+            Assert.Contains("done", await task);
         }
         finally
         {

@@ -52,10 +52,18 @@ public class ComputerInfoTests
             DBTools unreachable = new DBTools();
             Assert.False(unreachable.SaveComputerInfo("id", "name", "mac", "os", "Gen2E", "1.0"));
             Assert.Contains("Connection refused", unreachable.errorMessage);
+
+            // The account comes from the settings when they are given.
+            Environment.SetEnvironmentVariable("RENNEVEL_DB_SERVER", server ?? "127.0.0.1");
+            Environment.SetEnvironmentVariable("RENNEVEL_DB_PASSWORD", "not-the-password");
+            DBTools refused = new DBTools();
+            Assert.False(refused.SaveComputerInfo("id", "name", "mac", "os", "Gen2E", "1.0"));
+            Assert.Contains("password authentication failed", refused.errorMessage);
         }
         finally
         {
             Environment.SetEnvironmentVariable("RENNEVEL_DB_SERVER", server);
+            Environment.SetEnvironmentVariable("RENNEVEL_DB_PASSWORD", null);
         }
     }
 }

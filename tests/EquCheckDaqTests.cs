@@ -30,12 +30,12 @@ namespace RenneVel.Tests
             Assert.Equal(0xA5, equ.DAQ_GetDigitalPortValue(1));
             equ.DAQ_SetDigitalPortValue(1, "port1", 0x3C);
             Assert.Equal(0x3C, equ.DAQ_GetDigitalPortValue(1));
-            Assert.Equal(0, equ.DAQ_GetDigitalPortValue(9));
+            Assert.ThrowsAny<Exception>(() => equ.DAQ_GetDigitalPortValue(9));
 
-            // In range is written; outside 0-5 V or on a channel that is not there, dropped silently.
+            // In range is written; outside 0-5 V or on a channel that is not there, the caller is told.
             equ.DAQ_SetAOVoltage(0, 2.5);
-            equ.DAQ_SetAOVoltage(0, 7.5);
-            equ.DAQ_SetAOVoltage(9, 1.0);
+            Assert.ThrowsAny<Exception>(() => equ.DAQ_SetAOVoltage(0, 7.5));
+            Assert.ThrowsAny<Exception>(() => equ.DAQ_SetAOVoltage(9, 1.0));
         }
 
         [Fact]

@@ -62,7 +62,8 @@ namespace RenneVel.Tests
             Assert.Contains("SN:SN1" + NL + "Time:", up);
             Assert.EndsWith(NL + "ERROR CODE:", up);
             Assert.DoesNotContain("AI0=1.23V", up);
-            Assert.Contains("ERROR CODE:" + NL + NL + "----", File.ReadAllText(ecs.FilePath));
+            // The test starts with the start time taken when the result object was made.
+            Assert.Contains("ERROR CODE:" + NL + NL + NL + "Start : ", File.ReadAllText(ecs.FilePath));
             Assert.Equal(File.ReadAllText(ecs.FilePath), File.ReadAllText(In("backup", "SN1.TXT")));
 
             // A second run on the same log keeps the earlier test under one fresh header.
@@ -108,8 +109,8 @@ namespace RenneVel.Tests
             Assert.True(NewResult("SN4").PCBA_WriteLogfile("SN4.TXT", ref rev, ERRCODE.ERR_Pair, dic));
             Assert.True(NewResult("SN5").FG_WriteLogfile("SN5.LOG", ref rev, ERRCODE.ERR_Battery, dic));
             Assert.False(File.Exists(In("up", "SN4.TXT")) || File.Exists(In("up", "SN5.LOG")));
-            Assert.Contains("Station:ST1" + NL + "ERROR CODE:ERR_Pair" + NL + NL + "----", File.ReadAllText(In("backup", "SN4.TXT")));
-            Assert.Contains("Station:ST1" + NL + "ERROR CODE:ERR_Battery" + NL + NL + "----", File.ReadAllText(In("backup", "SN5.LOG")));
+            Assert.Contains("Station:ST1" + NL + "ERROR CODE:ERR_Pair" + NL + NL + NL + "Start : ", File.ReadAllText(In("backup", "SN4.TXT")));
+            Assert.Contains("Station:ST1" + NL + "ERROR CODE:ERR_Battery" + NL + NL + NL + "Start : ", File.ReadAllText(In("backup", "SN5.LOG")));
 
             // A config that ends early: false, and the local log is rewritten whole, header first.
             File.WriteAllText("pcba_path.cfg", "Up Path=" + Folder("up"));
@@ -131,10 +132,13 @@ namespace RenneVel.Tests
             ECS_SaveResult ecs = NewResult("SN8");
             string rev = "";
             Assert.True(ecs.PCBA_WriteLogfile("SN8.TXT", ref rev, ERRCODE.ERR_Pair));
-            // It looks in the return folder for FN without its last three characters.
-            File.WriteAllText(In("return", "SN8."), "OK");
+            // It looks in the return folder for FN with DAT in place of its last three characters,
+            // after a write that polled as well as after one that did not.
+            File.WriteAllText(In("return", "SN8.DAT"), "OK");
             Assert.True(ecs.UpdateReturnLogfile("SN8.TXT", ref rev));
             Assert.Equal("OK", rev);
+            Assert.True(ecs.PCBA_WriteLogfile("SN8.TXT", ref rev, ERRCODE.NOERR));
+            Assert.True(ecs.UpdateReturnLogfile("SN8.TXT", ref rev));
             Assert.False(NewResult("SN9").UpdateReturnLogfile("SN9.TXT", ref rev));
             Assert.Equal("timeout", rev);
         }

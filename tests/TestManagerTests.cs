@@ -115,6 +115,28 @@ public class TestManagerTests
         });
     }
 
+    [Fact]
+    public void ConnectWithNoSubscriberIsKeptQuietly()
+    {
+        TestDevice present = Avr(Pid);
+        Unit(true);
+        new TestManager(new[] { present });
+        try
+        {
+            for (int i = 0; i < 100 && !present.IsConnected(); i++)
+            {
+                Application.DoEvents();
+                Thread.Sleep(20);
+            }
+            Assert.True(present.IsConnected());
+        }
+        finally
+        {
+            TestDeviceManager.DisposeDefaultManager();
+            Unit(false);
+        }
+    }
+
     // TestDevice's reply checks, on a unit that echoes the command as its reply.
     [Fact]
     public void WriteReadVerifyChecks()
@@ -149,7 +171,18 @@ public class TestManagerTests
             Assert.True(avr.WriteReadVerify(cmd, ref reply, TestDevice.TestDeviceAccess.Read));
             Assert.Equal(0xFF, reply[0]);
 
-            Assert.Equal(new[] { "", "Read error command not handled PIC32" }, errors);
+            Assert.Equal(new[] { "Read device response marker error", "Read error command not handled PIC32" }, errors);
+
+            // The whole 65-byte input report comes back, report ID first.
+            var hid = new HIDDevice(Vid, Pid);
+            byte[] report = new byte[65];
+            report[0] = 1;
+            report[64] = 0x5A;
+            Assert.True(hid.setOutput(report));
+            Assert.Equal(report, hid.getInput());
+            // A second Dispose frees nothing again.
+            hid.Dispose();
+            hid.Dispose();
         }
         finally
         {

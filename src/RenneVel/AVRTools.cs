@@ -64,9 +64,7 @@ namespace RenneVel
                     else
                         av_status = GARRILIX.HOSTAPI.systemPowerOff(device);
 
-                    // The close status replaces the power call status, so the result reflects only
-                    // whether the handle closed.
-                    av_status = GARRILIX.HOSTAPI.AvDllCloseHandle(device);
+                    GARRILIX.HOSTAPI.AvDllCloseHandle(device);
                 }
 
             }
@@ -94,9 +92,10 @@ namespace RenneVel
                 version = buffer_sversion.ToString();
                 count = version.IndexOf('(');
                 // The firmware string is cut just before the first '(' and the character preceding
-                // it is dropped too; for "1.2.3 (build)" the result is "1.2.3". With no '('
-                // IndexOf gives -1 and Substring throws.
-                version = version.Substring(0, count - 1);
+                // it is dropped too; for "1.2.3 (build)" the result is "1.2.3". A string with no
+                // '(' after its first character is kept whole.
+                if (count > 0)
+                    version = version.Substring(0, count - 1);
             }
             else
             {
@@ -257,7 +256,7 @@ namespace RenneVel
                         voltage = 2900;
                         result = ERRCODE.ERR_Battery_Workaround;
                     }
-                    if (av_status == GARRILIX.Status.Status_SUCCESS)
+                    if (av_status == GARRILIX.Status.Status_SUCCESS && result == ERRCODE.NOERR)
                         voltage = vbatt.vbat;
                     else if (av_status == GARRILIX.Status.Status_HID_TIMEOUT)
                     {
@@ -267,7 +266,7 @@ namespace RenneVel
                         voltage = 3900;
                         result = ERRCODE.ERR_Battery_Workaround;
                     }
-                    else
+                    else if (result == ERRCODE.NOERR)
                     {
                         voltage = 0;
                         result = ERRCODE.ERR_Battery;
@@ -281,9 +280,6 @@ namespace RenneVel
                 result = ERRCODE.ERR_NoTXorRXDevice;//查找TX和RX失败
             }
             GARRILIX.HOSTAPI.AvDllShutdown();
-            // The result is reset to NOERR after every branch, so callers only see the failure
-            // through the voltage value: 0 for a failed read, 2900 or 3900 for the fallback paths.
-            result = ERRCODE.NOERR;
             return result;
         }
 
@@ -486,9 +482,8 @@ namespace RenneVel
                             ts = System.DateTime.Now - dtnow;
                         } while (ts.Seconds < 8);
 
-                        // The second half of the test never changes the outcome: any state other
-                        // than Pair, including PairViaSynchro, ends up as an error.
-                        if ((_macCtxtState != GARRILIX.MacCtxtState.MacCtxtState_Pair) || (_macCtxtState == GARRILIX.MacCtxtState.MacCtxtState_PairViaSynchro))
+                        // Pair and PairViaSynchro, the two states the wait accepts, count as done.
+                        if ((_macCtxtState != GARRILIX.MacCtxtState.MacCtxtState_Pair) && (_macCtxtState != GARRILIX.MacCtxtState.MacCtxtState_PairViaSynchro))
                         {
                             result = ERRCODE.ERR_NoTXDevice;
                         }
@@ -496,10 +491,9 @@ namespace RenneVel
 
                 }
                 CloseDevice(INDEX);
+                if (result != ERRCODE.NOERR)
+                    return result;
 
-
-                // This overwrites the transmitter result, so a transmitter pairing failure is
-                // forgotten when the receiver opens.
                 result = OpenDevice(USB_ID_RX, ref INDEX);
                 if (result == ERRCODE.NOERR)
                 {
@@ -529,10 +523,8 @@ namespace RenneVel
                                 result = ERRCODE.ERR_NoRXDevice;
                             }
                         }
-                        // The receiver handle is closed only inside the not-Active branch; when
-                        // the receiver is already Active it stays open until the next OpenDevice.
-                        CloseDevice(INDEX);
                     }
+                    CloseDevice(INDEX);
                 }
                 else
                 {
@@ -707,6 +699,8 @@ namespace RenneVel
             int INDEX = 0;
             if (OpenDevice(devUSBID, ref INDEX) != ERRCODE.NOERR)
                 errcode = ERRCODE.ERR_Opendevice;
+            else
+                CloseDevice(INDEX);
             return errcode;
         }
 
@@ -979,13 +973,13 @@ namespace RenneVel
                         if (GARRILIX.HOSTAPI.batmanStartCharger(device, devIndex) == GARRILIX.Status.Status_SUCCESS)//start charger
                             res = ERRCODE.NOERR;
                     }
+                    GARRILIX.HOSTAPI.AvDllCloseHandle(device);
                 }
             }
             else
             {
                 res = ERRCODE.ERR_NoTXorRXDevice;//查找TX和RX失败
             }
-            // The device handle is not closed here, only the DLL is shut down.
             GARRILIX.HOSTAPI.AvDllShutdown();
             return res;
         }
@@ -1029,7 +1023,7 @@ namespace RenneVel
         }
         /// <summary>
         /// Runs one line in a hidden cmd.exe in the given folder, then sends "exit" and returns
-        /// everything written to standard output. Standard error is redirected but never read.
+        /// everything written to standard output. Standard error is read and dropped.
         /// </summary>
         public string DOScommand(string filepath, string strinput)
         {
@@ -1043,6 +1037,7 @@ namespace RenneVel
             proc.StartInfo.CreateNoWindow = true;
             string strOutput = null;
             proc.Start();
+            proc.BeginErrorReadLine();
             proc.StandardInput.WriteLine(strinput);
             proc.StandardInput.WriteLine("exit");
             strOutput = proc.StandardOutput.ReadToEnd();
@@ -1112,11 +1107,8 @@ namespace RenneVel
             {
                 GARRILIX.HOSTAPI.systemDeviceIdSet(INDEX, ref IDtempTX);
                 GARRILIX.HOSTAPI.commandSend(INDEX, ref command);
-                // When reading the transmitter ID fails, this close is skipped and the handle
-                // stays open.
-                CloseDevice(INDEX);
-
             }
+            CloseDevice(INDEX);
 
             if (result == ERRCODE.NOERR)
             {
@@ -1127,6 +1119,7 @@ namespace RenneVel
                 else if (GARRILIX.HOSTAPI.systemDeviceIdGet(INDEX, ref IDtemp, ref NodeID) != GARRILIX.Status.Status_SUCCESS)
                 {
                     result = ERRCODE.ERR_GetRXIDFail;
+                    CloseDevice(INDEX);
                 }
                 else
                 {

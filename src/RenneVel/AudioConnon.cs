@@ -299,7 +299,16 @@ namespace RenneVel
             // The writer must exist before StartRecording, because DataAvailable drops every
             // buffer while it is null.
             audiowriter = new WaveFileWriter(filename, AudioIn.WaveFormat);
-            AudioIn.StartRecording();
+            try
+            {
+                AudioIn.StartRecording();
+            }
+            catch
+            {
+                // Frees the device and closes the writer, as when a recording ends.
+                AudioIn_RecordingStopped(AudioIn, null);
+                throw;
+            }
             TimeSpan tmpts;
 
             do
@@ -329,7 +338,16 @@ namespace RenneVel
             AudioIn.RecordingStopped += AudioIn_RecordingStopped;
 
             audiowriter = new WaveFileWriter(filename, AudioIn.WaveFormat);
-            AudioIn.StartRecording();
+            try
+            {
+                AudioIn.StartRecording();
+            }
+            catch
+            {
+                // Frees the device and closes the writer, as when a recording ends.
+                AudioIn_RecordingStopped(AudioIn, null);
+                throw;
+            }
             TimeSpan tmpts;
 
             do

@@ -133,49 +133,47 @@ namespace RenneVel
             if (System.IO.File.Exists(Environment.CurrentDirectory + "\\" + FileName))
             {
                 System.IO.FileStream _FileStream = System.IO.File.OpenRead(Environment.CurrentDirectory + "\\" + FileName);
-                System.IO.BinaryReader _BinaryReader = new System.IO.BinaryReader(_FileStream);
+                using (System.IO.BinaryReader _BinaryReader = new System.IO.BinaryReader(_FileStream))
+                {
 
-                SN_Length = _BinaryReader.ReadByte();
-                GPIB_PowerMetter1 = _BinaryReader.ReadString();//new string
-                GPIB_PowerMetter2 = _BinaryReader.ReadString();//new string
-                // The power meter strings and the bool sit between SN_Length and the floats; a
-                // file written without them misaligns every later field.
-                TwoPowerMetter = _BinaryReader.ReadBoolean();//new bool
+                    SN_Length = _BinaryReader.ReadByte();
+                    GPIB_PowerMetter1 = _BinaryReader.ReadString();//new string
+                    GPIB_PowerMetter2 = _BinaryReader.ReadString();//new string
+                    // The power meter strings and the bool sit between SN_Length and the floats; a
+                    // file written without them misaligns every later field.
+                    TwoPowerMetter = _BinaryReader.ReadBoolean();//new bool
 
-                RF_0_Max = _BinaryReader.ReadSingle();
-                RF_0_Min = _BinaryReader.ReadSingle();
-                RF_1_Max = _BinaryReader.ReadSingle();
-                RF_1_Min = _BinaryReader.ReadSingle();
-                USB_Device_ID = _BinaryReader.ReadUInt32();
-                RF_Power_Wait_mTime = _BinaryReader.ReadInt32();
+                    RF_0_Max = _BinaryReader.ReadSingle();
+                    RF_0_Min = _BinaryReader.ReadSingle();
+                    RF_1_Max = _BinaryReader.ReadSingle();
+                    RF_1_Min = _BinaryReader.ReadSingle();
+                    USB_Device_ID = _BinaryReader.ReadUInt32();
+                    RF_Power_Wait_mTime = _BinaryReader.ReadInt32();
 
-                //RF TX Test CW mode
-                Low_Band = _BinaryReader.ReadByte();
-                Mid_Band = _BinaryReader.ReadByte();
-                High_Band = _BinaryReader.ReadByte();
+                    //RF TX Test CW mode
+                    Low_Band = _BinaryReader.ReadByte();
+                    Mid_Band = _BinaryReader.ReadByte();
+                    High_Band = _BinaryReader.ReadByte();
 
-                ppm = _BinaryReader.ReadDouble();
+                    ppm = _BinaryReader.ReadDouble();
 
-                //E3/E5 zero binning RF spec
-                LF0_Min = _BinaryReader.ReadDouble();
-                LF0_Max = _BinaryReader.ReadDouble();
-                LF1_Min = _BinaryReader.ReadDouble();
-                LF1_Max = _BinaryReader.ReadDouble();
+                    //E3/E5 zero binning RF spec
+                    LF0_Min = _BinaryReader.ReadDouble();
+                    LF0_Max = _BinaryReader.ReadDouble();
+                    LF1_Min = _BinaryReader.ReadDouble();
+                    LF1_Max = _BinaryReader.ReadDouble();
 
-                MF0_Min = _BinaryReader.ReadDouble();
-                MF0_Max = _BinaryReader.ReadDouble();
-                MF1_Min = _BinaryReader.ReadDouble();
-                MF1_Max = _BinaryReader.ReadDouble();
+                    MF0_Min = _BinaryReader.ReadDouble();
+                    MF0_Max = _BinaryReader.ReadDouble();
+                    MF1_Min = _BinaryReader.ReadDouble();
+                    MF1_Max = _BinaryReader.ReadDouble();
 
-                HF0_Min = _BinaryReader.ReadDouble();
-                HF0_Max = _BinaryReader.ReadDouble();
-                HF1_Min = _BinaryReader.ReadDouble();
-                HF1_Max = _BinaryReader.ReadDouble();
-
-                // The reader is closed only when every read succeeds; a short file throws and
-                // leaves the stream open.
-                _BinaryReader.Close();
-                return true;
+                    HF0_Min = _BinaryReader.ReadDouble();
+                    HF0_Max = _BinaryReader.ReadDouble();
+                    HF1_Min = _BinaryReader.ReadDouble();
+                    HF1_Max = _BinaryReader.ReadDouble();
+                    return true;
+                }
             }
             return false;
         }
@@ -186,47 +184,48 @@ namespace RenneVel
         public void SaveSetting()
         {
             System.IO.FileStream _FileStream = System.IO.File.Create(Environment.CurrentDirectory + "\\" + FileName);
-            System.IO.BinaryWriter _BinaryWriter = new System.IO.BinaryWriter(_FileStream);
+            using (System.IO.BinaryWriter _BinaryWriter = new System.IO.BinaryWriter(_FileStream))
+            {
 
-            // File.Create truncates first, so an exception partway through leaves a file that
-            // ReadValue cannot fully read.
-            _BinaryWriter.Write((byte)SN_Length);
-            _BinaryWriter.Write((string)GPIB_PowerMetter1);//new string
-            _BinaryWriter.Write((string)GPIB_PowerMetter2);//new string
-            _BinaryWriter.Write((bool)TwoPowerMetter);//new bool
+                // File.Create truncates first, so an exception partway through leaves a file that
+                // ReadValue cannot fully read.
+                _BinaryWriter.Write((byte)SN_Length);
+                _BinaryWriter.Write((string)GPIB_PowerMetter1);//new string
+                _BinaryWriter.Write((string)GPIB_PowerMetter2);//new string
+                _BinaryWriter.Write((bool)TwoPowerMetter);//new bool
 
-            _BinaryWriter.Write((float)RF_0_Max);
-            _BinaryWriter.Write((float)RF_0_Min);
-            _BinaryWriter.Write((float)RF_1_Max);
-            _BinaryWriter.Write((float)RF_1_Min);
-            _BinaryWriter.Write((uint)USB_Device_ID);
-            _BinaryWriter.Write((int)RF_Power_Wait_mTime);
+                _BinaryWriter.Write((float)RF_0_Max);
+                _BinaryWriter.Write((float)RF_0_Min);
+                _BinaryWriter.Write((float)RF_1_Max);
+                _BinaryWriter.Write((float)RF_1_Min);
+                _BinaryWriter.Write((uint)USB_Device_ID);
+                _BinaryWriter.Write((int)RF_Power_Wait_mTime);
 
-            //RF TX Test CW mode
-            _BinaryWriter.Write((byte)Low_Band);
-            _BinaryWriter.Write((byte)Mid_Band);
-            _BinaryWriter.Write((byte)High_Band);
+                //RF TX Test CW mode
+                _BinaryWriter.Write((byte)Low_Band);
+                _BinaryWriter.Write((byte)Mid_Band);
+                _BinaryWriter.Write((byte)High_Band);
 
-            _BinaryWriter.Write((double)ppm);
+                _BinaryWriter.Write((double)ppm);
 
-            //E3/E5 zero binning RF spec
-            _BinaryWriter.Write((double)LF0_Min);
-            _BinaryWriter.Write((double)LF0_Max);
-            _BinaryWriter.Write((double)LF1_Min);
-            _BinaryWriter.Write((double)LF1_Max);
+                //E3/E5 zero binning RF spec
+                _BinaryWriter.Write((double)LF0_Min);
+                _BinaryWriter.Write((double)LF0_Max);
+                _BinaryWriter.Write((double)LF1_Min);
+                _BinaryWriter.Write((double)LF1_Max);
 
-            _BinaryWriter.Write((double)MF0_Min);
-            _BinaryWriter.Write((double)MF0_Max);
-            _BinaryWriter.Write((double)MF1_Min);
-            _BinaryWriter.Write((double)MF1_Max);
+                _BinaryWriter.Write((double)MF0_Min);
+                _BinaryWriter.Write((double)MF0_Max);
+                _BinaryWriter.Write((double)MF1_Min);
+                _BinaryWriter.Write((double)MF1_Max);
 
-            _BinaryWriter.Write((double)HF0_Min);
-            _BinaryWriter.Write((double)HF0_Max);
-            _BinaryWriter.Write((double)HF1_Min);
-            _BinaryWriter.Write((double)HF1_Max);
+                _BinaryWriter.Write((double)HF0_Min);
+                _BinaryWriter.Write((double)HF0_Max);
+                _BinaryWriter.Write((double)HF1_Min);
+                _BinaryWriter.Write((double)HF1_Max);
 
-            _BinaryWriter.Flush();
-            _BinaryWriter.Close();
+                _BinaryWriter.Flush();
+            }
         }
     }
     public class SaveResult

@@ -68,6 +68,8 @@ namespace RenneVel {
                     }
                 }
             }
+            moc.Dispose();
+            mc.Dispose();
             return result;
         }
 
@@ -88,6 +90,8 @@ namespace RenneVel {
                     }
                 }
             }
+            moc.Dispose();
+            mc.Dispose();
             return result;
         }
         private string cpuId() {

@@ -17,9 +17,9 @@ namespace RenneVel {
         public DBTools() {
             ServerIp = Environment.GetEnvironmentVariable("RENNEVEL_DB_SERVER") ?? "203.0.113.10";
 
-            UserName = "factoryuser";
+            UserName = Environment.GetEnvironmentVariable("RENNEVEL_DB_USER") ?? "factoryuser";
 
-            UserPassword = "<db-password>";
+            UserPassword = Environment.GetEnvironmentVariable("RENNEVEL_DB_PASSWORD") ?? "<db-password>";
 
             Database = "turtledb";
 
@@ -76,10 +76,11 @@ namespace RenneVel {
 
                     result = cmd.ExecuteNonQuery();
 
-
+                    dbconn.Close();
 
                     return true;
-                } catch {
+                } catch (Exception e) {
+                    errorMessage = e.ToString();
                     dbconn.Close();
                     return false;
                 }

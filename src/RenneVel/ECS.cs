@@ -63,9 +63,9 @@ namespace RenneVel
             SN = String.Empty;
             Error_Code = ERRCODE.NOERR;
             Item = String.Empty;
+            tmpstr = String.Empty;
             StartTime = DateTime.Now;
             FilePath = String.Empty;
-            tmpstr = String.Empty;
             Up_Path = "";
             Return_Path = "";
             Backup_Path = "";
@@ -194,9 +194,8 @@ namespace RenneVel
                 {
                     return false;
                 }
-                else
+                else using (readstream = new StreamReader(cfgpath))
                 {
-                    readstream = new StreamReader(cfgpath);
                     buffer = readstream.ReadLine();
                     // Expects "Up Path=" as the first line, "Return Path=" second and "Backup
                     // Path=" third; any other order or a missing line returns false. A file with
@@ -237,7 +236,6 @@ namespace RenneVel
                     {
                         Backup_Path = buffer.Substring(pos + 12, buffer.Length - 12);
                     }
-                    // The early returns above leave this reader open.
                     readstream.Close();
                 }
                 
@@ -275,9 +273,7 @@ namespace RenneVel
                     FN = FN.Substring(0, FN.Length - 3);
                     FN = FN + "DAT";
 
-                    // Return_Path is a field and gets FN appended; it is reset only when the
-                    // config is read again.
-                    Return_Path = Return_Path + FN;
+                    string returnFile = Return_Path + FN;
                     //================================Check UpdateLogfile
                     DateTime sDT1 = DateTime.Now;
                     // Polls every 10 ms for the reply file; the first reply found decides the
@@ -285,9 +281,9 @@ namespace RenneVel
                     // rev.
                     do
                     {
-                        if (File.Exists(Return_Path))
+                        if (File.Exists(returnFile))
                         {
-                            readstream = new StreamReader(Return_Path);
+                            readstream = new StreamReader(returnFile);
                             rev = readstream.ReadToEnd();
 
                             readstream.Close();
@@ -358,21 +354,20 @@ namespace RenneVel
             StreamReader readstream;
 
             pos = FN.Length;
-            // Only strips the last three characters; no new extension is added, so FN "SN123.TXT"
-            // polls for "SN123.".
+            // Replaces the last three characters with DAT, as the PCBA write methods do, so FN
+            // "SN123.TXT" polls for "SN123.DAT".
             FN = FN.Substring(0, FN.Length - 3);
-            // Appends to whatever Return_Path already holds, so a second call or a call after a
-            // write method builds a longer, different path.
-            Return_Path = Return_Path + FN;
+            FN = FN + "DAT";
+            string returnFile = Return_Path + FN;
 
 
             DateTime sDT1 = DateTime.Now;
             // Same polling as the write methods but with a wait_time of 1.
             do
             {
-                if (File.Exists(Return_Path))
+                if (File.Exists(returnFile))
                 {
-                    readstream = new StreamReader(Return_Path);
+                    readstream = new StreamReader(returnFile);
                     rev = readstream.ReadToEnd();
 
                     readstream.Close();
@@ -422,9 +417,9 @@ namespace RenneVel
                 if (File.Exists(FilePath))
                 {
                     readstream = new StreamReader(FilePath);
-                    // The eight-line skip counts only the fixed header; dictionary lines from an
-                    // earlier run stay in oldstr and are carried forward.
-                    for (int i = 0; i < 8; i++)
+                    // Skips the eight fixed header lines and the dictionary lines an earlier run
+                    // with the same dictionary wrote among them.
+                    for (int i = 0; i < 8 + dic.Count; i++)
                     {
                         oldstr = readstream.ReadLine();
                     }
@@ -461,9 +456,8 @@ namespace RenneVel
                 {
                     return false;
                 }
-                else
+                else using (readstream = new StreamReader(cfgpath))
                 {
-                    readstream = new StreamReader(cfgpath);
                     buffer = readstream.ReadLine();
                     pos = buffer.IndexOf("Up Path=");
 
@@ -527,14 +521,14 @@ namespace RenneVel
                     FN = FN.Substring(0, FN.Length - 3);
                     FN = FN + "DAT";
 
-                    Return_Path = Return_Path + FN;
+                    string returnFile = Return_Path + FN;
                     //================================Check UpdateLogfile
                     DateTime sDT1 = DateTime.Now;
                     do
                     {
-                        if (File.Exists(Return_Path))
+                        if (File.Exists(returnFile))
                         {
-                            readstream = new StreamReader(Return_Path);
+                            readstream = new StreamReader(returnFile);
                             rev = readstream.ReadToEnd();
 
                             readstream.Close();
@@ -651,9 +645,8 @@ namespace RenneVel
                 {
                     return false;
                 }
-                else
+                else using (readstream = new StreamReader(cfgpath))
                 {
-                    readstream = new StreamReader(cfgpath);
 
                     buffer = readstream.ReadLine();
                     pos = buffer.IndexOf("ReadPath=");
@@ -725,14 +718,14 @@ namespace RenneVel
                     // name matches the uploaded file name.
                     FN = FN + "TXT";
 
-                    Return_Path = Return_Path + FN;
+                    string returnFile = Return_Path + FN;
                     //================================Check UpdateLogfile
                     DateTime sDT1 = DateTime.Now;
                     do
                     {
-                        if (File.Exists(Return_Path))
+                        if (File.Exists(returnFile))
                         {
-                            readstream = new StreamReader(Return_Path);
+                            readstream = new StreamReader(returnFile);
                             rev = readstream.ReadToEnd();
                             readstream.Close();
 
@@ -806,7 +799,7 @@ namespace RenneVel
                 if (File.Exists(FilePath))
                 {
                     readstream = new StreamReader(FilePath);
-                    for (int i = 0; i < 8; i++)
+                    for (int i = 0; i < 8 + dic.Count; i++)
                     {
                         oldstr = readstream.ReadLine();
                     }
@@ -841,9 +834,8 @@ namespace RenneVel
                 {
                     return false;
                 }
-                else
+                else using (readstream = new StreamReader(cfgpath))
                 {
-                    readstream = new StreamReader(cfgpath);
 
                     buffer = readstream.ReadLine();
                     pos = buffer.IndexOf("ReadPath=");
@@ -905,14 +897,14 @@ namespace RenneVel
                     FN = FN.Substring(0, FN.Length - 3);
                     FN = FN + "TXT";
 
-                    Return_Path = Return_Path + FN;
+                    string returnFile = Return_Path + FN;
                     //================================Check UpdateLogfile
                     DateTime sDT1 = DateTime.Now;
                     do
                     {
-                        if (File.Exists(Return_Path))
+                        if (File.Exists(returnFile))
                         {
-                            readstream = new StreamReader(Return_Path);
+                            readstream = new StreamReader(returnFile);
                             rev = readstream.ReadToEnd();
                             readstream.Close();
 
@@ -1073,9 +1065,8 @@ namespace RenneVel
         }
 
         /// <summary>
-        /// Reads one single-ended sample from each channel in its own task. There are 8 slots, so a
-        /// system with more than 8 AI channels makes the write at index 8 throw; the loop stops
-        /// there and the values already read are returned.
+        /// Reads one single-ended sample from each channel in its own task. There are 8 slots, so
+        /// only the first 8 AI channels are read. A read error is thrown to the caller.
         /// </summary>
         public double[] DAQ_GetVoltage(int min_V, int max_V)
         {
@@ -1086,7 +1077,7 @@ namespace RenneVel
 
             try
             {
-                for (int i = 0; i < physicalChannels.Length; i++)
+                for (int i = 0; i < physicalChannels.Length && i < SE_AI.Length; i++)
                 {                   
                     // A new task per channel; the using block disposes it after each read.
                     using (Task currentTask = task = new Task())
@@ -1109,6 +1100,7 @@ namespace RenneVel
             {
                 if (task != null)
                     task.Dispose();
+                throw;
             }
 
             return SE_AI;
@@ -1146,6 +1138,7 @@ namespace RenneVel
             {
                 if (task != null)
                     task.Dispose();
+                throw;
             }
 
             return DIFF_AI;
@@ -1153,7 +1146,7 @@ namespace RenneVel
 
         /// <summary>
         /// Reads one byte from DI port portNumber. Any error, including a port index out of range,
-        /// returns 0, which cannot be told apart from a real reading of 0.
+        /// is thrown to the caller.
         /// </summary>
         public byte DAQ_GetDigitalPortValue(int portNumber)
         {
@@ -1170,7 +1163,7 @@ namespace RenneVel
             }
             catch
             {
-                return 0;
+                throw;
             }
 
             
@@ -1204,7 +1197,7 @@ namespace RenneVel
 
         /// <summary>
         /// Writes voltage on AO channel con_AO; the channel range is fixed at 0.0 to 5.0 V, so
-        /// values outside it fail and are dropped silently.
+        /// values outside it fail, and the error is thrown to the caller.
         /// </summary>
         public void DAQ_SetAOVoltage(int con_AO,double voltage)
         {
@@ -1229,6 +1222,7 @@ namespace RenneVel
             {
                 if (analogWriteTask != null)
                     analogWriteTask.Dispose();
+                throw;
             }
             finally
             {
@@ -1298,7 +1292,7 @@ namespace RenneVel
 
         /// <summary>
         /// Kills every LAM2Serve, starts a new one minimized, then pumps UI events until LAM2
-        /// reports Connected. This waits with no limit if it never connects.
+        /// reports Connected. Returns false if it has not connected within 30 s.
         /// </summary>
         public bool Launch_avserver()
         {
@@ -1315,8 +1309,11 @@ namespace RenneVel
             P = System.Diagnostics.Process.Start(info);
 
             LAM2Common.LAM2 lam2 = new LAM2Common.LAM2();
+            DateTime start = DateTime.Now;
             do
             {
+                if ((DateTime.Now - start).TotalSeconds > 30)
+                    return false;
                 Application.DoEvents();
                 Thread.Sleep(500);
             } while (!lam2.Connected);

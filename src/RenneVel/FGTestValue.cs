@@ -113,41 +113,38 @@ namespace RenneVel
             if (System.IO.File.Exists(Environment.CurrentDirectory + "\\" + FileName))
             {
                 System.IO.FileStream _FileStream = System.IO.File.OpenRead(Environment.CurrentDirectory + "\\" + FileName);
-                System.IO.BinaryReader _BinaryReader = new System.IO.BinaryReader(_FileStream);
+                using (System.IO.BinaryReader _BinaryReader = new System.IO.BinaryReader(_FileStream))
+                {
 
-                SN_Length = _BinaryReader.ReadByte();
-                BTaddr_Length = _BinaryReader.ReadByte();
-                ITEver = _BinaryReader.ReadInt32();
+                    SN_Length = _BinaryReader.ReadByte();
+                    BTaddr_Length = _BinaryReader.ReadByte();
+                    ITEver = _BinaryReader.ReadInt32();
 
-                MIC_Vol = _BinaryReader.ReadByte();
-                SPK_Vol = _BinaryReader.ReadByte();
-                Analogic_In_Vol = _BinaryReader.ReadByte();
-                REC_TIME = _BinaryReader.ReadByte();
-                // ReadString expects the length-prefixed form BinaryWriter.Write(string) produces.
-                SYSTEM_AUDIO_Device = _BinaryReader.ReadString();
+                    MIC_Vol = _BinaryReader.ReadByte();
+                    SPK_Vol = _BinaryReader.ReadByte();
+                    Analogic_In_Vol = _BinaryReader.ReadByte();
+                    REC_TIME = _BinaryReader.ReadByte();
+                    // ReadString expects the length-prefixed form BinaryWriter.Write(string) produces.
+                    SYSTEM_AUDIO_Device = _BinaryReader.ReadString();
 
-                TX_Version = _BinaryReader.ReadString();
-                RX_Version = _BinaryReader.ReadString();
-                USB_Version = _BinaryReader.ReadString();
-                DSP_Version = _BinaryReader.ReadString();
-                MCU_Version = _BinaryReader.ReadString();
-                BLE_Version = _BinaryReader.ReadString();
-                Battery_level = _BinaryReader.ReadSingle();
+                    TX_Version = _BinaryReader.ReadString();
+                    RX_Version = _BinaryReader.ReadString();
+                    USB_Version = _BinaryReader.ReadString();
+                    DSP_Version = _BinaryReader.ReadString();
+                    MCU_Version = _BinaryReader.ReadString();
+                    BLE_Version = _BinaryReader.ReadString();
+                    Battery_level = _BinaryReader.ReadSingle();
 
-                COMPort = _BinaryReader.ReadString();
+                    COMPort = _BinaryReader.ReadString();
 
-                //#0040165 Force UI setting value for FW update Station 
-                Dectet_time = _BinaryReader.ReadInt32();
-                Force_Max = _BinaryReader.ReadInt32();
-                Force_Min = _BinaryReader.ReadInt32();
-                Force_SiteName = _BinaryReader.ReadString();
-                Force_LineName = _BinaryReader.ReadString();
-
-                // The reader is closed only on the success path, so an exception while reading
-                // leaves the file open.
-                _BinaryReader.Close();
-
-                return true;
+                    //#0040165 Force UI setting value for FW update Station 
+                    Dectet_time = _BinaryReader.ReadInt32();
+                    Force_Max = _BinaryReader.ReadInt32();
+                    Force_Min = _BinaryReader.ReadInt32();
+                    Force_SiteName = _BinaryReader.ReadString();
+                    Force_LineName = _BinaryReader.ReadString();
+                    return true;
+                }
             }
             return false;
         }
@@ -158,39 +155,40 @@ namespace RenneVel
         public void SaveSetting()
         {
             System.IO.FileStream _FileStream = System.IO.File.Create(Environment.CurrentDirectory + "\\" + FileName);
-            System.IO.BinaryWriter _BinaryWriter = new System.IO.BinaryWriter(_FileStream);
+            using (System.IO.BinaryWriter _BinaryWriter = new System.IO.BinaryWriter(_FileStream))
+            {
 
-            _BinaryWriter.Write(SN_Length);
-            _BinaryWriter.Write(BTaddr_Length);
-            _BinaryWriter.Write(ITEver);
+                _BinaryWriter.Write(SN_Length);
+                _BinaryWriter.Write(BTaddr_Length);
+                _BinaryWriter.Write(ITEver);
 
-            _BinaryWriter.Write(MIC_Vol);
-            _BinaryWriter.Write(SPK_Vol);
-            _BinaryWriter.Write(Analogic_In_Vol);
-            _BinaryWriter.Write(REC_TIME);
-            // BinaryWriter.Write(string) throws ArgumentNullException on null; SYSTEM_AUDIO_Device
-            // is set only through getSystemDefaultSpeaker or ReadValue.
-            _BinaryWriter.Write(SYSTEM_AUDIO_Device);
+                _BinaryWriter.Write(MIC_Vol);
+                _BinaryWriter.Write(SPK_Vol);
+                _BinaryWriter.Write(Analogic_In_Vol);
+                _BinaryWriter.Write(REC_TIME);
+                // BinaryWriter.Write(string) throws ArgumentNullException on null; SYSTEM_AUDIO_Device
+                // is set only through getSystemDefaultSpeaker or ReadValue.
+                _BinaryWriter.Write(SYSTEM_AUDIO_Device);
 
-            _BinaryWriter.Write(TX_Version);
-            _BinaryWriter.Write(RX_Version);
-            _BinaryWriter.Write(USB_Version);
-            _BinaryWriter.Write(DSP_Version);
-            _BinaryWriter.Write(MCU_Version);
-            _BinaryWriter.Write(BLE_Version);
-            _BinaryWriter.Write(Battery_level);
+                _BinaryWriter.Write(TX_Version);
+                _BinaryWriter.Write(RX_Version);
+                _BinaryWriter.Write(USB_Version);
+                _BinaryWriter.Write(DSP_Version);
+                _BinaryWriter.Write(MCU_Version);
+                _BinaryWriter.Write(BLE_Version);
+                _BinaryWriter.Write(Battery_level);
 
-            _BinaryWriter.Write(COMPort);
+                _BinaryWriter.Write(COMPort);
 
-            //#0040165 Force UI setting value for FW update Station 
-            _BinaryWriter.Write(Dectet_time);
-            _BinaryWriter.Write(Force_Max);
-            _BinaryWriter.Write(Force_Min);
-            _BinaryWriter.Write(Force_SiteName);
-            _BinaryWriter.Write(Force_LineName);
+                //#0040165 Force UI setting value for FW update Station 
+                _BinaryWriter.Write(Dectet_time);
+                _BinaryWriter.Write(Force_Max);
+                _BinaryWriter.Write(Force_Min);
+                _BinaryWriter.Write(Force_SiteName);
+                _BinaryWriter.Write(Force_LineName);
 
-            _BinaryWriter.Flush();
-            _BinaryWriter.Close();
+                _BinaryWriter.Flush();
+            }
         }
     }
 }

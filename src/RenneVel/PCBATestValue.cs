@@ -127,62 +127,62 @@ namespace RenneVel
             if (File.Exists(Environment.CurrentDirectory + "\\" + FileName))
             {
                 FileStream fs = File.OpenRead(Environment.CurrentDirectory + "\\" + FileName);
-                BinaryReader br = new BinaryReader(fs);
-                AI0_Max = br.ReadSingle();
-                AI0_Min = br.ReadSingle();
-                AI1_Max = br.ReadSingle();
-                AI1_Min = br.ReadSingle();
-                AI2_Max = br.ReadSingle();
-                AI2_Min = br.ReadSingle();
-                AI3_Max = br.ReadSingle();
-                AI3_Min = br.ReadSingle();
-                AI4_Max = br.ReadSingle();
-                AI4_Min = br.ReadSingle();
-                AI5_Max = br.ReadSingle();
-                AI5_Min = br.ReadSingle();
-                AI6_Max = br.ReadSingle();
-                AI6_Min = br.ReadSingle();
-                AI7_Max = br.ReadSingle();
-                AI7_Min = br.ReadSingle();
-                SN_Length = br.ReadByte();
-                ITEver = br.ReadInt32();
+                using (BinaryReader br = new BinaryReader(fs))
+                {
+                    AI0_Max = br.ReadSingle();
+                    AI0_Min = br.ReadSingle();
+                    AI1_Max = br.ReadSingle();
+                    AI1_Min = br.ReadSingle();
+                    AI2_Max = br.ReadSingle();
+                    AI2_Min = br.ReadSingle();
+                    AI3_Max = br.ReadSingle();
+                    AI3_Min = br.ReadSingle();
+                    AI4_Max = br.ReadSingle();
+                    AI4_Min = br.ReadSingle();
+                    AI5_Max = br.ReadSingle();
+                    AI5_Min = br.ReadSingle();
+                    AI6_Max = br.ReadSingle();
+                    AI6_Min = br.ReadSingle();
+                    AI7_Max = br.ReadSingle();
+                    AI7_Min = br.ReadSingle();
+                    SN_Length = br.ReadByte();
+                    ITEver = br.ReadInt32();
 
-                MIC_Vol = br.ReadByte();
-                SPK_Vol = br.ReadByte();
-                REC_TIME = br.ReadByte();
-                TX_Version = br.ReadString();
-                RX_Version = br.ReadString();
-                RFChannel = br.ReadInt32();
-                Current_Max = br.ReadSingle();
-                Current_Min = br.ReadSingle();
-                // The values are read into the existing arrays, so those arrays must already hold
-                // 8 elements.
-                for (i = 0; i < 8; i++)
-                    focus0[i] = br.ReadInt32();
-                for (i = 0; i < 8; i++)
-                    focus1[i] = br.ReadInt32();
-                for (i = 0; i < 8; i++)
-                    focus2[i] = br.ReadInt32();
-                for (i = 0; i < 8; i++)
-                    focus3[i] = br.ReadInt32();
-                for (i = 0; i < 8; i++)
-                    focus4[i] = br.ReadInt32();
+                    MIC_Vol = br.ReadByte();
+                    SPK_Vol = br.ReadByte();
+                    REC_TIME = br.ReadByte();
+                    TX_Version = br.ReadString();
+                    RX_Version = br.ReadString();
+                    RFChannel = br.ReadInt32();
+                    Current_Max = br.ReadSingle();
+                    Current_Min = br.ReadSingle();
+                    // The values are read into the existing arrays, so those arrays must already hold
+                    // 8 elements.
+                    for (i = 0; i < 8; i++)
+                        focus0[i] = br.ReadInt32();
+                    for (i = 0; i < 8; i++)
+                        focus1[i] = br.ReadInt32();
+                    for (i = 0; i < 8; i++)
+                        focus2[i] = br.ReadInt32();
+                    for (i = 0; i < 8; i++)
+                        focus3[i] = br.ReadInt32();
+                    for (i = 0; i < 8; i++)
+                        focus4[i] = br.ReadInt32();
 
-                Current1_Max = br.ReadSingle();
-                Current1_Min = br.ReadSingle();
+                    Current1_Max = br.ReadSingle();
+                    Current1_Min = br.ReadSingle();
 
-                USB_Version = br.ReadString();
-                DSP_Version = br.ReadString();
-                MCU_Version = br.ReadString();
-                BLE_Version = br.ReadString();
-                SYSTEM_AUDIO_Device = br.ReadString();
-                Personal_ID = br.ReadString();
-                Line = br.ReadString();
-                Fixture_ID = br.ReadString();
-                PN = br.ReadString();
-
-                br.Close();
-                return true;
+                    USB_Version = br.ReadString();
+                    DSP_Version = br.ReadString();
+                    MCU_Version = br.ReadString();
+                    BLE_Version = br.ReadString();
+                    SYSTEM_AUDIO_Device = br.ReadString();
+                    Personal_ID = br.ReadString();
+                    Line = br.ReadString();
+                    Fixture_ID = br.ReadString();
+                    PN = br.ReadString();
+                    return true;
+                }
             }
 
             return false;
@@ -194,58 +194,59 @@ namespace RenneVel
         public void SaveSetting()
         {
             FileStream fs = File.Create(Environment.CurrentDirectory + "\\" + FileName);
-            BinaryWriter bw = new BinaryWriter(fs);
+            using (BinaryWriter bw = new BinaryWriter(fs))
+            {
 
-            bw.Write(AI0_Max);
-            bw.Write(AI0_Min);
-            bw.Write(AI1_Max);
-            bw.Write(AI1_Min);
-            bw.Write(AI2_Max);
-            bw.Write(AI2_Min);
-            bw.Write(AI3_Max);
-            bw.Write(AI3_Min);
-            bw.Write(AI4_Max);
-            bw.Write(AI4_Min);
-            bw.Write(AI5_Max);
-            bw.Write(AI5_Min);
-            bw.Write(AI6_Max);
-            bw.Write(AI6_Min);
-            bw.Write(AI7_Max);
-            bw.Write(AI7_Min);
-            bw.Write(SN_Length);
-            bw.Write(ITEver);
+                bw.Write(AI0_Max);
+                bw.Write(AI0_Min);
+                bw.Write(AI1_Max);
+                bw.Write(AI1_Min);
+                bw.Write(AI2_Max);
+                bw.Write(AI2_Min);
+                bw.Write(AI3_Max);
+                bw.Write(AI3_Min);
+                bw.Write(AI4_Max);
+                bw.Write(AI4_Min);
+                bw.Write(AI5_Max);
+                bw.Write(AI5_Min);
+                bw.Write(AI6_Max);
+                bw.Write(AI6_Min);
+                bw.Write(AI7_Max);
+                bw.Write(AI7_Min);
+                bw.Write(SN_Length);
+                bw.Write(ITEver);
 
-            bw.Write(MIC_Vol);
-            bw.Write(SPK_Vol);
-            bw.Write(REC_TIME);
-            bw.Write(TX_Version);
-            bw.Write(RX_Version);
-            bw.Write(RFChannel);
-            bw.Write(Current_Max);
-            bw.Write(Current_Min);
-            for (i = 0; i < 8; i++)
-                bw.Write(focus0[i]);
-            for (i = 0; i < 8; i++)
-                bw.Write(focus1[i]);
-            for (i = 0; i < 8; i++)
-                bw.Write(focus2[i]);
-            for (i = 0; i < 8; i++)
-                bw.Write(focus3[i]);
-            for (i = 0; i < 8; i++)
-                bw.Write(focus4[i]);
-            bw.Write(Current1_Max);
-            bw.Write(Current1_Min);
-            bw.Write(USB_Version);
-            bw.Write(DSP_Version);
-            bw.Write(MCU_Version);
-            bw.Write(BLE_Version);
-            bw.Write(SYSTEM_AUDIO_Device);
-            bw.Write(Personal_ID);
-            bw.Write(Line);
-            bw.Write(Fixture_ID);
-            bw.Write(PN);
-            bw.Flush();
-            bw.Close();
+                bw.Write(MIC_Vol);
+                bw.Write(SPK_Vol);
+                bw.Write(REC_TIME);
+                bw.Write(TX_Version);
+                bw.Write(RX_Version);
+                bw.Write(RFChannel);
+                bw.Write(Current_Max);
+                bw.Write(Current_Min);
+                for (i = 0; i < 8; i++)
+                    bw.Write(focus0[i]);
+                for (i = 0; i < 8; i++)
+                    bw.Write(focus1[i]);
+                for (i = 0; i < 8; i++)
+                    bw.Write(focus2[i]);
+                for (i = 0; i < 8; i++)
+                    bw.Write(focus3[i]);
+                for (i = 0; i < 8; i++)
+                    bw.Write(focus4[i]);
+                bw.Write(Current1_Max);
+                bw.Write(Current1_Min);
+                bw.Write(USB_Version);
+                bw.Write(DSP_Version);
+                bw.Write(MCU_Version);
+                bw.Write(BLE_Version);
+                bw.Write(SYSTEM_AUDIO_Device);
+                bw.Write(Personal_ID);
+                bw.Write(Line);
+                bw.Write(Fixture_ID);
+                bw.Write(PN);
+                bw.Flush();
+            }
         }
     }
 }

@@ -312,8 +312,8 @@ namespace RenneVel
         }
 
         /// <summary>
-        /// Returns an empty string for null input and for CNX, CM6571 and LAM2, because only AVR
-        /// and PIC32 types have a suffix.
+        /// Returns an empty string for null input. Only AVR and PIC32 types get a suffix; CNX,
+        /// CM6571 and LAM2 messages are returned as they are.
         /// </summary>
         public string AppendDeviceTypeToMessage(string message)
         {
@@ -321,6 +321,7 @@ namespace RenneVel
             string appendedMessage = "";
             if (message != null)
             {
+                appendedMessage = message;
                 if (McuType.AvrTx == Processor)
                 {
                     appendedMessage = message + " AvrTx";

@@ -88,7 +88,6 @@ namespace RenneVel
         /// </summary>
         public TestDeviceManager(IEnumerable<TestDevice> _setupDeviceList)
         {
-            string manifacturerString = "";
             setupDeviceList = _setupDeviceList;
 
             LinkedList<Device> usbDeviceList = new LinkedList<Device>();
@@ -97,12 +96,11 @@ namespace RenneVel
             {
                 Device.Type targetDeviceType;
                 Guid targetInterfaceGuid;
+                string manifacturerString = "";
 
                 if (TestDevice.McuType.CM6571 == setupDevice.Processor)
                 {
                     targetDeviceType = PellaVik.Device.Type.HidFeature;
-                    // manifacturerString is declared outside the loop, so once a CM6571 device
-                    // sets it, every device registered after it also carries this string.
                     manifacturerString = "GEN2E";
                     targetInterfaceGuid = DEFAULT_INTERFACE_ID;
                     setupDevice.ErrorEventMessage += DeviceErrorEventMessage;
@@ -144,6 +142,10 @@ namespace RenneVel
 
         public void Dispose()
         {
+            foreach (TestDevice setupDevice in setupDeviceList)
+            {
+                setupDevice.ErrorEventMessage -= DeviceErrorEventMessage;
+            }
             PellaVik.DeviceManager.DefaultManager.Dispose();
         }
         
@@ -176,16 +178,14 @@ namespace RenneVel
                         // Connected".
                         messageLog = "0x" + testDevice.ProductId.ToString("X4") + testDevice.VendorId.ToString("X4") + " Connected";
                         testDevice.connectedDevice = thisConnectedDevice;
-                        // This call throws if nothing has subscribed to
-                        // TestDeviceManagerEventMessage.
-                        testDeviceEvent(this, testDevice, Type.DeviceConnect, null, messageLog);
+                        testDeviceEvent?.Invoke(this, testDevice, Type.DeviceConnect, null, messageLog);
                         break;
                     }
                     else
                     {
                         messageLog = "0x" + testDevice.ProductId.ToString("X4") + testDevice.VendorId.ToString("X4") + " Disconnected";
                         testDevice.connectedDevice = null;
-                        testDeviceEvent(this, testDevice, Type.DeviceDisconnect, null, messageLog);
+                        testDeviceEvent?.Invoke(this, testDevice, Type.DeviceDisconnect, null, messageLog);
                         break;
                     }
                 }
@@ -197,7 +197,7 @@ namespace RenneVel
         /// </summary>
         private void DeviceErrorEventMessage(TestDevice testDevice, string message)
         {
-            testDeviceEvent(this, testDevice, Type.Error, null, message);
+            testDeviceEvent?.Invoke(this, testDevice, Type.Error, null, message);
         }        
     }
 }

@@ -101,12 +101,11 @@ namespace RenneVel
         }
 
         /// <summary>
-        /// Relays messages without a null check, so it throws if nothing has subscribed to
-        /// TestMessanger.
+        /// Relays messages on TestMessanger; with no subscriber they are dropped.
         /// </summary>
         private void TestEventHandler(object sender, TestDevice device, Type messageType, object messageObject, string messageLog)
         {
-            testManagerEvent(sender, device, messageType, messageObject, messageLog);
+            testManagerEvent?.Invoke(sender, device, messageType, messageObject, messageLog);
         }
 
      }

@@ -29,7 +29,7 @@ namespace System.Management
         }
     }
 
-    public class ManagementObjectCollection : IEnumerable
+    public class ManagementObjectCollection : IEnumerable, IDisposable
     {
         private List<ManagementObject> instances;
 
@@ -42,15 +42,24 @@ namespace System.Management
         {
             return instances.GetEnumerator();
         }
+
+        // Nothing is held open here, unlike WMI's COM objects.
+        public void Dispose()
+        {
+        }
     }
 
-    public class ManagementClass
+    public class ManagementClass : IDisposable
     {
         private string className;
 
         public ManagementClass(string path)
         {
             className = path;
+        }
+
+        public void Dispose()
+        {
         }
 
         public ManagementObjectCollection GetInstances()
