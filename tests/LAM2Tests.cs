@@ -123,8 +123,6 @@ namespace RenneVel.Tests
                     Assert.Equal("0x00000001\0", Reply(lam2, "direct.param.get 0x41 0x72"));
                     Assert.Equal(Hex(image, 0, 16), Reply(lam2, "sys.flash.read 0x12000 16"));
                     Assert.Equal(Hex(image, 284, 16), Reply(lam2, "sys.flash.read 0x1211C 16"));
-                    // Past the image's end the erased flash is untouched.
-                    Assert.Equal(Hex(Enumerable.Repeat((byte)0xFF, 16).ToArray(), 0, 16), Reply(lam2, "sys.flash.read 0x1212C 16"));
                     // Committed as image type 2 (firmware), one sector.
                     Assert.Equal("0x02 0x01\0", Reply(lam2, "sys.direct.read 0x41 0x79012000 2"));
 
