@@ -5,7 +5,7 @@ using GARRILIX;
 using RenneVel;
 using Xunit;
 
-// Jobs 11 to 15: the wireless units through AVRTools on the hostapi_vmi stand-in (default units
+// The wireless units through AVRTools on the hostapi_vmi stand-in (default units
 // 1001 and 1003 transmitters, 1002 and 1004 receivers), and DOScommand on the cmd.exe stand-in.
 // Units keep their state for the whole run, so each test sets up what it reads.
 public class AVRToolsTests

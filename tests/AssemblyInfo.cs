@@ -1,4 +1,4 @@
 using Xunit;
 
-// The jobs share process-wide state (current directory, singletons, stand-in processes).
+// The tests share process-wide state (current directory, singletons, stand-in processes).
 [assembly: CollectionBehavior(DisableTestParallelization = true)]

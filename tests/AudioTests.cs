@@ -7,7 +7,7 @@ using NAudio.Wave;
 using RenneVel;
 using Xunit;
 
-// Job 19 (sound) through AudioConnon, and job 1 for FGTestValue, on the sound-card stand-in.
+// Sound through AudioConnon, and FGTestValue settings, on the sound-card stand-in.
 public class AudioTests : IDisposable
 {
     const string Headset = "Headset Earphone (Wireless Headset USB Audio Device)";

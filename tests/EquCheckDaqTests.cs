@@ -4,7 +4,7 @@ using Xunit;
 
 namespace RenneVel.Tests
 {
-    // Jobs 16 and 17 on the NI DAQmx and VISA stand-ins.
+    // DAQ cards and GPIB instruments on the NI DAQmx and VISA stand-ins.
     public class EquCheckDaqTests
     {
         private const string Usb = "USB0::0x0957::0x1796::MY58000001::INSTR";

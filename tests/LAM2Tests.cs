@@ -13,7 +13,7 @@ using Xunit;
 
 namespace RenneVel.Tests
 {
-    // Jobs 6 to 10 on the LAM2Serve stand-in (stubs/native/LAM2Serve.exe, on PATH).
+    // The LAM2 board on the LAM2Serve stand-in (stubs/native/LAM2Serve.exe, on PATH).
     public class LAM2Tests
     {
         // Starts the stand-in with the given STUB_ name/value pairs; Dispose stops it.

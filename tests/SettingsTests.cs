@@ -27,7 +27,7 @@ namespace RenneVel.Tests
         }
     }
 
-    // Job 1: station settings saved, then loaded by a fresh instance.
+    // Station settings saved, then loaded by a fresh instance.
     public class SettingsTests : InTempDirectory
     {
         [Theory]

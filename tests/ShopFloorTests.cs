@@ -8,7 +8,7 @@ using Xunit;
 
 namespace RenneVel.Tests
 {
-    // Jobs 2 and 3: the station's own test log, and results reported to the shop floor through a
+    // The station's own test log, and results reported to the shop floor through a
     // pcba_path.cfg / fg_path.cfg that point at local folders; a background task plays the server.
     public class ShopFloorTests : InTempDirectory
     {

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace RenneVel.Tests
 {
-    // Jobs 5 and 18: debug messages to a handler, and a serial port checked on a pseudo-terminal.
+    // Debug messages to a handler, and a serial port checked on a pseudo-terminal.
     public class StationTests : InTempDirectory
     {
         [Fact]

@@ -10,7 +10,7 @@ using RenneVel;
 using Xunit;
 using Kind = RenneVel.MessageHelper.Type;
 
-// Job 20: USB test devices through TestManager over the PellaVik layer and the winhid stand-in
+// USB test devices through TestManager over the PellaVik layer and the winhid stand-in
 // (one HID unit with the IDs in STUB_HID_VID / STUB_HID_PID; it echoes the last report written).
 public class TestManagerTests
 {
