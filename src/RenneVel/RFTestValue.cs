@@ -178,8 +178,8 @@ namespace RenneVel
             return false;
         }
         /// <summary>
-        /// The casts fix each field's width on disk: byte, string, bool, float×4, uint, int,
-        /// byte×3, then doubles.
+        /// Each field's width on disk follows its declared type: byte, string×2, bool, float×4,
+        /// uint, int, byte×3, then doubles.
         /// </summary>
         public void SaveSetting()
         {
@@ -189,130 +189,43 @@ namespace RenneVel
 
                 // File.Create truncates first, so an exception partway through leaves a file that
                 // ReadValue cannot fully read.
-                _BinaryWriter.Write((byte)SN_Length);
-                _BinaryWriter.Write((string)GPIB_PowerMetter1);//new string
-                _BinaryWriter.Write((string)GPIB_PowerMetter2);//new string
-                _BinaryWriter.Write((bool)TwoPowerMetter);//new bool
+                _BinaryWriter.Write(SN_Length);
+                _BinaryWriter.Write(GPIB_PowerMetter1);//new string
+                _BinaryWriter.Write(GPIB_PowerMetter2);//new string
+                _BinaryWriter.Write(TwoPowerMetter);//new bool
 
-                _BinaryWriter.Write((float)RF_0_Max);
-                _BinaryWriter.Write((float)RF_0_Min);
-                _BinaryWriter.Write((float)RF_1_Max);
-                _BinaryWriter.Write((float)RF_1_Min);
-                _BinaryWriter.Write((uint)USB_Device_ID);
-                _BinaryWriter.Write((int)RF_Power_Wait_mTime);
+                _BinaryWriter.Write(RF_0_Max);
+                _BinaryWriter.Write(RF_0_Min);
+                _BinaryWriter.Write(RF_1_Max);
+                _BinaryWriter.Write(RF_1_Min);
+                _BinaryWriter.Write(USB_Device_ID);
+                _BinaryWriter.Write(RF_Power_Wait_mTime);
 
                 //RF TX Test CW mode
-                _BinaryWriter.Write((byte)Low_Band);
-                _BinaryWriter.Write((byte)Mid_Band);
-                _BinaryWriter.Write((byte)High_Band);
+                _BinaryWriter.Write(Low_Band);
+                _BinaryWriter.Write(Mid_Band);
+                _BinaryWriter.Write(High_Band);
 
-                _BinaryWriter.Write((double)ppm);
+                _BinaryWriter.Write(ppm);
 
                 //E3/E5 zero binning RF spec
-                _BinaryWriter.Write((double)LF0_Min);
-                _BinaryWriter.Write((double)LF0_Max);
-                _BinaryWriter.Write((double)LF1_Min);
-                _BinaryWriter.Write((double)LF1_Max);
+                _BinaryWriter.Write(LF0_Min);
+                _BinaryWriter.Write(LF0_Max);
+                _BinaryWriter.Write(LF1_Min);
+                _BinaryWriter.Write(LF1_Max);
 
-                _BinaryWriter.Write((double)MF0_Min);
-                _BinaryWriter.Write((double)MF0_Max);
-                _BinaryWriter.Write((double)MF1_Min);
-                _BinaryWriter.Write((double)MF1_Max);
+                _BinaryWriter.Write(MF0_Min);
+                _BinaryWriter.Write(MF0_Max);
+                _BinaryWriter.Write(MF1_Min);
+                _BinaryWriter.Write(MF1_Max);
 
-                _BinaryWriter.Write((double)HF0_Min);
-                _BinaryWriter.Write((double)HF0_Max);
-                _BinaryWriter.Write((double)HF1_Min);
-                _BinaryWriter.Write((double)HF1_Max);
+                _BinaryWriter.Write(HF0_Min);
+                _BinaryWriter.Write(HF0_Max);
+                _BinaryWriter.Write(HF1_Min);
+                _BinaryWriter.Write(HF1_Max);
 
                 _BinaryWriter.Flush();
             }
-        }
-    }
-    public class SaveResult
-    {
-        #region Property
-        /// <summary>
-        /// Test item
-        /// </summary>
-        public string Item { set; get; }
-        /// <summary>
-        /// Content show at PG .
-        /// </summary>
-        public string Content { set; get; }
-        /// <summary>
-        /// Save log file location.
-        /// </summary>
-        public string FilePath { set; get; }
-        /// <summary>
-        /// Test start time.
-        /// </summary>
-        public DateTime StartTime { set; get; }
-        /// <summary>
-        /// Error code, 0 : success.
-        /// </summary>
-        private ERRCODE _errorno;
-        public ERRCODE Error_Code
-        {
-            get { return _errorno; }
-            set { _errorno = value; }
-        }
-        #endregion
-
-        public SaveResult()
-        {
-            Item = "";
-            Content = "";
-            FilePath = "";
-            // StartTime defaults to construction time; set it before the test if the test begins
-            // later.
-            StartTime = DateTime.Now;
-        }
-
-        /// <summary>
-        /// Appends one entry to FilePath; any IO error is swallowed and reported only as false.
-        /// </summary>
-        public bool WriteLogfile()
-        {
-            string strLogMsg = "[Test Item] : " + Item + Environment.NewLine;
-            strLogMsg += "Start:\t" + StartTime.ToString("yyyy-MM-dd HH:mm:ss") + Environment.NewLine;
-            if (Content != "")
-            {
-                strLogMsg += Content + Environment.NewLine;
-            }
-
-            // Writes the enum's name, or its number when the value has no name.
-            strLogMsg += Error_Code + Environment.NewLine;
-
-            if (Error_Code == ERRCODE.NOERR)
-            {
-                // PASS ends with a literal "\r\n" while FAIL uses Environment.NewLine; the two are
-                // the same on Windows.
-                strLogMsg += "PASS" + "\r\n";
-            }
-            else strLogMsg += "FAIL" + Environment.NewLine;
-
-            strLogMsg += "End:\t" + System.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
-
-            try
-            {
-                // Entries in an existing file are separated by a blank line; a new file begins
-                // directly with the entry.
-                if (System.IO.File.Exists(FilePath))
-                {
-                    strLogMsg = Environment.NewLine + Environment.NewLine + strLogMsg;
-                }
-                // The writer is not disposed when Write throws, so the file can stay locked until
-                // finalisation.
-                System.IO.StreamWriter sw = new System.IO.StreamWriter(FilePath, true, System.Text.Encoding.UTF8);
-                sw.Write(strLogMsg);
-                sw.Flush();
-                sw.Close();
-            }
-            catch
-            {
-                return false;
-            }
-            return true;
         }
     }
 }
