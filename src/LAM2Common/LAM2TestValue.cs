@@ -174,8 +174,6 @@ namespace LAM2Common
             setHardwareVersion = _setHardwareVersion;
             //  setFirmwareVersion
             setFirmwareVersion = _setFirmwareVersion;
-            //   setFirmwareVersion
-            setFirmwareVersion = _setFirmwareVersion;
             //  setAppBundleID
             setAppBundleID = _setAppBundleID;
             //  setEAProtocolID;
@@ -249,8 +247,6 @@ namespace LAM2Common
             setHardwareVersion = _setHardwareVersion;
             //  setFirmwareVersion
             setFirmwareVersion = _setFirmwareVersion;
-            //   setFirmwareVersion
-            setFirmwareVersion = _setFirmwareVersion;
             //  setAppBundleID
             setAppBundleID = _setAppBundleID;
             //  setEAProtocolID;
@@ -299,8 +295,6 @@ namespace LAM2Common
             setHardwareVersion = "";
             //  setFirmwareVersion
             setFirmwareVersion = "";
-            //   setFirmwareVersion
-            setFirmwareVersion = "";
             //  setAppBundleID
             setAppBundleID = "";
             //  setEAProtocolID;
@@ -330,8 +324,6 @@ namespace LAM2Common
             // setHardwareVersion
             setHardwareVersion = "";
             //  setFirmwareVersion
-            setFirmwareVersion = "";
-            //   setFirmwareVersion
             setFirmwareVersion = "";
             //  setAppBundleID
             setAppBundleID = "";
@@ -373,10 +365,7 @@ namespace LAM2Common
                                     float Current_max,
                                     float Current_min)
         {
-            /// <summary>
-            /// 設定最大值與最小值
-            /// </summary>
-            /// 
+            // 設定最大值與最小值
             AI0_Max = AI0_max;
             AI0_Min = AI0_min;
             AI1_Max = AI1_max;
@@ -464,7 +453,8 @@ namespace LAM2Common
             dBGain = 15;
 
             BootloaderVer = "1.3.4";
-            // One byte per flash region. Each is saved and loaded next to the matching path below.
+            // One byte per flash region, saved and loaded as a block of five before key3, iv3 and
+            // the paths.
             Bootloader_Tick = 0;
             Persistent_Tick = 1;
             Application_Tick = 1;
@@ -577,7 +567,7 @@ namespace LAM2Common
         
         }
 
-        /// <summary>\
+        /// <summary>
         /// 讀取設定資料
         /// </summary>
         public bool ReadValue()
@@ -587,234 +577,234 @@ namespace LAM2Common
             // that point keep their new values.
             if (File.Exists(System.Environment.CurrentDirectory + "\\" + FileName))
             {
-                FileStream SaveFile = File.OpenRead(System.Environment.CurrentDirectory + "\\" + FileName);
-                using (BinaryReader SaveFream = new BinaryReader(SaveFile))
+                FileStream _FileStream = File.OpenRead(System.Environment.CurrentDirectory + "\\" + FileName);
+                using (BinaryReader _BinaryReader = new BinaryReader(_FileStream))
                 {
                     // The fields must be read in exactly the order SaveSetting writes them. Any field
                     // added, removed or reordered in one method has to be changed the same way in the
                     // other.
-                    SN_Length = SaveFream.ReadByte();
-                    AI0_Max = SaveFream.ReadSingle();
-                    AI0_Min = SaveFream.ReadSingle();
+                    SN_Length = _BinaryReader.ReadByte();
+                    AI0_Max = _BinaryReader.ReadSingle();
+                    AI0_Min = _BinaryReader.ReadSingle();
 
-                    AI1_Max = SaveFream.ReadSingle();
-                    AI1_Min = SaveFream.ReadSingle();
+                    AI1_Max = _BinaryReader.ReadSingle();
+                    AI1_Min = _BinaryReader.ReadSingle();
 
-                    AI2_Max = SaveFream.ReadSingle();
-                    AI2_Min = SaveFream.ReadSingle();
+                    AI2_Max = _BinaryReader.ReadSingle();
+                    AI2_Min = _BinaryReader.ReadSingle();
 
-                    AI3_Max = SaveFream.ReadSingle();
-                    AI3_Min = SaveFream.ReadSingle();
+                    AI3_Max = _BinaryReader.ReadSingle();
+                    AI3_Min = _BinaryReader.ReadSingle();
 
-                    AI4_Max = SaveFream.ReadSingle();
-                    AI4_Min = SaveFream.ReadSingle();
+                    AI4_Max = _BinaryReader.ReadSingle();
+                    AI4_Min = _BinaryReader.ReadSingle();
 
-                    AI5_Max = SaveFream.ReadSingle();
-                    AI5_Min = SaveFream.ReadSingle();
+                    AI5_Max = _BinaryReader.ReadSingle();
+                    AI5_Min = _BinaryReader.ReadSingle();
 
-                    AI6_Max = SaveFream.ReadSingle();
-                    AI6_Min = SaveFream.ReadSingle();
+                    AI6_Max = _BinaryReader.ReadSingle();
+                    AI6_Min = _BinaryReader.ReadSingle();
 
-                    AI7_Max = SaveFream.ReadSingle();
-                    AI7_Min = SaveFream.ReadSingle();
+                    AI7_Max = _BinaryReader.ReadSingle();
+                    AI7_Min = _BinaryReader.ReadSingle();
 
-                    Current_Max = SaveFream.ReadSingle();
-                    Current_Min = SaveFream.ReadSingle();
+                    Current_Max = _BinaryReader.ReadSingle();
+                    Current_Min = _BinaryReader.ReadSingle();
 
                     // Strings are stored with a length prefix. The field setFirmwareVersion occupies
                     // two string slots here, and both slots must stay so that later offsets still line
                     // up.
-                    setManufacturerNmae = SaveFream.ReadString();
-                    setProductName = SaveFream.ReadString();
-                    setModelName = SaveFream.ReadString();
-                    setHardwareVersion = SaveFream.ReadString();
-                    setFirmwareVersion = SaveFream.ReadString();
-                    setFirmwareVersion = SaveFream.ReadString();
-                    setAppBundleID = SaveFream.ReadString();
-                    setEAProtocolID = SaveFream.ReadString();
+                    setManufacturerNmae = _BinaryReader.ReadString();
+                    setProductName = _BinaryReader.ReadString();
+                    setModelName = _BinaryReader.ReadString();
+                    setHardwareVersion = _BinaryReader.ReadString();
+                    setFirmwareVersion = _BinaryReader.ReadString();
+                    setFirmwareVersion = _BinaryReader.ReadString();
+                    setAppBundleID = _BinaryReader.ReadString();
+                    setEAProtocolID = _BinaryReader.ReadString();
 
 
                     // The file stores the flash layout as read, so a loaded file can carry addresses
                     // that differ from the chained defaults.
-                    Bootloader_BaseAddr = SaveFream.ReadUInt32();
-                    Bootloader_Size = SaveFream.ReadUInt32();          
+                    Bootloader_BaseAddr = _BinaryReader.ReadUInt32();
+                    Bootloader_Size = _BinaryReader.ReadUInt32();          
 
-                    BrandParams_BaseAddr = SaveFream.ReadUInt32();
-                    BrandParams_Size = SaveFream.ReadUInt32();
+                    BrandParams_BaseAddr = _BinaryReader.ReadUInt32();
+                    BrandParams_Size = _BinaryReader.ReadUInt32();
 
-                    WorkingParams_BaseAddr = SaveFream.ReadUInt32();
-                    WorkingParams_Size = SaveFream.ReadUInt32();
+                    WorkingParams_BaseAddr = _BinaryReader.ReadUInt32();
+                    WorkingParams_Size = _BinaryReader.ReadUInt32();
 
-                    PersistentSettings_BaseAddr = SaveFream.ReadUInt32();
-                    PersistentSettings_Size = SaveFream.ReadUInt32();
+                    PersistentSettings_BaseAddr = _BinaryReader.ReadUInt32();
+                    PersistentSettings_Size = _BinaryReader.ReadUInt32();
 
-                    App0Params_BaseAddr = SaveFream.ReadUInt32();
-                    App0Params_Size = SaveFream.ReadUInt32();
+                    App0Params_BaseAddr = _BinaryReader.ReadUInt32();
+                    App0Params_Size = _BinaryReader.ReadUInt32();
 
-                    App0FW_BaseAddr = SaveFream.ReadUInt32();
-                    App0FW_Size = SaveFream.ReadUInt32();
+                    App0FW_BaseAddr = _BinaryReader.ReadUInt32();
+                    App0FW_Size = _BinaryReader.ReadUInt32();
 
-                    App0Data_BaseAddr = SaveFream.ReadUInt32(); 
-                    App0Data_Size = SaveFream.ReadUInt32(); 
+                    App0Data_BaseAddr = _BinaryReader.ReadUInt32(); 
+                    App0Data_Size = _BinaryReader.ReadUInt32(); 
 
-                    App1Params_BaseAddr = SaveFream.ReadUInt32(); 
-                    App1Params_Size  = SaveFream.ReadUInt32(); 
+                    App1Params_BaseAddr = _BinaryReader.ReadUInt32(); 
+                    App1Params_Size  = _BinaryReader.ReadUInt32(); 
 
-                    App1FW_BaseAddr= SaveFream.ReadUInt32(); 
-                    App1FW_Size = SaveFream.ReadUInt32();
+                    App1FW_BaseAddr= _BinaryReader.ReadUInt32(); 
+                    App1FW_Size = _BinaryReader.ReadUInt32();
 
-                    App1Data_BaseAddr = SaveFream.ReadUInt32(); 
-                    App1Data_Size = SaveFream.ReadUInt32();
-
-
-                    PC_Speaker_Volume = SaveFream.ReadSingle();
-                    FB_MIC_AMPLITUDE_L_MIN = SaveFream.ReadSingle();
-                    FB_MIC_AMPLITUDE_L_MAX = SaveFream.ReadSingle();
-                    FB_MIC_AMPLITUDE_R_MIN = SaveFream.ReadSingle();
-                    FB_MIC_AMPLITUDE_R_MAX = SaveFream.ReadSingle();
-
-                    FF_MIC_AMPLITUDE_L_MIN = SaveFream.ReadSingle();
-                    FF_MIC_AMPLITUDE_L_MAX = SaveFream.ReadSingle();
-                    FF_MIC_AMPLITUDE_R_MIN = SaveFream.ReadSingle();
-                    FF_MIC_AMPLITUDE_R_MAX = SaveFream.ReadSingle();
+                    App1Data_BaseAddr = _BinaryReader.ReadUInt32(); 
+                    App1Data_Size = _BinaryReader.ReadUInt32();
 
 
-                    MIC1_MIN = SaveFream.ReadSingle();
-                    MIC1_MAX = SaveFream.ReadSingle();
-                    MIC2_MIN = SaveFream.ReadSingle();
-                    MIC2_MAX = SaveFream.ReadSingle();
+                    PC_Speaker_Volume = _BinaryReader.ReadSingle();
+                    FB_MIC_AMPLITUDE_L_MIN = _BinaryReader.ReadSingle();
+                    FB_MIC_AMPLITUDE_L_MAX = _BinaryReader.ReadSingle();
+                    FB_MIC_AMPLITUDE_R_MIN = _BinaryReader.ReadSingle();
+                    FB_MIC_AMPLITUDE_R_MAX = _BinaryReader.ReadSingle();
 
-                    TSAFrequency = SaveFream.ReadInt32();
-                    dBGain = SaveFream.ReadInt32();
+                    FF_MIC_AMPLITUDE_L_MIN = _BinaryReader.ReadSingle();
+                    FF_MIC_AMPLITUDE_L_MAX = _BinaryReader.ReadSingle();
+                    FF_MIC_AMPLITUDE_R_MIN = _BinaryReader.ReadSingle();
+                    FF_MIC_AMPLITUDE_R_MAX = _BinaryReader.ReadSingle();
+
+
+                    MIC1_MIN = _BinaryReader.ReadSingle();
+                    MIC1_MAX = _BinaryReader.ReadSingle();
+                    MIC2_MIN = _BinaryReader.ReadSingle();
+                    MIC2_MAX = _BinaryReader.ReadSingle();
+
+                    TSAFrequency = _BinaryReader.ReadInt32();
+                    dBGain = _BinaryReader.ReadInt32();
 
                     // Each key and IV takes two bytes. In the file they are interleaved, key then IV,
                     // not grouped.
-                    key1 = SaveFream.ReadBytes(2);
-                    iv1 = SaveFream.ReadBytes(2);
-                    key2 = SaveFream.ReadBytes(2);
-                    iv2 = SaveFream.ReadBytes(2);
+                    key1 = _BinaryReader.ReadBytes(2);
+                    iv1 = _BinaryReader.ReadBytes(2);
+                    key2 = _BinaryReader.ReadBytes(2);
+                    iv2 = _BinaryReader.ReadBytes(2);
 
-                    BootloaderVer = SaveFream.ReadString();
-                    serialNumber = SaveFream.ReadString();
-                    CustomerPO = SaveFream.ReadString();
-                    Destination = SaveFream.ReadString();
-                    ShippingNO = SaveFream.ReadString(); 
-                    Bootloader_Tick = SaveFream.ReadByte();
-                    Persistent_Tick = SaveFream.ReadByte();
-                    Application_Tick = SaveFream.ReadByte();
-                    Parameters_Tick = SaveFream.ReadByte();
-                    Data_Tick = SaveFream.ReadByte();
+                    BootloaderVer = _BinaryReader.ReadString();
+                    serialNumber = _BinaryReader.ReadString();
+                    CustomerPO = _BinaryReader.ReadString();
+                    Destination = _BinaryReader.ReadString();
+                    ShippingNO = _BinaryReader.ReadString(); 
+                    Bootloader_Tick = _BinaryReader.ReadByte();
+                    Persistent_Tick = _BinaryReader.ReadByte();
+                    Application_Tick = _BinaryReader.ReadByte();
+                    Parameters_Tick = _BinaryReader.ReadByte();
+                    Data_Tick = _BinaryReader.ReadByte();
 
-                    key3 = SaveFream.ReadBytes(2);
-                    iv3 = SaveFream.ReadBytes(2);
-                    Bootloder_Path = SaveFream.ReadString(); 
-                    Persistent_Path = SaveFream.ReadString();
-                    Application_Path = SaveFream.ReadString();
-                    Parameters_Path = SaveFream.ReadString();
-                    Data_Path = SaveFream.ReadString();
+                    key3 = _BinaryReader.ReadBytes(2);
+                    iv3 = _BinaryReader.ReadBytes(2);
+                    Bootloder_Path = _BinaryReader.ReadString(); 
+                    Persistent_Path = _BinaryReader.ReadString();
+                    Application_Path = _BinaryReader.ReadString();
+                    Parameters_Path = _BinaryReader.ReadString();
+                    Data_Path = _BinaryReader.ReadString();
 
-                    Soundcheck_Path = SaveFream.ReadString();
-                    Application_Version = SaveFream.ReadString();
-                    Parameters_Version = SaveFream.ReadString();
-                    Data_Version = SaveFream.ReadString();
+                    Soundcheck_Path = _BinaryReader.ReadString();
+                    Application_Version = _BinaryReader.ReadString();
+                    Parameters_Version = _BinaryReader.ReadString();
+                    Data_Version = _BinaryReader.ReadString();
 
-                    key4 = SaveFream.ReadBytes(2);
-                    iv4 = SaveFream.ReadBytes(2);
-                    Seriver_IP = SaveFream.ReadString();
-                    UserName = SaveFream.ReadString();
-                    Password = SaveFream.ReadString();
+                    key4 = _BinaryReader.ReadBytes(2);
+                    iv4 = _BinaryReader.ReadBytes(2);
+                    Seriver_IP = _BinaryReader.ReadString();
+                    UserName = _BinaryReader.ReadString();
+                    Password = _BinaryReader.ReadString();
 
                     // Each array is read as 8 floats, with all minimums written before the matching
                     // maximums.
                     for (i = 0; i < 8; i++)
-                        L_FF_Amplitude_Min[i] = SaveFream.ReadSingle();
+                        L_FF_Amplitude_Min[i] = _BinaryReader.ReadSingle();
                     for (i = 0; i < 8; i++)
-                        L_FF_Amplitude_Max[i] = SaveFream.ReadSingle();
+                        L_FF_Amplitude_Max[i] = _BinaryReader.ReadSingle();
 
                     for (i = 0; i < 8; i++)
-                        L_FB_Amplitude_Min[i] = SaveFream.ReadSingle();
+                        L_FB_Amplitude_Min[i] = _BinaryReader.ReadSingle();
 
                     for (i = 0; i < 8; i++)
-                        L_FB_Amplitude_Max[i] = SaveFream.ReadSingle();
+                        L_FB_Amplitude_Max[i] = _BinaryReader.ReadSingle();
 
                     for (i = 0; i < 8; i++)
-                        R_FF_Amplitude_Min[i] = SaveFream.ReadSingle();
+                        R_FF_Amplitude_Min[i] = _BinaryReader.ReadSingle();
 
                     for (i = 0; i < 8; i++)
-                        R_FF_Amplitude_Max[i] = SaveFream.ReadSingle();
+                        R_FF_Amplitude_Max[i] = _BinaryReader.ReadSingle();
 
                     for (i = 0; i < 8; i++)
-                        R_FB_Amplitude_Min[i] = SaveFream.ReadSingle();
+                        R_FB_Amplitude_Min[i] = _BinaryReader.ReadSingle();
 
                     for (i = 0; i < 8; i++)
-                        R_FB_Amplitude_Max[i] = SaveFream.ReadSingle();
+                        R_FB_Amplitude_Max[i] = _BinaryReader.ReadSingle();
 
                     for (i = 0; i < 8; i++)
-                        MIC_1_Amplitude_Min[i] = SaveFream.ReadSingle();
+                        MIC_1_Amplitude_Min[i] = _BinaryReader.ReadSingle();
                     for (i = 0; i < 8; i++)
-                        MIC_1_Amplitude_Max[i] = SaveFream.ReadSingle();
-
-
-                    for (i = 0; i < 8; i++)
-                        MIC_2_Amplitude_Min[i] = SaveFream.ReadSingle();
-                    for (i = 0; i < 8; i++)
-                        MIC_2_Amplitude_Max[i] = SaveFream.ReadSingle();
-
-                    for (i = 0; i < 8; i++)
-                        L_FF_THD_Min[i] = SaveFream.ReadSingle();
-                    for (i = 0; i < 8; i++)
-                         L_FF_THD_Max[i] =SaveFream.ReadSingle();
-
-                    for (i = 0; i < 8; i++)
-                        L_FB_THD_Min[i] = SaveFream.ReadSingle();
-                    for (i = 0; i < 8; i++)
-                        L_FB_THD_Max[i] = SaveFream.ReadSingle();
-
-                    for(i=0;i<8;i++)
-                        R_FF_THD_Min[i]= SaveFream.ReadSingle();
-                    for (i = 0; i < 8; i++)
-                        R_FF_THD_Max[i]= SaveFream.ReadSingle();
-
-                    for (i = 0; i < 8; i++)
-                        R_FB_THD_Min[i]= SaveFream.ReadSingle();
-                    for (i = 0; i < 8; i++)
-                        R_FB_THD_Max[i] = SaveFream.ReadSingle();
+                        MIC_1_Amplitude_Max[i] = _BinaryReader.ReadSingle();
 
 
                     for (i = 0; i < 8; i++)
-                        MIC_1_THD_Min[i] = SaveFream.ReadSingle();
+                        MIC_2_Amplitude_Min[i] = _BinaryReader.ReadSingle();
                     for (i = 0; i < 8; i++)
-                        MIC_1_THD_Max[i] = SaveFream.ReadSingle();
+                        MIC_2_Amplitude_Max[i] = _BinaryReader.ReadSingle();
 
+                    for (i = 0; i < 8; i++)
+                        L_FF_THD_Min[i] = _BinaryReader.ReadSingle();
+                    for (i = 0; i < 8; i++)
+                         L_FF_THD_Max[i] =_BinaryReader.ReadSingle();
+
+                    for (i = 0; i < 8; i++)
+                        L_FB_THD_Min[i] = _BinaryReader.ReadSingle();
+                    for (i = 0; i < 8; i++)
+                        L_FB_THD_Max[i] = _BinaryReader.ReadSingle();
 
                     for(i=0;i<8;i++)
-                        MIC_2_THD_Min[i]=SaveFream.ReadSingle();
+                        R_FF_THD_Min[i]= _BinaryReader.ReadSingle();
                     for (i = 0; i < 8; i++)
-                        MIC_2_THD_Max[i] = SaveFream.ReadSingle();
+                        R_FF_THD_Max[i]= _BinaryReader.ReadSingle();
+
+                    for (i = 0; i < 8; i++)
+                        R_FB_THD_Min[i]= _BinaryReader.ReadSingle();
+                    for (i = 0; i < 8; i++)
+                        R_FB_THD_Max[i] = _BinaryReader.ReadSingle();
 
 
-                    Speaker_L_Max = SaveFream.ReadSingle();
-                    Speaker_L_Min = SaveFream.ReadSingle();
-                    Speaker_R_Max = SaveFream.ReadSingle();
-                    Speaker_R_Min = SaveFream.ReadSingle();
-                    Kita_Speaker_Volume = SaveFream.ReadSingle();
+                    for (i = 0; i < 8; i++)
+                        MIC_1_THD_Min[i] = _BinaryReader.ReadSingle();
+                    for (i = 0; i < 8; i++)
+                        MIC_1_THD_Max[i] = _BinaryReader.ReadSingle();
+
+
+                    for(i=0;i<8;i++)
+                        MIC_2_THD_Min[i]=_BinaryReader.ReadSingle();
+                    for (i = 0; i < 8; i++)
+                        MIC_2_THD_Max[i] = _BinaryReader.ReadSingle();
+
+
+                    Speaker_L_Max = _BinaryReader.ReadSingle();
+                    Speaker_L_Min = _BinaryReader.ReadSingle();
+                    Speaker_R_Max = _BinaryReader.ReadSingle();
+                    Speaker_R_Min = _BinaryReader.ReadSingle();
+                    Kita_Speaker_Volume = _BinaryReader.ReadSingle();
 
                
 
-                    PC_Gain = SaveFream.ReadSingle();
-                    Gfb = SaveFream.ReadSingle();
-                    Gff = SaveFream.ReadSingle();
-                    Lref = SaveFream.ReadSingle();
-                    FFref = SaveFream.ReadSingle();
-                    MIC_Device_ID = SaveFream.ReadString();
+                    PC_Gain = _BinaryReader.ReadSingle();
+                    Gfb = _BinaryReader.ReadSingle();
+                    Gff = _BinaryReader.ReadSingle();
+                    Lref = _BinaryReader.ReadSingle();
+                    FFref = _BinaryReader.ReadSingle();
+                    MIC_Device_ID = _BinaryReader.ReadString();
 
                     // GoldenTrim comes before GoldenVrms, the reverse of the order they are declared
                     // in.
                     for (i = 0; i < 4; i++)
-                        GoldenTrim[i] = SaveFream.ReadSingle();
+                        GoldenTrim[i] = _BinaryReader.ReadSingle();
 
                     for (i = 0; i < 4; i++)
-                        GoldenVrms[i] = SaveFream.ReadSingle();
+                        GoldenVrms[i] = _BinaryReader.ReadSingle();
                     return true;
                 }
             }
@@ -829,210 +819,210 @@ namespace LAM2Common
         {           
             // File.Create replaces any existing settings file. If an exception happens partway
             // through, the file is left truncated and ReadValue will then fail on it.
-            FileStream SaveFile = File.Create(System.Environment.CurrentDirectory +"\\" + FileName);
-            using (BinaryWriter SaveFream = new BinaryWriter(SaveFile))
+            FileStream _FileStream = File.Create(System.Environment.CurrentDirectory +"\\" + FileName);
+            using (BinaryWriter _BinaryWriter = new BinaryWriter(_FileStream))
             {
 
 
                 // The write order here defines the file format that ReadValue expects, field for
                 // field.
-                SaveFream.Write(SN_Length);
+                _BinaryWriter.Write(SN_Length);
 
-                SaveFream.Write(AI0_Max);
-                SaveFream.Write(AI0_Min);
-                SaveFream.Write(AI1_Max);
-                SaveFream.Write(AI1_Min);
+                _BinaryWriter.Write(AI0_Max);
+                _BinaryWriter.Write(AI0_Min);
+                _BinaryWriter.Write(AI1_Max);
+                _BinaryWriter.Write(AI1_Min);
 
-                SaveFream.Write(AI2_Max);
-                SaveFream.Write(AI2_Min);
-                SaveFream.Write(AI3_Max);
-                SaveFream.Write(AI3_Min);
+                _BinaryWriter.Write(AI2_Max);
+                _BinaryWriter.Write(AI2_Min);
+                _BinaryWriter.Write(AI3_Max);
+                _BinaryWriter.Write(AI3_Min);
 
-                SaveFream.Write(AI4_Max);
-                SaveFream.Write(AI4_Min);
-                SaveFream.Write(AI5_Max);
-                SaveFream.Write(AI5_Min);
+                _BinaryWriter.Write(AI4_Max);
+                _BinaryWriter.Write(AI4_Min);
+                _BinaryWriter.Write(AI5_Max);
+                _BinaryWriter.Write(AI5_Min);
 
-                SaveFream.Write(AI6_Max);
-                SaveFream.Write(AI6_Min);
-                SaveFream.Write(AI7_Max);
-                SaveFream.Write(AI7_Min);
+                _BinaryWriter.Write(AI6_Max);
+                _BinaryWriter.Write(AI6_Min);
+                _BinaryWriter.Write(AI7_Max);
+                _BinaryWriter.Write(AI7_Min);
 
-                SaveFream.Write(Current_Max);
-                SaveFream.Write(Current_Min);
+                _BinaryWriter.Write(Current_Max);
+                _BinaryWriter.Write(Current_Min);
 
-                SaveFream.Write(setManufacturerNmae);
-                SaveFream.Write(setProductName);
-                SaveFream.Write(setModelName);
-                SaveFream.Write(setHardwareVersion);
+                _BinaryWriter.Write(setManufacturerNmae);
+                _BinaryWriter.Write(setProductName);
+                _BinaryWriter.Write(setModelName);
+                _BinaryWriter.Write(setHardwareVersion);
                 // setFirmwareVersion is written twice to fill the two slots that ReadValue reads.
-                SaveFream.Write(setFirmwareVersion);
-                SaveFream.Write(setFirmwareVersion);
-                SaveFream.Write(setAppBundleID);
-                SaveFream.Write(setEAProtocolID);
-                SaveFream.Write(Bootloader_BaseAddr);
-                SaveFream.Write(Bootloader_Size);
-                SaveFream.Write(BrandParams_BaseAddr);
-                SaveFream.Write(BrandParams_Size);
-                SaveFream.Write(WorkingParams_BaseAddr);
-                SaveFream.Write(WorkingParams_Size);
-                SaveFream.Write(PersistentSettings_BaseAddr);
-                SaveFream.Write(PersistentSettings_Size);
-                SaveFream.Write(App0Params_BaseAddr);
-                SaveFream.Write(App0Params_Size);
-                SaveFream.Write(App0FW_BaseAddr);
-                SaveFream.Write(App0FW_Size);
-                SaveFream.Write(App0Data_BaseAddr);
-                SaveFream.Write(App0Data_Size);
-                SaveFream.Write(App1Params_BaseAddr);
-                SaveFream.Write(App1Params_Size);
-                SaveFream.Write(App1FW_BaseAddr);
-                SaveFream.Write(App1FW_Size);
-                SaveFream.Write(App1Data_BaseAddr);
-                SaveFream.Write(App1Data_Size);
+                _BinaryWriter.Write(setFirmwareVersion);
+                _BinaryWriter.Write(setFirmwareVersion);
+                _BinaryWriter.Write(setAppBundleID);
+                _BinaryWriter.Write(setEAProtocolID);
+                _BinaryWriter.Write(Bootloader_BaseAddr);
+                _BinaryWriter.Write(Bootloader_Size);
+                _BinaryWriter.Write(BrandParams_BaseAddr);
+                _BinaryWriter.Write(BrandParams_Size);
+                _BinaryWriter.Write(WorkingParams_BaseAddr);
+                _BinaryWriter.Write(WorkingParams_Size);
+                _BinaryWriter.Write(PersistentSettings_BaseAddr);
+                _BinaryWriter.Write(PersistentSettings_Size);
+                _BinaryWriter.Write(App0Params_BaseAddr);
+                _BinaryWriter.Write(App0Params_Size);
+                _BinaryWriter.Write(App0FW_BaseAddr);
+                _BinaryWriter.Write(App0FW_Size);
+                _BinaryWriter.Write(App0Data_BaseAddr);
+                _BinaryWriter.Write(App0Data_Size);
+                _BinaryWriter.Write(App1Params_BaseAddr);
+                _BinaryWriter.Write(App1Params_Size);
+                _BinaryWriter.Write(App1FW_BaseAddr);
+                _BinaryWriter.Write(App1FW_Size);
+                _BinaryWriter.Write(App1Data_BaseAddr);
+                _BinaryWriter.Write(App1Data_Size);
 
-                SaveFream.Write(PC_Speaker_Volume);
-                SaveFream.Write(FB_MIC_AMPLITUDE_L_MIN);
-                SaveFream.Write(FB_MIC_AMPLITUDE_L_MAX);
-                SaveFream.Write(FB_MIC_AMPLITUDE_R_MIN);
-                SaveFream.Write(FB_MIC_AMPLITUDE_R_MAX);
+                _BinaryWriter.Write(PC_Speaker_Volume);
+                _BinaryWriter.Write(FB_MIC_AMPLITUDE_L_MIN);
+                _BinaryWriter.Write(FB_MIC_AMPLITUDE_L_MAX);
+                _BinaryWriter.Write(FB_MIC_AMPLITUDE_R_MIN);
+                _BinaryWriter.Write(FB_MIC_AMPLITUDE_R_MAX);
 
-                SaveFream.Write(FF_MIC_AMPLITUDE_L_MIN);
-                SaveFream.Write(FF_MIC_AMPLITUDE_L_MAX);
-                SaveFream.Write(FF_MIC_AMPLITUDE_R_MIN);
-                SaveFream.Write(FF_MIC_AMPLITUDE_R_MAX);
+                _BinaryWriter.Write(FF_MIC_AMPLITUDE_L_MIN);
+                _BinaryWriter.Write(FF_MIC_AMPLITUDE_L_MAX);
+                _BinaryWriter.Write(FF_MIC_AMPLITUDE_R_MIN);
+                _BinaryWriter.Write(FF_MIC_AMPLITUDE_R_MAX);
 
-                SaveFream.Write(MIC1_MIN);
-                SaveFream.Write(MIC1_MAX);
-                SaveFream.Write(MIC2_MIN);
-                SaveFream.Write(MIC2_MAX);
+                _BinaryWriter.Write(MIC1_MIN);
+                _BinaryWriter.Write(MIC1_MAX);
+                _BinaryWriter.Write(MIC2_MIN);
+                _BinaryWriter.Write(MIC2_MAX);
 
-                SaveFream.Write(TSAFrequency);
-                SaveFream.Write(dBGain);
+                _BinaryWriter.Write(TSAFrequency);
+                _BinaryWriter.Write(dBGain);
 
                 // Writes the whole array. Only two-byte arrays keep the layout that ReadValue
                 // expects.
-                SaveFream.Write(key1);
-                SaveFream.Write(iv1);
-                SaveFream.Write(key2);
-                SaveFream.Write(iv2);
+                _BinaryWriter.Write(key1);
+                _BinaryWriter.Write(iv1);
+                _BinaryWriter.Write(key2);
+                _BinaryWriter.Write(iv2);
 
-                SaveFream.Write(BootloaderVer);     
-                SaveFream.Write(serialNumber);        
-                SaveFream.Write(CustomerPO);         
-                SaveFream.Write(Destination);         
-                SaveFream.Write(ShippingNO);           
+                _BinaryWriter.Write(BootloaderVer);     
+                _BinaryWriter.Write(serialNumber);        
+                _BinaryWriter.Write(CustomerPO);         
+                _BinaryWriter.Write(Destination);         
+                _BinaryWriter.Write(ShippingNO);           
 
-                SaveFream.Write(Bootloader_Tick);
-                SaveFream.Write(Persistent_Tick);
-                SaveFream.Write(Application_Tick);
-                SaveFream.Write(Parameters_Tick);
-                SaveFream.Write(Data_Tick);
+                _BinaryWriter.Write(Bootloader_Tick);
+                _BinaryWriter.Write(Persistent_Tick);
+                _BinaryWriter.Write(Application_Tick);
+                _BinaryWriter.Write(Parameters_Tick);
+                _BinaryWriter.Write(Data_Tick);
 
-                SaveFream.Write(key3);
-                SaveFream.Write(iv3);
+                _BinaryWriter.Write(key3);
+                _BinaryWriter.Write(iv3);
    
-                SaveFream.Write(Bootloder_Path);        
-                SaveFream.Write(Persistent_Path);       
-                SaveFream.Write(Application_Path);      
-                SaveFream.Write(Parameters_Path);       
-                SaveFream.Write(Data_Path);
+                _BinaryWriter.Write(Bootloder_Path);        
+                _BinaryWriter.Write(Persistent_Path);       
+                _BinaryWriter.Write(Application_Path);      
+                _BinaryWriter.Write(Parameters_Path);       
+                _BinaryWriter.Write(Data_Path);
 
-                SaveFream.Write(Soundcheck_Path);       
-                SaveFream.Write(Application_Version);   
-                SaveFream.Write(Parameters_Version);   
-                SaveFream.Write(Data_Version);
+                _BinaryWriter.Write(Soundcheck_Path);       
+                _BinaryWriter.Write(Application_Version);   
+                _BinaryWriter.Write(Parameters_Version);   
+                _BinaryWriter.Write(Data_Version);
 
-                SaveFream.Write(key4);
-                SaveFream.Write(iv4);
+                _BinaryWriter.Write(key4);
+                _BinaryWriter.Write(iv4);
 
-                SaveFream.Write(Seriver_IP); 
-                SaveFream.Write(UserName); 
-                SaveFream.Write(Password);
+                _BinaryWriter.Write(Seriver_IP); 
+                _BinaryWriter.Write(UserName); 
+                _BinaryWriter.Write(Password);
 
                 // Exactly 8 entries per array, whatever the array's actual length.
                 for (i = 0; i < 8; i++)
-                    SaveFream.Write(L_FF_Amplitude_Min[i]);
+                    _BinaryWriter.Write(L_FF_Amplitude_Min[i]);
                 for (i = 0; i < 8; i++)
-                    SaveFream.Write(L_FF_Amplitude_Max[i]);
+                    _BinaryWriter.Write(L_FF_Amplitude_Max[i]);
               
 
                 for (i = 0; i < 8; i++)
-                    SaveFream.Write(L_FB_Amplitude_Min[i]);
+                    _BinaryWriter.Write(L_FB_Amplitude_Min[i]);
                 for (i = 0; i < 8; i++)
-                    SaveFream.Write(L_FB_Amplitude_Max[i]);
+                    _BinaryWriter.Write(L_FB_Amplitude_Max[i]);
                 for (i = 0; i < 8; i++)
-                    SaveFream.Write(R_FF_Amplitude_Min[i]);
+                    _BinaryWriter.Write(R_FF_Amplitude_Min[i]);
 
                 for (i = 0; i < 8; i++)
-                    SaveFream.Write(R_FF_Amplitude_Max[i]);
+                    _BinaryWriter.Write(R_FF_Amplitude_Max[i]);
 
                 for (i = 0; i < 8; i++)
-                    SaveFream.Write(R_FB_Amplitude_Min[i]);
+                    _BinaryWriter.Write(R_FB_Amplitude_Min[i]);
 
                 for (i = 0; i < 8; i++)
-                    SaveFream.Write(R_FB_Amplitude_Max[i]);
+                    _BinaryWriter.Write(R_FB_Amplitude_Max[i]);
                 //MIC Amplitude Min Value
                 for (i = 0; i < 8; i++)
-                    SaveFream.Write(MIC_1_Amplitude_Min[i]);
+                    _BinaryWriter.Write(MIC_1_Amplitude_Min[i]);
                 for (i = 0; i < 8; i++)
-                    SaveFream.Write(MIC_1_Amplitude_Max[i]);
+                    _BinaryWriter.Write(MIC_1_Amplitude_Max[i]);
                 for (i = 0; i < 8; i++)
-                    SaveFream.Write(MIC_2_Amplitude_Min[i]);
+                    _BinaryWriter.Write(MIC_2_Amplitude_Min[i]);
                 for (i = 0; i < 8; i++)
-                    SaveFream.Write(MIC_2_Amplitude_Max[i]);
+                    _BinaryWriter.Write(MIC_2_Amplitude_Max[i]);
 
                 for (i = 0; i < 8; i++)
-                    SaveFream.Write(L_FF_THD_Min[i]);
+                    _BinaryWriter.Write(L_FF_THD_Min[i]);
                 for (i = 0; i < 8; i++)
-                    SaveFream.Write(L_FF_THD_Max[i]);
+                    _BinaryWriter.Write(L_FF_THD_Max[i]);
 
                 for (i = 0; i < 8; i++)
-                    SaveFream.Write(L_FB_THD_Min[i]);
+                    _BinaryWriter.Write(L_FB_THD_Min[i]);
                 for (i = 0; i < 8; i++)
-                    SaveFream.Write(L_FB_THD_Max[i]);
+                    _BinaryWriter.Write(L_FB_THD_Max[i]);
                 for (i = 0; i < 8; i++)
-                    SaveFream.Write(R_FF_THD_Min[i]);
+                    _BinaryWriter.Write(R_FF_THD_Min[i]);
                 for (i = 0; i < 8; i++)
-                    SaveFream.Write(R_FF_THD_Max[i]);
+                    _BinaryWriter.Write(R_FF_THD_Max[i]);
                 for (i = 0; i < 8; i++)
-                    SaveFream.Write(R_FB_THD_Min[i]);
+                    _BinaryWriter.Write(R_FB_THD_Min[i]);
                 for (i = 0; i < 8; i++)
-                    SaveFream.Write(R_FB_THD_Max[i]);
+                    _BinaryWriter.Write(R_FB_THD_Max[i]);
 
                 for (i = 0; i < 8; i++)
-                    SaveFream.Write(MIC_1_THD_Min[i]);
+                    _BinaryWriter.Write(MIC_1_THD_Min[i]);
                 for (i = 0; i < 8; i++)
-                    SaveFream.Write(MIC_1_THD_Max[i]);
+                    _BinaryWriter.Write(MIC_1_THD_Max[i]);
 
                 for (i = 0; i < 8; i++)
-                    SaveFream.Write(MIC_2_THD_Min[i]);
+                    _BinaryWriter.Write(MIC_2_THD_Min[i]);
                 for (i = 0; i < 8; i++)
-                    SaveFream.Write(MIC_2_THD_Max[i]);
+                    _BinaryWriter.Write(MIC_2_THD_Max[i]);
 
-                SaveFream.Write(Speaker_L_Max);
-                SaveFream.Write(Speaker_L_Min);
-                SaveFream.Write(Speaker_R_Max);
-                SaveFream.Write(Speaker_R_Min);
-                SaveFream.Write(Kita_Speaker_Volume);
+                _BinaryWriter.Write(Speaker_L_Max);
+                _BinaryWriter.Write(Speaker_L_Min);
+                _BinaryWriter.Write(Speaker_R_Max);
+                _BinaryWriter.Write(Speaker_R_Min);
+                _BinaryWriter.Write(Kita_Speaker_Volume);
                 // PC_Gain is stored as a float, which matches ReadSingle in ReadValue.
-                SaveFream.Write(PC_Gain);
+                _BinaryWriter.Write(PC_Gain);
 
-                SaveFream.Write(Gfb);
-                SaveFream.Write(Gff);
-                SaveFream.Write(Lref);
-                SaveFream.Write(FFref);
+                _BinaryWriter.Write(Gfb);
+                _BinaryWriter.Write(Gff);
+                _BinaryWriter.Write(Lref);
+                _BinaryWriter.Write(FFref);
 
 
-                SaveFream.Write(MIC_Device_ID);
+                _BinaryWriter.Write(MIC_Device_ID);
 
 
                 // Exactly 4 entries for each of the golden arrays.
                 for (i = 0; i < 4; i++)
-                    SaveFream.Write(GoldenTrim[i]);
+                    _BinaryWriter.Write(GoldenTrim[i]);
 
                 for (i = 0; i < 4; i++)
-                    SaveFream.Write(GoldenVrms[i]);
+                    _BinaryWriter.Write(GoldenVrms[i]);
             }
            
         }

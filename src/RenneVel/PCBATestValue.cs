@@ -70,7 +70,6 @@ namespace RenneVel
         private void _TestValue(float AI0_max, float AI0_min, float AI1_max, float AI1_min, float AI2_max, float AI2_min, float AI3_max, float AI3_min,
         float AI4_max, float AI4_min, float AI5_max, float AI5_min, float AI6_max, float AI6_min, float AI7_max, float AI7_min, byte _SN, int _itever)
         {
-            AudioConnon audio_e = new AudioConnon();
             AI0_Max = AI0_max;
             AI0_Min = AI0_min;
             AI1_Max = AI1_max;
