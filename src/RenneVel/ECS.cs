@@ -267,7 +267,6 @@ namespace RenneVel
                 File.Copy(FilePath, Backup_Path + FN, true);
                 if (checkshopfloorreturn == ERRCODE.NOERR)
                 {
-                    pos = FN.Length;
                     // Replaces the last three characters of FN, e.g. "SN123.TXT" becomes
                     // "SN123.DAT". FN shorter than three characters throws.
                     FN = FN.Substring(0, FN.Length - 3);
@@ -348,12 +347,10 @@ namespace RenneVel
         /// </summary>
         public bool UpdateReturnLogfile(string FN, ref string rev)
         {
-            int pos = 0;
             long wait_time = 1;
 
             StreamReader readstream;
 
-            pos = FN.Length;
             // Replaces the last three characters with DAT, as the PCBA write methods do, so FN
             // "SN123.TXT" polls for "SN123.DAT".
             FN = FN.Substring(0, FN.Length - 3);
@@ -517,7 +514,6 @@ namespace RenneVel
                 File.Copy(FilePath, Backup_Path + FN, true);
                 if (checkshopfloorreturn == ERRCODE.NOERR)
                 {
-                    pos = FN.Length;
                     FN = FN.Substring(0, FN.Length - 3);
                     FN = FN + "DAT";
 
@@ -712,7 +708,6 @@ namespace RenneVel
                 File.Copy(FilePath, Backup_Path + FN, true);
                 if (checkshopfloorreturn == ERRCODE.NOERR)
                 {
-                    pos = FN.Length;
                     FN = FN.Substring(0, FN.Length - 3);
                     // e.g. "SN123.LOG" becomes "SN123.TXT". If FN already ends in TXT, the reply
                     // name matches the uploaded file name.
@@ -893,7 +888,6 @@ namespace RenneVel
                 File.Copy(FilePath, Backup_Path + FN, true);
                 if (checkshopfloorreturn == ERRCODE.NOERR)
                 {
-                    pos = FN.Length;
                     FN = FN.Substring(0, FN.Length - 3);
                     FN = FN + "TXT";
 
@@ -1080,7 +1074,7 @@ namespace RenneVel
                 for (int i = 0; i < physicalChannels.Length && i < SE_AI.Length; i++)
                 {                   
                     // A new task per channel; the using block disposes it after each read.
-                    using (Task currentTask = task = new Task())
+                    using (task = new Task())
                     {                        
                         task.AIChannels.CreateVoltageChannel(physicalChannels[i], "",
                                                            AITerminalConfiguration.Rse, min_V, max_V,
@@ -1119,7 +1113,7 @@ namespace RenneVel
                 // used. There are 4 slots, so 8 channels fill them all.
                 for (int i = 0; i < physicalChannels.Length/2; i++)
                 {                   
-                    using (Task currentTask = task = new Task())
+                    using (task = new Task())
                     {                       
                         task.AIChannels.CreateVoltageChannel(physicalChannels[i], "",
                                                            AITerminalConfiguration.Differential, min_V, max_V,
@@ -1151,22 +1145,13 @@ namespace RenneVel
         public byte DAQ_GetDigitalPortValue(int portNumber)
         {
             string[] physicalChannels = DaqSystem.Local.GetPhysicalChannels(PhysicalChannelTypes.DIPort, PhysicalChannelAccess.External);
-            try
+            using (Task digitalInTask = new Task())
             {
-                using (Task digitalInTask = new Task())
-                {
-                    digitalInTask.DIChannels.CreateChannel(physicalChannels[portNumber], "port" + portNumber.ToString(),
-                    ChannelLineGrouping.OneChannelForAllLines);
-                    DigitalSingleChannelReader reader = new DigitalSingleChannelReader(digitalInTask.Stream);
-                    return reader.ReadSingleSamplePortByte();
-                }
+                digitalInTask.DIChannels.CreateChannel(physicalChannels[portNumber], "port" + portNumber.ToString(),
+                ChannelLineGrouping.OneChannelForAllLines);
+                DigitalSingleChannelReader reader = new DigitalSingleChannelReader(digitalInTask.Stream);
+                return reader.ReadSingleSamplePortByte();
             }
-            catch
-            {
-                throw;
-            }
-
-            
         }
 
         /// <summary>
@@ -1206,7 +1191,7 @@ namespace RenneVel
 
             try 
             {
-                using (Task currentTask = analogWriteTask = new Task())
+                using (analogWriteTask = new Task())
                 {
                     double[] data = new double[1];
                     analogWriteTask.AOChannels.CreateVoltageChannel(physicalChannels[con_AO], "aoChannel", 0.0, 5.0,
@@ -1226,8 +1211,6 @@ namespace RenneVel
             }
             finally
             {
-                // Runs even when the task is still null because the channel lookup failed before
-                // the task was created.
                 analogWriteTask.Dispose();
             }
         }
@@ -1269,16 +1252,16 @@ namespace RenneVel
             try
             {
                 
-                Process[] processName;
+                Process[] processes;
                 do
                 {
-                    processName = Process.GetProcessesByName("LAM2Serve");
-                    if (processName.Length > i)
+                    processes = Process.GetProcessesByName("LAM2Serve");
+                    if (processes.Length > i)
                     {
-                        processName[0].Kill();
+                        processes[0].Kill();
                         Thread.Sleep(1000);
                     }
-                } while (processName.Length > i);
+                } while (processes.Length > i);
 
 
             }
@@ -1302,11 +1285,9 @@ namespace RenneVel
                 return false;
             }
 
-            System.Diagnostics.Process P;
-
             ProcessStartInfo info = new ProcessStartInfo("LAM2Serve.exe");
             info.WindowStyle = ProcessWindowStyle.Minimized;
-            P = System.Diagnostics.Process.Start(info);
+            Process.Start(info);
 
             LAM2Common.LAM2 lam2 = new LAM2Common.LAM2();
             DateTime start = DateTime.Now;
