@@ -39,7 +39,7 @@ public class CommandHelperTests
         Assert.Null(avr.avrMemoryPokeCommand(0x1234, new byte[21]));
         Assert.Null(avr.avrMemoryPokeCommand(0x1234, null));
         Assert.Equal(new byte[] { 0xFF, 5, 0, 0xFD, 4, 0, 0, 5, 0x81, 0x12, 0xB1, 4 }, avr.avrSystemDeviceIdGet().Take(12));
-        Assert.Null(avr.avrMemoryPeakCommand(0, 17));
+        Assert.Null(avr.avrMemoryPeekCommand(0, 17));
 
         TestDevice hset = Dev(TestDevice.McuType.PIC32Hid), dongle = new TestDevice(1, 2, TestDevice.McuType.PIC32Hid, TestDevice.ProductType.Transmitter, 0);
         Assert.Equal(new byte[] { 0xA1, 3, 1 }, hset.picResetToUSBAudioTestMode().Take(3));

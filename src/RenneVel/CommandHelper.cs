@@ -146,7 +146,7 @@ namespace RenneVel
             }
             else if (payload.Length > CNX_COMMAND_PAYLOAD_LENGTH_MAX)
             {
-                payloadLength = 0x10;
+                payloadLength = CNX_COMMAND_PAYLOAD_LENGTH_MAX;
             }
             else
             {
@@ -310,7 +310,7 @@ namespace RenneVel
 		}
 
 		// memory peek is opcode 129
-		public static byte[] avrMemoryPeakCommand(this TestDevice device, ushort memoryAddress, byte length)
+		public static byte[] avrMemoryPeekCommand(this TestDevice device, ushort memoryAddress, byte length)
 		{
 			byte[] result = new byte[AVR_USB_MESSAGE_LENGTH];
 			uint messageIndex = 0;
@@ -592,7 +592,7 @@ namespace RenneVel
 				returnMessage[messageIndex++] = (byte)(0x07);
 				returnMessage[messageIndex++] = (byte)(0x01);
 				returnMessage[messageIndex++] = (byte)(0x01);
-				returnMessage[messageIndex++] = (byte)(channel);  
+				returnMessage[messageIndex++] = channel;  
 				returnMessage[messageIndex++] = (byte)(0x00);
 				returnMessage[messageIndex++] = (byte)(0x01);
 				returnMessage[messageIndex++] = (byte)(0x00);
@@ -610,7 +610,7 @@ namespace RenneVel
 				returnMessage[messageIndex++] = (byte)(0x07);
 				returnMessage[messageIndex++] = (byte)(0x01);
 				returnMessage[messageIndex++] = (byte)(0x01);
-				returnMessage[messageIndex++] = (byte)(channel);  // Was seen  '9'
+				returnMessage[messageIndex++] = channel;  // Was seen  '9'
 				returnMessage[messageIndex++] = (byte)(0x00);
 				returnMessage[messageIndex++] = (byte)(0x01);
 				returnMessage[messageIndex++] = (byte)(0x00);
@@ -732,7 +732,7 @@ namespace RenneVel
 				ReadAddress = 47000;
 			}
 
-			return device.avrMemoryPeakCommand(ReadAddress, 1);
+			return device.avrMemoryPeekCommand(ReadAddress, 1);
 		}
 
 		public static byte[] avrSystemDeviceIdGet(this TestDevice device)
@@ -750,7 +750,7 @@ namespace RenneVel
 				ReadAddress = 45330;
 			}
 
-			return device.avrMemoryPeakCommand(ReadAddress, 4);
+			return device.avrMemoryPeekCommand(ReadAddress, 4);
 		}
 
 		/// <summary>
@@ -795,7 +795,7 @@ namespace RenneVel
             returnMessage[messageIndex++] = (byte)(0xFF);
             returnMessage[messageIndex++] = (byte)(0x02);
             returnMessage[messageIndex++] = (byte)(0x00);
-            returnMessage[messageIndex++] = (byte)(opCode);
+            returnMessage[messageIndex++] = opCode;
 
 			return device.avrCmdFormatForDevice(returnMessage, (byte)messageIndex);
 		}
@@ -815,8 +815,8 @@ namespace RenneVel
             returnMessage[messageIndex++] = (byte)(0xFF);
             returnMessage[messageIndex++] = (byte)(0x03);
             returnMessage[messageIndex++] = (byte)(0x00);
-            returnMessage[messageIndex++] = (byte)(opCode);
-            returnMessage[messageIndex++] = (byte)(optional);
+            returnMessage[messageIndex++] = opCode;
+            returnMessage[messageIndex++] = optional;
 
 			return device.avrCmdFormatForDevice(returnMessage, (byte)messageIndex);
 		}

@@ -114,7 +114,7 @@ namespace RenneVel
                     // 0x0F10 = 3856.
                     vbat = (Int16)((responseFromDevice[12] << 8) + responseFromDevice[11]);
                     pidac = (Int16)((responseFromDevice[14] << 8) + responseFromDevice[13]);
-                    pidac_mult = (byte)responseFromDevice[15];
+                    pidac_mult = responseFromDevice[15];
                     vterm = (Int16)((responseFromDevice[17] << 8) + responseFromDevice[16]);
                 }
                 else if (TestDevice.McuType.PIC32Hid == device.Processor)

@@ -19,7 +19,6 @@ namespace RenneVel
         public McuType Processor;
         public ProductType Configuration;
         public delegate void DeviceErrorEventHandler(TestDevice testDevice, string message);
-        private DeviceErrorEventHandler deviceErrorEvent;
         public byte buttonTestDetectMask;
         public bool hasBluetooth;
         /// <summary>
@@ -56,37 +55,7 @@ namespace RenneVel
             Read = 1,
         }
 
-        /// <summary>
-        /// Lock-free subscribe and unsubscribe: the delegate is rebuilt and swapped only if no
-        /// other thread changed it meanwhile, otherwise the loop retries with the newer value.
-        /// </summary>
-        public event DeviceErrorEventHandler ErrorEventMessage
-        {
-            add
-            {
-                DeviceErrorEventHandler handler = deviceErrorEvent;
-                DeviceErrorEventHandler assumed;
-                do
-                {
-                    assumed = handler;
-                    DeviceErrorEventHandler value2 = (DeviceErrorEventHandler)Delegate.Combine(assumed, value);
-                    handler = Interlocked.CompareExchange(ref deviceErrorEvent, value2, assumed);
-                }
-                while (handler != assumed);
-            }
-            remove
-            {
-                DeviceErrorEventHandler handler = deviceErrorEvent;
-                DeviceErrorEventHandler assumed;
-                do
-                {
-                    assumed = handler;
-                    DeviceErrorEventHandler value2 = (DeviceErrorEventHandler)Delegate.Remove(assumed, value);
-                    handler = Interlocked.CompareExchange(ref deviceErrorEvent, value2, assumed);
-                }
-                while (handler != assumed);
-            }
-        }
+        public event DeviceErrorEventHandler ErrorEventMessage;
 
         public TestDevice(int _vendorId, int _productId, TestDevice.McuType _mcuType,
             TestDevice.ProductType _product, byte _buttonTestDetectMask)
@@ -104,7 +73,7 @@ namespace RenneVel
             {
                 writeThenReadDelayMs = 10;
             }
-            deviceErrorEvent = null;
+            ErrorEventMessage = null;
         }
 
         public bool IsConnected()
@@ -344,7 +313,7 @@ namespace RenneVel
         /// </summary>
         private void ReportDeviceError(string errorMessage)
         {
-            DeviceErrorEventHandler handler = deviceErrorEvent;
+            DeviceErrorEventHandler handler = ErrorEventMessage;
             if (handler != null)
             {
                 handler(this, AppendDeviceTypeToMessage(errorMessage));

@@ -18,36 +18,9 @@ namespace RenneVel
         private static readonly Guid WINUSB_INTERFACE_ID =
             Guid.Parse("58d07210-27c1-11dd-bd0b-0800200c9a66");
         private static readonly Guid DEFAULT_INTERFACE_ID = Guid.Empty;
-        private MessageHelperEventHandler testDeviceEvent;
         private IEnumerable<TestDevice> setupDeviceList;
 
-        public event MessageHelperEventHandler TestDeviceManagerEventMessage
-        {
-            add
-            {
-                MessageHelperEventHandler handler = testDeviceEvent;
-                MessageHelperEventHandler assumed;
-
-                do
-                {
-                    assumed = handler;
-                    MessageHelperEventHandler value2 = (MessageHelperEventHandler)Delegate.Combine(assumed, value);
-                    handler = System.Threading.Interlocked.CompareExchange(ref testDeviceEvent, value2, assumed);
-                } while (handler != assumed);
-            }
-            remove
-            {
-                MessageHelperEventHandler handler = testDeviceEvent;
-                MessageHelperEventHandler assumed;
-                do
-                {
-                    assumed = handler;
-                    MessageHelperEventHandler value2 = (MessageHelperEventHandler)Delegate.Remove(assumed, value);
-                    handler = System.Threading.Interlocked.CompareExchange(ref testDeviceEvent, value2, assumed);
-                }
-                while (handler != assumed);
-            }
-        }
+        public event MessageHelperEventHandler TestDeviceManagerEventMessage;
 
         public static TestDeviceManager DefaultManager
         {
@@ -96,12 +69,12 @@ namespace RenneVel
             {
                 Device.Type targetDeviceType;
                 Guid targetInterfaceGuid;
-                string manifacturerString = "";
+                string manufacturerString = "";
 
                 if (TestDevice.McuType.CM6571 == setupDevice.Processor)
                 {
                     targetDeviceType = PellaVik.Device.Type.HidFeature;
-                    manifacturerString = "GEN2E";
+                    manufacturerString = "GEN2E";
                     targetInterfaceGuid = DEFAULT_INTERFACE_ID;
                     setupDevice.ErrorEventMessage += DeviceErrorEventMessage;
                 }
@@ -129,7 +102,7 @@ namespace RenneVel
                 }
                 
                 Device setupUSBDevice = new Device(setupDevice.VendorId, setupDevice.ProductId, targetInterfaceGuid,
-                    targetDeviceType, manifacturerString);
+                    targetDeviceType, manufacturerString);
                 usbDeviceList.AddLast(setupUSBDevice);
             }
 
@@ -178,14 +151,14 @@ namespace RenneVel
                         // Connected".
                         messageLog = "0x" + testDevice.ProductId.ToString("X4") + testDevice.VendorId.ToString("X4") + " Connected";
                         testDevice.connectedDevice = thisConnectedDevice;
-                        testDeviceEvent?.Invoke(this, testDevice, Type.DeviceConnect, null, messageLog);
+                        TestDeviceManagerEventMessage?.Invoke(this, testDevice, Type.DeviceConnect, null, messageLog);
                         break;
                     }
                     else
                     {
                         messageLog = "0x" + testDevice.ProductId.ToString("X4") + testDevice.VendorId.ToString("X4") + " Disconnected";
                         testDevice.connectedDevice = null;
-                        testDeviceEvent?.Invoke(this, testDevice, Type.DeviceDisconnect, null, messageLog);
+                        TestDeviceManagerEventMessage?.Invoke(this, testDevice, Type.DeviceDisconnect, null, messageLog);
                         break;
                     }
                 }
@@ -197,7 +170,7 @@ namespace RenneVel
         /// </summary>
         private void DeviceErrorEventMessage(TestDevice testDevice, string message)
         {
-            testDeviceEvent?.Invoke(this, testDevice, Type.Error, null, message);
+            TestDeviceManagerEventMessage?.Invoke(this, testDevice, Type.Error, null, message);
         }        
     }
 }

@@ -5,35 +5,7 @@ namespace RenneVel
 {
     public class TestManager : MessageHelper
     {
-        private MessageHelperEventHandler testManagerEvent;
-
-        public event MessageHelperEventHandler TestMessanger
-        {
-            add
-            {
-                MessageHelperEventHandler handler = testManagerEvent;
-                MessageHelperEventHandler assumed;
-
-                do
-                {
-                    assumed = handler;
-                    MessageHelperEventHandler value2 = (MessageHelperEventHandler)Delegate.Combine(assumed, value);
-                    handler = System.Threading.Interlocked.CompareExchange(ref testManagerEvent, value2, assumed);
-                } while (handler != assumed);
-            }
-            remove
-            {
-                MessageHelperEventHandler handler = testManagerEvent;
-                MessageHelperEventHandler assumed;
-
-                do
-                {
-                    assumed = handler;
-                    MessageHelperEventHandler value2 = (MessageHelperEventHandler)Delegate.Remove(assumed, value);
-                    handler = System.Threading.Interlocked.CompareExchange(ref testManagerEvent, value2, assumed);
-                } while (handler != assumed);
-            }
-        }
+        public event MessageHelperEventHandler TestMessanger;
 
         /// <summary>
         /// Creates the shared device manager, or reuses the existing one, and relays its messages
@@ -42,8 +14,7 @@ namespace RenneVel
         public TestManager(IEnumerable<TestDevice> _setupDeviceList)
         {
             TestDeviceManager.InitDefaultManager(_setupDeviceList);
-            TestDeviceManager deviceManager = TestDeviceManager.DefaultManager;
-            deviceManager.TestDeviceManagerEventMessage += TestEventHandler;
+            TestDeviceManager.DefaultManager.TestDeviceManagerEventMessage += TestEventHandler;
         }
 
         public enum AudioCommand : int
@@ -105,7 +76,7 @@ namespace RenneVel
         /// </summary>
         private void TestEventHandler(object sender, TestDevice device, Type messageType, object messageObject, string messageLog)
         {
-            testManagerEvent?.Invoke(sender, device, messageType, messageObject, messageLog);
+            TestMessanger?.Invoke(sender, device, messageType, messageObject, messageLog);
         }
 
      }
