@@ -677,8 +677,8 @@ namespace LAM2Common
             string str = "direct.param.set 0x41 0x76";
             string str1 = "";
             uint startAddr = baseIndex;
-            uint endAddr = partSize / (4 * 1024);
-            for (i = 0; i < endAddr; i++)
+            uint sectorCount = partSize / (4 * 1024);
+            for (i = 0; i < sectorCount; i++)
             {
                 str1 = str + " 0x" + startAddr.ToString("X6");
                 // Dropping the last three hex digits turns the byte address into a 4 KB sector
@@ -710,9 +710,8 @@ namespace LAM2Common
             // Rounds up to whole sectors. A 10000-byte file with 4096-byte sectors gives 3 pages.
             if ((dataLen % flashSectorSize) > 0)
                 blockPages++;
-            uint endAddress = baseIndex + partSize;
             
-            if (Get_Flash_Privilleges())
+            if (Get_Flash_Privileges())
             {
                 Image_Write(ref fileName, ref baseIndex, ref counter);
                 switch (FS)
@@ -748,13 +747,12 @@ namespace LAM2Common
             string str;
             uint blockSectors = 256;
             byte[] data = File.ReadAllBytes(fileName);
-            File.ReadAllText(fileName, Encoding.UTF8);
             byte[] buf = new byte[blockSectors];
-            uint lenght = (uint)data.Length;
-            uint endaddress = baseIndex + lenght;
+            uint length = (uint)data.Length;
+            uint endaddress = baseIndex + length;
             // A file shorter than one chunk is sent as a single chunk of its own length.
-            if (lenght < blockSectors)
-                blockSectors = lenght;
+            if (length < blockSectors)
+                blockSectors = length;
             address = baseIndex;
             while (address < endaddress)
             {
@@ -792,7 +790,7 @@ namespace LAM2Common
             {
                 // The top byte 121 (0x79) is the flashCommit parameter. The lower 24 bits carry
                 // the base address, so 0x012000 is sent as 0x79012000.
-                baseIndex = (offset) | (121 << 24) | (baseIndex & 0xffffff);
+                baseIndex = (offset) | ((uint)ParameterID.flashCommit << 24) | (baseIndex & 0xffffff);
                 script = script + "0x" + baseIndex.ToString("X08") + " ";
                 script = script + imageType.ToString() + " " + imageSectorSize.ToString();
             }
@@ -810,7 +808,7 @@ namespace LAM2Common
         /// Returns true at once if flash access is already granted. Otherwise it answers the
         /// challenge using the key derived from the serial-number field, then re-checks the status.
         /// </summary>
-        bool Get_Flash_Privilleges()
+        bool Get_Flash_Privileges()
         {
             byte[] receiveBuf = new byte[641];
             byte[] challenge = new byte[16];
@@ -910,7 +908,7 @@ namespace LAM2Common
         }
 
         /// <summary>
-        /// ADC Source
+        /// Gain trim
         /// </summary>
         public bool SetSpeakerTrimValue(float value, int ID)
         {
@@ -1227,7 +1225,7 @@ namespace LAM2Common
                 return false;
 
            
-            //Start TSA
+            //TSA frequency
             if (!Cmd_Set("direct.param.set 0x41 0x51 375", ref receiveBuf, ref len))
                 return false;
             return true;
@@ -1466,7 +1464,7 @@ namespace LAM2Common
 
         float[] vRms = new float[4];
         byte[] receiveBuf = new byte[128];
-        float[] Vrms = { 768.8f, 768.8f, 763f, 762.9f };
+        float[] spkVrms = { 768.8f, 768.8f, 763f, 762.9f };
         byte[] tempTable;
         byte[] svalue;
         string StringValue = "";
@@ -1487,7 +1485,7 @@ namespace LAM2Common
                 for (i = 0; i < 4; i++)
                 {
                     ReadTSA(1125, ref receiveBuf, ref j, "sys.direct.read 0x41 0x54" + i.ToString("00") + "0000 24",ref vRms[i]);
-                    vRms[i] = (vRms[i] / Vrms[i]) * (float)353.553;
+                    vRms[i] = (vRms[i] / spkVrms[i]) * (float)353.553;
                     // goldenVrms always holds the latest readings, including the final passing
                     // set.
                     goldenVrms[i] = vRms[i];
