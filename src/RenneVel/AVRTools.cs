@@ -80,8 +80,8 @@ namespace RenneVel
         public ERRCODE Get_Device_Version(uint devUSBID, TestDevice.ProductType dev, Byte ids, out string version)
         {
             ERRCODE res;
-            StringBuilder buffer_sversion = new StringBuilder(32);
-            StringBuilder buffer_name = new StringBuilder(96);
+            StringBuilder buffer_sversion = new StringBuilder(GARRILIX.HOSTAPI.VERSION_LENGTH);
+            StringBuilder buffer_name = new StringBuilder(GARRILIX.HOSTAPI.APPNAME_LENGTH);
             version = "";
             int count = 0;
             int index = -1;
@@ -138,8 +138,8 @@ namespace RenneVel
                     GARRILIX.HOSTAPI.systemDeviceIdSet(INDEX, ref deviceidTX);
                 }
                 CloseDevice(INDEX);
-                // A commit here writes the ID, commits it and resets the transmitter, each in its
-                // own open and close.
+                // A commit here writes the ID, commits it and resets the transmitter, in one open
+                // and close of its own.
                 if (commitTX)
                 {
                     _SetDeviceID(USB_ID_TX, deviceidTX, true);
@@ -388,32 +388,32 @@ namespace RenneVel
         public ERRCODE DeviceintoPairingmode(uint devicdid)
         {
             int Index=0;
-            ERRCODE ReturnERER = ERRCODE.ERR_Pair;
-            ReturnERER = OpenDevice(devicdid, ref Index);
+            ERRCODE errcode = ERRCODE.ERR_Pair;
+            errcode = OpenDevice(devicdid, ref Index);
             // A handle that is still 0 is treated as "not opened", so the result of OpenDevice is
             // overridden by this check.
             if (Index == 0)
-                ReturnERER = ERRCODE.ERR_Pair;
+                errcode = ERRCODE.ERR_Pair;
             else if (GARRILIX.HOSTAPI.systemPair(Index) == GARRILIX.Status.Status_SUCCESS)
             {
-                ReturnERER = ERRCODE.NOERR;
+                errcode = ERRCODE.NOERR;
             }
             CloseDevice(Index);
-            return ReturnERER;
+            return errcode;
         }
         public ERRCODE CheckPair(uint deviceidRX)
         {
             int Index = 0;
             byte linkstate = 0;
-            ERRCODE ReturnERER = ERRCODE.ERR_Pair;
+            ERRCODE errcode = ERRCODE.ERR_Pair;
             OpenDevice(deviceidRX, ref Index);
             // Linked only when the MAC call succeeds and reports link state 1.
             if (Index == 0)
-                ReturnERER = ERRCODE.ERR_Pair;
+                errcode = ERRCODE.ERR_Pair;
             else if (GARRILIX.HOSTAPI.macGetLinkStatus(Index, ref linkstate) == GARRILIX.Status.Status_SUCCESS && linkstate == 1)
-                ReturnERER = ERRCODE.NOERR;
+                errcode = ERRCODE.NOERR;
             CloseDevice(Index);
-            return ReturnERER;
+            return errcode;
         }
         public ERRCODE rfAutoPair(uint USB_ID_TX, uint USB_ID_RX)
         {
@@ -480,7 +480,7 @@ namespace RenneVel
                             // The loop is bounded by the seconds component of the elapsed time,
                             // which gives an 8 s limit here because it stays under a minute.
                             ts = System.DateTime.Now - dtnow;
-                        } while (ts.Seconds < 8);
+                        } while (ts.Seconds < GARRILIX.HOSTAPI.IntoPairModeTimeout);
 
                         // Pair and PairViaSynchro, the two states the wait accepts, count as done.
                         if ((_macCtxtState != GARRILIX.MacCtxtState.MacCtxtState_Pair) && (_macCtxtState != GARRILIX.MacCtxtState.MacCtxtState_PairViaSynchro))
@@ -516,7 +516,7 @@ namespace RenneVel
                                 if (_macCtxtState == GARRILIX.MacCtxtState.MacCtxtState_Pair || _macCtxtState == GARRILIX.MacCtxtState.MacCtxtState_Active)
                                     break;
                                 ts = System.DateTime.Now - dtnow;
-                            } while (ts.Seconds < 8);
+                            } while (ts.Seconds < GARRILIX.HOSTAPI.IntoPairModeTimeout);
 
                             if (_macCtxtState != GARRILIX.MacCtxtState.MacCtxtState_Pair && _macCtxtState != GARRILIX.MacCtxtState.MacCtxtState_Active)
                             {
@@ -934,15 +934,15 @@ namespace RenneVel
         /// </summary>
         private ERRCODE _Battery_Charge_Control(uint devUSBID, bool charge)
         {
-            uint[] outDevsID = new uint[4];
-            UInt16[] devsCount = new UInt16[4];
+            uint[] outDevsID = new uint[GARRILIX.HOSTAPI.NUM_DEVICE_SLOTS];
+            UInt16[] devsCount = new UInt16[GARRILIX.HOSTAPI.NUM_DEVICE_SLOTS];
             byte j = 0;
             byte devIndex = 0;
             int device = 0;
             ERRCODE res = ERRCODE.ERR_UnKnow;
             GARRILIX.HOSTAPI.AvDllInitialize();
-            GARRILIX.HOSTAPI.AvDllListDevices(GARRILIX.DeviceType.DeviceType_Internal, 4, devsCount, outDevsID);//获取当前USB与序列号信息
-            for (j = 0; j < 4; j++)
+            GARRILIX.HOSTAPI.AvDllListDevices(GARRILIX.DeviceType.DeviceType_Internal, GARRILIX.HOSTAPI.NUM_DEVICE_SLOTS, devsCount, outDevsID);//获取当前USB与序列号信息
+            for (j = 0; j < GARRILIX.HOSTAPI.NUM_DEVICE_SLOTS; j++)
             {
                 if (outDevsID[j] == devUSBID)
                 {
@@ -1064,18 +1064,18 @@ namespace RenneVel
 
         public ERRCODE macGetMACState(uint devUSBID, ref GARRILIX.MacCtxtState pState)
         {
-            ERRCODE errecode = ERRCODE.NOERR;
+            ERRCODE errcode = ERRCODE.NOERR;
             int INDEX = 0;
 
-            errecode = OpenDevice(devUSBID, ref INDEX);
-            if (errecode == ERRCODE.NOERR)
+            errcode = OpenDevice(devUSBID, ref INDEX);
+            if (errcode == ERRCODE.NOERR)
             {
                 if (GARRILIX.HOSTAPI.macGetMACState(INDEX, ref pState) != GARRILIX.Status.Status_SUCCESS)
-                    errecode = ERRCODE.ERR_GetMACState;
+                    errcode = ERRCODE.ERR_GetMACState;
                 CloseDevice(INDEX);
             }
 
-            return errecode;
+            return errcode;
         }
          
          
