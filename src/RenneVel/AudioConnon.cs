@@ -293,7 +293,7 @@ namespace RenneVel
             // writer is built from it.
             AudioIn.WaveFormat = new WaveFormat(22000,1);
             AudioIn.DeviceNumber = dev;
-            AudioIn.DataAvailable += AudioIn_DateAvailable;
+            AudioIn.DataAvailable += AudioIn_DataAvailable;
             AudioIn.RecordingStopped += AudioIn_RecordingStopped;
 
             // The writer must exist before StartRecording, because DataAvailable drops every
@@ -334,7 +334,7 @@ namespace RenneVel
             AudioIn = new WaveIn(WaveCallbackInfo.FunctionCallback());
             AudioIn.WaveFormat = new WaveFormat(22000, 1);
             AudioIn.DeviceNumber = dev;
-            AudioIn.DataAvailable += AudioIn_DateAvailable;
+            AudioIn.DataAvailable += AudioIn_DataAvailable;
             AudioIn.RecordingStopped += AudioIn_RecordingStopped;
 
             audiowriter = new WaveFileWriter(filename, AudioIn.WaveFormat);
@@ -360,7 +360,7 @@ namespace RenneVel
             System.Threading.Thread.Sleep(50);
         }
 
-        private void AudioIn_DateAvailable(object sender, WaveInEventArgs e)
+        private void AudioIn_DataAvailable(object sender, WaveInEventArgs e)
         {
             if (audiowriter != null)
             {
