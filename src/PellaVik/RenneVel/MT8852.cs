@@ -61,8 +61,7 @@ namespace PellaVik.RenneVel
                 val = mbSession.Query("CWRESULT POWER");
             }
             // The instrument answers with a decimal point whatever the current culture.
-            freq = Convert.ToDouble(val, System.Globalization.CultureInfo.InvariantCulture);
-            return freq;
+            return Convert.ToDouble(val, System.Globalization.CultureInfo.InvariantCulture);
         }
 
         public double RF_offset(double freq)
@@ -74,10 +73,8 @@ namespace PellaVik.RenneVel
                 System.Threading.Thread.Sleep(3);
                 val = mbSession.Query("CWRESULT FREQOFF"); 
             }
-            freq = Convert.ToDouble(val, System.Globalization.CultureInfo.InvariantCulture);
             // Converts the Hz reply to MHz; for example, 15000 becomes 0.015.
-            freq = freq / 1000000;
-            return freq;
+            return Convert.ToDouble(val, System.Globalization.CultureInfo.InvariantCulture) / 1000000;
         }
 
         /// <summary>
